@@ -1,0 +1,200 @@
+using UnityEngine;
+
+namespace Jalsanix
+{
+	/// <summary>
+	/// Support for drawing controls.
+	/// </summary>
+	class DrawControlKernel : CallKInstructionStateFrame
+	{
+		private GraphicsSystem graphics;
+		private ClassHelper classHelper;
+		private Kernel kernel;
+
+		private DrawFontCommand dfcTypeWriter;  // synthesized SCI2.
+		private bool doTypeWriter;
+		private float ellapsedTime;
+		private float totalTime;
+		private const ushort HackBitmapTextOffset = 5;
+
+		public DrawControlKernel()
+		{ }
+
+		protected override void _Initialize()
+		{
+			kernel = interpreter.Kernel;
+			graphics = interpreter.Kernel.Graphics;
+			classHelper = interpreter.ClassHelper;
+			doTypeWriter = false;
+			Accessor ojo = new Accessor(GetArg(0), classHelper);
+		    ControlState state = (ControlState)ojo.state;
+			switch (ojo.ControlType)
+			{
+				case ControlType.Edit:
+                    DrawFontCommand dfc;
+                    dfc = new DrawFontCommand();
+                    dfc.PriColor = -1;
+                    dfc.State = state;
+                    dfc.Type = ojo.ControlType;
+                    dfc.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font);
+                    Rectangle r = ojo.nsRect;
+                    dfc.x = r.x;
+                    dfc.y = r.y;
+                    dfc.Width = r.Width;
+                    dfc.TextColor = graphics.Port.Foreground;
+                    dfc.BgColor = graphics.Port.Background;
+                    dfc.String = interpreter.ReadString(ojo.text);
+
+                    short cursor = (short)ojo.cursor;
+                    graphics.RecordDrawEdit(dfc, r, kernel.picNotValid != 0, cursor);
+					break;
+				case ControlType.Icon:
+					DrawViewCommand dvc;
+					dvc = new DrawViewCommand();
+					// A scale of 100 draws the icon at its natural size.
+					dvc.Scale = 100;    // don't scale.
+					dvc.ChannelMask = 0x00FF;	// all hues.
+					dvc.Number = ojo.view;
+					dvc.View = (View)interpreter.LoadResource(ResourceType.View, ojo.view);
+					dvc.Loop = ojo.loop;
+					dvc.Cel = ojo.cel;
+					dvc.Priority = -1;
+					kernel.FixLoopCel(dvc.View, ref dvc.Loop, ref dvc.Cel);
+					Rectangle rect1 = ojo.nsRect;
+					dvc.x = rect1.x;
+					dvc.y = rect1.y;
+					// The icon is drawn and its rectangle shown at once.
+					Rectangle recticon = graphics.RecordDrawCel(dvc, true);
+					graphics.BitsShowGlobal(recticon, true);
+					break;
+				case ControlType.Selector:
+                    DrawSelectorCommand dsc;
+                    dsc = new DrawSelectorCommand();
+                    dsc.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font);
+                    dsc.ArrowFont = (SCIFont)interpreter.LoadResource(ResourceType.Font, 0);
+                    dsc.State = ojo.state;
+                    dsc.nsRect = ojo.nsRect;
+                    dsc.x = ojo.x;
+                    dsc.y = ojo.y;
+                    dsc.TopTextAddress = ojo.lsTopSelector;
+                    dsc.Mark = ojo.mark;
+                    graphics.RecordDrawSelector(dsc);
+					break;
+				case ControlType.Button:
+					graphics.DrawButton(interpreter.ReadString(ojo.text), ojo.nsRect, (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font), state, kernel.picNotValid != 0);
+					break;
+				case ControlType.Text:
+					DrawFontCommand dfc2;
+					dfc2 = new DrawFontCommand();
+					dfc2.PriColor = -1;
+					dfc2.State = state;
+					dfc2.Type = ojo.ControlType;
+					dfc2.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font);
+					Rectangle r22 = ojo.nsRect;
+					dfc2.x = r22.x;
+					dfc2.y = r22.y;
+					dfc2.Width = r22.Width;
+					dfc2.TextColor = graphics.Port.Foreground;
+					dfc2.BgColor = graphics.Port.Background;
+					dfc2.String = interpreter.ReadString(ojo.text);
+					dfc2.Align = (TextAlignment)ojo.mode;
+
+                    // SCI2
+                    if (ojo.speed_optional > 0 && dfc2.String.Length > 0)
+                    {
+                        doTypeWriter = true;
+                        dfcTypeWriter = dfc2;
+                        // Milliseconds for the whole string, e.g. 20 characters at 50 gives 1000,
+                        // or 1 second.
+                        int msPerChar = dfc2.String.Length * ojo.speed_optional;
+                        totalTime = msPerChar / 1000f;
+                        ellapsedTime = 0;
+                    }
+                    else
+                    {
+					    graphics.RecordDrawFont(dfc2, kernel.picNotValid != 0, true, false);
+                    }
+					break;
+				case ControlType.Bitmap:
+					// When saved pixels exist they are restored in place; otherwise the rectangle
+					// is filled with the port background.
+					SavePixels orig = ojo.underBits == Reg.Null ? null : interpreter.GetSavePixels(ojo.underBits);
+					Rectangle r2 = ojo.nsRect;
+					if (orig != null)
+					{
+						// Restore to backup
+						int originX = graphics.Port.GlobalClientRect.x + r2.x;
+						int originY = graphics.Port.GlobalClientRect.y + r2.y;
+						orig.DrawPixels(graphics.DisplayBuffer, originX, originY);
+					}
+					else
+					{
+						// Record restore
+						graphics.PaintRect(r2, (byte)graphics.Port.Background, DrawEnable.Visual);
+					}
+                    Reg textadd = ojo.text;
+                    if (textadd != Reg.Null)
+                    {
+                        string text = interpreter.ReadString(textadd);
+                        DrawFontCommand dfc3;
+                        dfc3 = new DrawFontCommand();
+                        dfc3.PriColor = -1;
+                        dfc3.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font);
+                        dfc3.Type = ControlType.Text;
+                        dfc3.TextColor = ojo.back;
+                        dfc3.BgColor = -1;
+                        dfc3.String = text;
+                        dfc3.Width = r2.Width - 4;
+                        // Text is inset 3 pixels horizontally and HackBitmapTextOffset plus 1
+                        // vertically inside the control.
+                        dfc3.x = r2.x + 1 + 2;
+                        dfc3.y = r2.y + 1 + HackBitmapTextOffset;
+                        dfc3.Align = TextAlignment.Center;
+                        graphics.RecordDrawFont(dfc3, kernel.picNotValid != 0, false, false);
+                        // The second pass is drawn 1 pixel up and to the left in the front color,
+                        // so the back color shows as a shadow.
+                        dfc3.x -= 1;
+                        dfc3.y -= 1;
+                        dfc3.TextColor = ojo.color;
+                        graphics.RecordDrawFont(dfc3, kernel.picNotValid != 0, false, false);
+                    }
+                    if ((ojo.state & ControlState.Selected) == ControlState.Selected)
+                    {
+                        graphics.FrameRect(r2, (byte)graphics.Port.Foreground, DrawEnable.Visual);
+                        Rectangle r3 = r2;
+                        // A selected control gets two frames: the foreground color outside and the
+                        // background color 1 pixel inside.
+                        r3.Inflate(-1, -1);
+                        graphics.FrameRect(r3, (byte)graphics.Port.Background, DrawEnable.Visual);
+                    }
+                    graphics.BitsShow(r2, true); // must be called or the control will never appear.
+					break;
+			}
+		}
+        
+        public override StepResult Continue()
+        {
+            StepResult doRes = StepResult.Done;
+
+            if (doTypeWriter)  // SCI2
+            {
+                ellapsedTime += Time.deltaTime;
+                // After totalTime the whole string is printed and the call ends; before that a
+                // proportional part is printed and the call yields.
+                if (ellapsedTime > totalTime)
+                {
+                    dfcTypeWriter.CharactersToPrint = dfcTypeWriter.String.Length;
+                }
+                else
+                {
+                    // E.g. 20 characters with 0.5 of 1 second passed prints 10.
+                    dfcTypeWriter.CharactersToPrint = (int)((dfcTypeWriter.String.Length * ellapsedTime) / totalTime);
+                    doRes = StepResult.Yield;
+                }
+                graphics.RecordDrawFont(dfcTypeWriter, kernel.picNotValid != 0, true, false);
+            }
+
+            return doRes;
+        }
+    }
+}

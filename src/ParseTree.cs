@@ -1,0 +1,3 @@
+internal enum ParseNodeType { Branch, Leaf, Word, Invalid };
+
+internal enum ParseFailType { None, Word, Pragma, Syntax };
