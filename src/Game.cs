@@ -16,7 +16,7 @@ public class Game : MonoBehaviour
 	RenderTexture theDisplayTrueColor;
 	public MeshRenderer ourRenderer;
 	public MeshRenderer regularRenderer;
-	public Text fpsCounter;
+	public UnityEngine.UI.Text fpsCounter;
 	public RenderTexture theDispayDrone3D;
 	public Material paletteMaterial3D;
 	public Material paletteMaterial;

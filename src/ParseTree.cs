@@ -1,3 +1,3 @@
-internal enum ParseNodeType { Branch, Leaf, Word, Invalid };
+internal enum ParseNodeType { Branch, Leaf, Word, Invalid, Inner = Branch };
 
 internal enum ParseFailType { None, Word, Pragma, Syntax };

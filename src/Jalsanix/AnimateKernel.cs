@@ -207,7 +207,7 @@ namespace Jalsanix
 
 		private static int CastListSort(AnimateEntry one, AnimateEntry two)
 		{
-			int ret = one.accessor.y - two.accessor.y;
+			int ret = one.accessor.PosY - two.accessor.PosY;
 			if (ret == 0)
 			{
 				// The sort here must  be stable, and so must consider the original order of the objects in the kernel list if
@@ -243,7 +243,7 @@ namespace Jalsanix
 				ae.celRect = kernel.SetNowSeenHelper(ae.accessor, out ae.celRectF);
 				if (!ae.signal.IsSet(SignalBits.FixedPri))
 				{
-					ae.accessor.SetPriority(graphics.PriorityFromYCoord(ae.accessor.y));
+					ae.accessor.SetPriority(graphics.PriorityFromYCoord(ae.accessor.PosY));
 					ae.priority = ae.accessor.priority;
 				}
 

@@ -61,23 +61,23 @@ namespace Jalsanix
 					{
 						// The counter starts again from zero whenever a move is attempted.
 						b_moveCnt = 0;
-						b_di = mover.b_di;
-						b_i1 = mover.b_i1;
-						b_i2 = mover.b_i2;
+						b_di = mover.BlitDi;
+						b_i1 = mover.BlitI1;
+						b_i2 = mover.BlitI2;
 						// remember that to recover them for mover when the client can't be moved in this subcycle
 						orig_b_di = b_di;
 						orig_b_i1 = b_i1;
 						orig_b_i2 = b_i2;
-						int dx = mover.dx;
-						int dy = mover.dy;
+						int dx = mover.DeltaX;
+						int dy = mover.DeltaY;
 						// Move the client actor, checking if we are done in the meanwhile
-						client_x = client.x;
-						client_y = client.y;
+						client_x = client.PosX;
+						client_y = client.PosY;
 						// remember that to recover them for the client when it can't be moved
 						orig_client_x = client_x;
 						orig_client_y = client_y;
-						xDest = mover.x;
-						yDest = mover.y;
+						xDest = mover.PosX;
+						yDest = mover.PosY;
 						int b_incr = mover.b_incr;
 						bool xAxis = (mover.b_xAxis == 1);
 						// In SCI1 and later, xLast and yLast hold the position before this step.
@@ -130,8 +130,8 @@ namespace Jalsanix
 							}
 						}
 						// The position is set before canBeHere, which checks the new spot.
-						client.x = client_x;
-						client.y = client_y;
+						client.PosX = client_x;
+						client.PosY = client_y;
 						// Invoke client canBeHere
 						ushort canBeHereSelector = 0;
 						if (!interpreter.Selectors.GetNumber("canBeHere", out canBeHereSelector))
@@ -152,8 +152,8 @@ namespace Jalsanix
 					// if the move is blocked, recover initial values; notify the mover
 					if (ret == Reg.Null)
 					{
-						client.x = orig_client_x;
-						client.y = orig_client_y;
+						client.PosX = orig_client_x;
+						client.PosY = orig_client_y;
 						b_i1 = orig_b_i1;
 						b_i2 = orig_b_i2;
 						b_di = orig_b_di;
@@ -161,9 +161,9 @@ namespace Jalsanix
 						b_moveCnt = originalMoveCnt;
 					}
 					// Store modified var-selectors
-					mover.b_i1 = b_i1;
-					mover.b_i2 = b_i2;
-					mover.b_di = b_di;
+					mover.BlitI1 = b_i1;
+					mover.BlitI2 = b_i2;
+					mover.BlitDi = b_di;
 					if (SCIHelper.Version >= SCIVersion.SCI1)
 					{
 						// Client is done with this move

@@ -59,7 +59,9 @@ namespace Jalsanix
         IgnoreHorizon = 0x2000,
         IgnoreActor = 0x4000,
 
-        DisposeMe = 0x8000
+        DisposeMe = 0x8000,
+        FixedLoop = ActorDoesntTurn,
+        DelayedUpdate = Remove,
     }
 
     [Flags]

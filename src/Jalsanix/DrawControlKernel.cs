@@ -74,8 +74,8 @@ namespace Jalsanix
                     dsc.ArrowFont = (SCIFont)interpreter.LoadResource(ResourceType.Font, 0);
                     dsc.State = ojo.state;
                     dsc.nsRect = ojo.nsRect;
-                    dsc.x = ojo.x;
-                    dsc.y = ojo.y;
+                    dsc.x = ojo.PosX;
+                    dsc.y = ojo.PosY;
                     dsc.TopTextAddress = ojo.lsTopSelector;
                     dsc.Mark = ojo.mark;
                     graphics.RecordDrawSelector(dsc);

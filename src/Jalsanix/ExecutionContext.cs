@@ -35,7 +35,7 @@ namespace Jalsanix
         public ExecutionContext(Interpreter interpreter)
         {
             this.interpreter = interpreter;
-            stackHeap = (FixedHeap)interpreter.GetHeapBySegmentId((ushort)SegmentType.Stack);
+            stackHeap = (FixedHeap)interpreter.GetHeapBySegmentId((ushort)SegmentIds.Stack);
         }
 
         public void MemCpy(Reg dest, Reg src, ushort wordCount)
@@ -461,7 +461,7 @@ namespace Jalsanix
         {
             // Reads the top stack word without moving StackPtr.
             Reg address = StackPtr - 2;
-            return interpreter.GetHeapBySegmentId((ushort)SegmentType.Stack).ReadWord(address.Value);
+            return interpreter.GetHeapBySegmentId((ushort)SegmentIds.Stack).ReadWord(address.Value);
         }
 
         public void Push(Reg value)

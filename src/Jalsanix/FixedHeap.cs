@@ -84,7 +84,7 @@ namespace Jalsanix
         {
             int index = (address - minValue) / 2;
             // The value is stored with the Script segment, which marks it as an immediate number.
-            memory[index].Segment = (ushort)SegmentType.Script;
+            memory[index].Segment = (ushort)SegmentIds.Immediate;
             memory[index].Value = value;
         }
 

@@ -22,8 +22,8 @@ namespace Jalsanix {
 			Event e = new Event();
 			returnValue = interpreter.Kernel.GetEventHelper(mask, peek, ref e) ? Reg.True : Reg.False;
 			eventObject.modifiers = e.Modifiers;
-			eventObject.x = e.x;
-			eventObject.y = e.y;
+			eventObject.PosX = e.x;
+			eventObject.PosY = e.y;
 			eventObject.type = e.Type;
 			eventObject.message = e.Message;
 			// A freshly delivered event starts unclaimed so script handlers can claim it.

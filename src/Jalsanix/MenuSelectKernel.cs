@@ -58,7 +58,7 @@ namespace Jalsanix {
 				switch(eventObject.type) {
 					case EventType.MouseButton:
 						// Clicks outside the menu bar leave the event for other handlers.
-						if(graphics.menuBarRect.Contains(eventObject.x, eventObject.y)) {
+						if(graphics.menuBarRect.Contains(eventObject.PosX, eventObject.PosY)) {
 							OnOpenMenu();
 							chosenMenuItemByInteraction = null;
 							StartMenuInteraction();

@@ -22,6 +22,7 @@ namespace Jalsanix
     internal enum SCIVersion
     {
         Zero,
-        One
+        One,
+        SCI1 = One
     }
 }

@@ -71,7 +71,7 @@ namespace Jalsanix {
 			} else {
 				Debug.Log("invalid pic animation: " + animation);
 				// An unknown style shows the whole port at once and ends without animating.
-				graphics.BitsShowGlobal(graphics.Port.GlobalRect);
+				graphics.BitsShowGlobal(graphics.Port.GlobalRect, true);
 				stepResult = StepResult.Done;
 			}
 			if(!done) {

@@ -18,6 +18,8 @@ public struct Reg
 	/** false */
 	public static Reg False = new Reg(2000, 0);
 
+	public enum RegSegment { SegmentImmediate = SegmentIds.Immediate }
+
 	/// <summary>
 	/// Segment part of register
 	/// </summary>

@@ -21,7 +21,7 @@ namespace Jalsanix {
 
 					// Each clone holds a reference on its class script so the script stays loaded
 					// while the clone exists.
-					foreach(KeyValuePair<Reg, Chest.Object> entry in interpreter.GetCloneHeap().EnumerateObjects()) {
+					foreach(KeyValuePair<Reg, Object> entry in interpreter.GetCloneHeap().EnumerateObjects()) {
 						ushort segment = entry.Value.FunctionTableAddress.Segment;
 						Script script = interpreter.LoadScript(segment);
 						script.AddRef();

@@ -18,7 +18,7 @@ namespace Jalsanix {
 		private Interpreter interpreter;
 		private Reg objectAddressForMethods;
 		private Reg originalObject;
-		private Chest.Object obj;
+		private Object obj;
 		private ExecutionContext context;
 		private ClassHelper classHelper;
 		private Reg paramStart;
@@ -106,7 +106,7 @@ namespace Jalsanix {
 					type = ParseFailType.Syntax;
 				}
 				if(type != ParseFailType.None) {
-					interpreter.GetDebugSettings().ReportFailedInput((int)context.GetGlobal((int)VariableGlobal.Room).Value, type, line);
+					interpreter.GetDebugSettings().ReportFailedInput((int)context.GetGlobal((int)Kernel.CurrentRoomGlobalIndex).Value, type, line);
 				}
 			}
 		}

@@ -20,5 +20,9 @@ namespace Jalsanix
         SlideLeft = 41,
         SlideUp = 42,
         SlideDown = 43,
+        Noise = 11,
+        // The range PicTransitionOperationFrame sends to StepTransitionSCI01, which steps the slides.
+        ShrinkingMazeV = SlideRight,
+        ShrinkingMazeH = SlideDown,
     }
 }

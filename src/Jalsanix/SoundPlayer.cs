@@ -192,7 +192,7 @@ namespace Jalsanix {
 			float volume = 1;
 			if (soundObject.HasSelector("vol")) {
 				// vol runs 0..127, e.g. 64 gives about 0.5.
-				volume = soundObject.vol / 127f;
+				volume = soundObject.Volume / 127f;
 			}
 			return volume;
 		}

@@ -8,6 +8,7 @@ namespace Jalsanix
         Normal,
         Bottom,
         Top,
-        NoChange
+        NoChange,
+        Hidden
     }
 }

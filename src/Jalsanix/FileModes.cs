@@ -1,0 +1,10 @@
+namespace Jalsanix
+{
+    /// <summary>
+    /// Modes for FileSystem.FOpen, which takes a bare ushort.
+    /// </summary>
+    static class FileModes
+    {
+        public const ushort Open = 1;
+    }
+}
