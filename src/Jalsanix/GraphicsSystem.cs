@@ -11,7 +11,7 @@ namespace Jalsanix
         public Port MenuPort;
         public Rectangle menuBarRect;
         public Rectangle menuBarLine;
-        PicState picState;
+        PicState2 picState;
         PicState2 picState2;
         public const ushort ColorWhite = 15;
         class PicCache
@@ -213,7 +213,7 @@ namespace Jalsanix
         {
             switch (SCIHelper.Version)
             {
-                case SCICompatibility.SCI0:
+                case SCIVersion.Zero:
                     // SCI0 pictures keep 42 as the top of the banded area; later versions band
                     // from row 0. Both end at row 190.
                     InitPriorityBands(14, (short)(43 - 1), 190);
@@ -1531,7 +1531,7 @@ namespace Jalsanix
             else if(dfc.RestorePixels != null)
             {
                 dfc.RestorePixels.Restore(this);
-                BitsShowGlobal(dfc.RestorePixels.GetPortAdjustedRect(), true);
+                BitsShowGlobal(dfc.RestorePixels.PortAdjustedRect, true);
             }
 
             // Controls of any type other than 0 get a one-pixel background margin.
@@ -2696,8 +2696,8 @@ namespace Jalsanix
             bool writePri = (dvc.Priority != -1);
             // Remap indices are written when visuals are drawn, or when the NoRemapDraw bit asks
             // for a remap-only draw.
-            bool writeVisual = ((((ushort)dvc.AltSignalBits) & (ushort)DrawViewSignalFlags.NoDraw) != (ushort)DrawViewSignalFlags.NoDraw);
-            bool writeColorMap = writeVisual || (((ushort)dvc.AltSignalBits & (ushort)DrawViewSignalFlags.NoRemapDraw) == (ushort)DrawViewSignalFlags.NoRemapDraw);
+            bool writeVisual = ((((ushort)dvc.AltSignalBits) & (ushort)AltSignalBits.DontWriteVis) != (ushort)AltSignalBits.DontWriteVis);
+            bool writeColorMap = writeVisual || (((ushort)dvc.AltSignalBits & (ushort)AltSignalBits.SetColorMap) == (ushort)AltSignalBits.SetColorMap);
 
             Cel primaryCel = dvc.View.Loops[dvc.Loop].Cels[dvc.Cel];
             // Rotation comes before scaling, so mip chains are built from the rotated cel.
@@ -2783,7 +2783,7 @@ namespace Jalsanix
 
             byte priorityCompare = priority;
 
-            if((((ushort)dvc.AltSignalBits) & (ushort)DrawViewSignalFlags.IgnoreActorPri) == (ushort)DrawViewSignalFlags.IgnoreActorPri)
+            if((((ushort)dvc.AltSignalBits) & (ushort)AltSignalBits.WriteAlways) == (ushort)AltSignalBits.WriteAlways)
             {
                 // IgnoreActorPri compares against 14 but still writes the view's own priority.
                 priorityCompare = 14;

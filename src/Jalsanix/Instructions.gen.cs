@@ -23,6 +23,7 @@ namespace Jalsanix {
 
     }
 
+    [Name("send")]
     internal class SendInstruction : Instruction1 {
 
         public SendInstruction() { }
@@ -81,6 +82,7 @@ namespace Jalsanix {
 
     }
 
+    [Name("self")]
     internal class SendToSelfInstruction : Instruction1 {
 
         public SendToSelfInstruction() { }

@@ -247,7 +247,7 @@ namespace Jalsanix {
 					Rectangle rect = e.Value.celRect;
 					DebugCast dc = entry.GetComponent<DebugCast>();
 					dc.SetBounds(rect);
-					dc.SetText(ReadString(e.Value.accessor.name), e.Value.signal);
+					dc.SetText(ReadString(e.Value.accessor.ObjectName), e.Value.signal);
 				}
 				foreach (var e in toRemove) {
 					GameObject.Destroy(_debugCast[e]);

@@ -759,7 +759,7 @@ namespace Jalsanix
 					case 9:
 						Rectangle rectBackground = GraphGetRect(args);
 						int background = graphics.Port.Background;
-						graphics.FillRect(rectBackground, DrawEnable.Visual, (byte)background);
+						graphics.FillRect(rectBackground, DrawEnable.Visual, (byte)background, 0, 0);
 						break;
 
 					// GraphFillBoxForeground
@@ -770,7 +770,7 @@ namespace Jalsanix
 					case 10:
 						Rectangle rectForeground = GraphGetRect(args);
 						int foreground = graphics.Port.Foreground;
-						graphics.FillRect(rectForeground, DrawEnable.Visual, (byte)foreground);
+						graphics.FillRect(rectForeground, DrawEnable.Visual, (byte)foreground, 0, 0);
 						break;
 
 					// GraphFillBox
@@ -886,7 +886,7 @@ namespace Jalsanix
 			Reg result = Reg.Null;
 
 			int actualExport = exportNumber;
-			Reg export = script.GetExport(actualExport);
+			Reg export = script.GetExport(actualExport, false);
 			if (export != Reg.Null)
 			{
 				Reg potentialResult = export - 8;
@@ -3825,7 +3825,7 @@ namespace Jalsanix
 				// Only the low three bits select screens.
 				graphics.ActiveScreen = (DrawEnable)(args[0].GetImmediate() & 0x7);
 				picNotValid |= 1;
-				graphics.BitsShowGlobal(SCIHelper.SCIRect);
+				graphics.BitsShowGlobal(SCIHelper.SCIRect, true);
 			}
 		}
 
@@ -3849,7 +3849,7 @@ namespace Jalsanix
 			result.Priority = (Int16)args[5].GetImmediate();
 			result.Signal = 0;
 			var bitsToCopy =  graphics.RecordDrawCel(result);
-			graphics.BitsShowGlobal(bitsToCopy);
+			graphics.BitsShowGlobal(bitsToCopy, true);
 		}
 
         public static void CopyStream(Stream input, Stream output)
@@ -4178,7 +4178,7 @@ namespace Jalsanix
 					SavePixels dPixels = interpreter.GetSavePixels(dImageIndex);
 					if (dPixels != null)
 					{
-						Rectangle dRect = dPixels.GetPortAdjustedRect();
+						Rectangle dRect = dPixels.PortAdjustedRect;
 						context.Set(dWidth, Reg.MakeImmediate((UInt16)dRect.Width));
 						context.Set(dHeight, Reg.MakeImmediate((UInt16)dRect.Height));
 					}

@@ -107,7 +107,7 @@ namespace Jalsanix {
 
             int length = 0;
             for (int i = 0; i < prependSeparatorCount; i++) {
-                sequence.Add(0xF300);
+                sequence.Add(0xF200);
             }
             // The address bound stops the read at the end of the 16-bit space even without a 0xFF
             // terminator.
