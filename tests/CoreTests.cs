@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+namespace Jalsanix.Tests
+{
+    public class CoreTests
+    {
+        static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "jalsanix-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        // A map entry: the packed id, then a 6-bit file number and a 26-bit offset.
+        static byte[] MapEntry(ResourceType type, int number, int file, int offset)
+        {
+            int id = ((int)type << 11) | number;
+            int packed = (file << 26) | offset;
+            return new byte[] { (byte)id, (byte)(id >> 8), (byte)packed, (byte)(packed >> 8), (byte)(packed >> 16), (byte)(packed >> 24) };
+        }
+
+        [Fact]
+        public void ResourceLoaderReadsTheMapAndVolumeThroughResources()
+        {
+            string folder = NewFolder();
+            byte[] text = Encoding.ASCII.GetBytes("Hello\0");
+            int id = ((int)ResourceType.Text << 11) | 5;
+            using (MemoryStream volume = new MemoryStream())
+            {
+                volume.Write(new byte[] { 1, 2, 3 }, 0, 3);
+                // The header: id, packed size (body + 4), unpacked size, method 0.
+                volume.Write(new byte[] { (byte)id, (byte)(id >> 8), (byte)(text.Length + 4), 0, (byte)text.Length, 0, 0, 0 }, 0, 8);
+                volume.Write(text, 0, text.Length);
+                File.WriteAllBytes(Path.Combine(folder, "RESOURCE.001.bytes"), volume.ToArray());
+            }
+            using (MemoryStream map = new MemoryStream())
+            {
+                map.Write(MapEntry(ResourceType.Text, 5, 1, 3), 0, 6);
+                map.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 6);
+                File.WriteAllBytes(Path.Combine(folder, "RESOURCE.MAP"), map.ToArray());
+            }
+            Resources.GameFolder = folder;
+
+            ResourceLoader loader = new ResourceLoader();
+            ResourceData data = loader.GetResource(ResourceType.Text, 5);
+
+            Assert.Equal(text, data.DecompressedData);
+            Assert.Null(loader.GetResource(ResourceType.Text, 6));
+            // The first volume read takes the volume's CRC.
+            Assert.Equal(Crc32.Compute(File.ReadAllBytes(Path.Combine(folder, "RESOURCE.001.bytes"))), loader.ResourceFileHash);
+        }
+
+        [Fact]
+        public void Crc32IsTheStandardCrc()
+        {
+            Assert.Equal(0xCBF43926u, Crc32.Compute(Encoding.ASCII.GetBytes("123456789")));
+            Assert.Equal(0u, Crc32.Compute(new byte[0]));
+        }
+
+        [Fact]
+        public void CompressedFileGoesIntoPlayerPrefsAndComesBack()
+        {
+            PlayerPrefs.FilePath = Path.Combine(NewFolder(), "PlayerPrefs.json");
+            DebugSettings settings = new GameObject("settings").AddComponent<DebugSettings>();
+            FileSystem files = new FileSystem(settings);
+
+            ushort handle = files.FOpen("save.000", 2, true);
+            files.FPuts(handle, "first line");
+            files.FPuts(handle, new string('x', 500));
+            files.FClose(handle);
+
+            byte[] stored = Convert.FromBase64String(PlayerPrefs.GetString("save.000"));
+            Assert.True(stored.Length < 100);
+            Assert.Equal("first line\0", Encoding.ASCII.GetString(CompressionHelper.DecompressBytes(stored), 0, 11));
+
+            // A new run reads the file from disk.
+            PlayerPrefs.FilePath = PlayerPrefs.FilePath;
+            files = new FileSystem(settings);
+            handle = files.FOpen("save.000", 1, true);
+            files.FGets(out string line, 100, handle);
+            Assert.Equal("first line", line);
+            Assert.Equal(0, files.FOpen("missing", 1, true));
+        }
+    }
+}
