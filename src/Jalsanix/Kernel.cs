@@ -3505,6 +3505,7 @@ namespace Jalsanix
 			{
 				UInt16 count = 0;
 				string[] descriptions = new string[MaxSaveGames];
+				int[] slots = new int[MaxSaveGames];
 				for (int i = 0; i < MaxSaveGames; i++)
 				{
 					string fileNameSave = _GetSaveGameName(i);
@@ -3522,10 +3523,12 @@ namespace Jalsanix
 								if (originalBehavior)
 								{
 									descriptions[count] = line;
+									slots[count] = i;
 								}
 								else
 								{
 									descriptions[i] = line;
+									slots[i] = i;
 								}
 								count++;
 							}
@@ -3552,7 +3555,7 @@ namespace Jalsanix
 					if (descriptions[i] != null)
 					{
 						interpreter.WriteString(dest, descriptions[i]);
-						context.Set(ptrs, Reg.MakeImmediate((UInt16) i));
+						context.Set(ptrs, Reg.MakeImmediate((UInt16) slots[i]));
 					}
 					else
 					{
