@@ -110,7 +110,9 @@ namespace Host
             disabled.Add(Perf);
 
             GameObject heapObject = new GameObject("Heap");
-            heapObject.AddComponent<UnityEngine.UI.Image>();
+            // The heap view's image: a one-row sprite, as VisualizeHeap fills only its first row.
+            Texture2D heapTexture = new Texture2D(256, 1);
+            heapObject.AddComponent<UnityEngine.UI.Image>().sprite = Sprite.Create(heapTexture, new Rect(0, 0, 256, 1), new Vector2(0.5f, 0.5f));
             HeapView = heapObject.AddComponent<VisualizeHeap>();
             HeapView.interpreter = Interpreter;
             heapObject.SetActive(false);

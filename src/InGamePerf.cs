@@ -50,7 +50,7 @@ public class InGamePerf : MonoBehaviour
     /// </summary>
     void OnDisable()
     {
-        Rectangle r = new Rectangle(0, 0, 100, Height * counterInfos.Length);
+        Rectangle r = new Rectangle(0, 0, 100, Height * counterInfos.Length + 1);
         graphics.BitsShowGlobal(r, true);
     }
 

@@ -34,7 +34,7 @@ namespace Jalsanix
 
 		protected ushort GetParamCount()
 		{
-			return numParams;
+			return (ushort)(numParams - 1);
 		}
 
 		public override void Uninitialize()

@@ -16,7 +16,7 @@ namespace Jalsanix
         /// Persists across calls, so a bare "u" continues from where the previous listing stopped.
         /// It starts at the live instruction pointer only while it is still Null.
         /// </summary>
-        private Reg instructionPtr;
+        private Reg instructionPtr = Reg.Null;
         public override void Do(string[] parameters, List<string> output)
         {
             instructionPtr = parameters.Length > 0 ? GetSymbol(parameters[0]) : instructionPtr == Reg.Null ? Context.InstructionPtr : instructionPtr;

@@ -1700,8 +1700,7 @@ namespace Jalsanix
                 left = Mathf.Min(left, right);
                 right = Mathf.Max(xTemp, right);
                 // Horizontal and vertical lines are clipped. Diagonals use Bresenham with doubled
-                // deltas; both endpoints are written unchecked, and only the steps between them go
-                // through SafeSet.
+                // deltas; every point goes through SafeSet, so the lines may run off the screen.
                 if(top >= 0 && bottom < VisualScreen.Height)
                 {
                     int yOffset = bufferWidth * top;
@@ -1733,8 +1732,8 @@ namespace Jalsanix
                 yDiff = Math.Abs(yDiff) << 1;
                 xDiff = Math.Abs(xDiff) << 1;
 
-                bytes[bufferWidth * top + left] = value;
-                bytes[bufferWidth * bottom + right] = value;
+                screen.SafeSet(left, top, value);
+                screen.SafeSet(right, bottom, value);
 
                 if(xDiff > yDiff)
                 {

@@ -163,7 +163,7 @@ namespace Jalsanix {
 			new KeyMapping(KeyCode.Escape, 0x1b),
 
 			new KeyMapping(KeyCode.Keypad0, 0x5200),
-			new KeyMapping(KeyCode.Keypad1, 0x4500),
+			new KeyMapping(KeyCode.Keypad1, 0x4f00),
 			new KeyMapping(KeyCode.Keypad2, 0x5000),
 			new KeyMapping(KeyCode.Keypad3, 0x5100),
 			new KeyMapping(KeyCode.Keypad4, 0x4b00),

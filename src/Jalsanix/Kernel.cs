@@ -2125,7 +2125,7 @@ namespace Jalsanix
 
 		/// <summary>
 		/// A requested type of 0 matches any event. Only the first match is taken, and it is
-		/// removed unless its own type has the Peek bit. A match of type Null still reports false.
+		/// removed unless justPeek is set. A match of type Null still reports false.
 		/// With no match, a Null event at the current mouse position is returned.
 		/// </summary>
 		public bool GetEventHelper(EventType requested, bool justPeek, ref Event eventOut)
@@ -2138,7 +2138,7 @@ namespace Jalsanix
 				Event candidate = events[i];
 				if ((candidate.Type & requested) != 0 || (int)requested == 0)
 				{
-					if ((candidate.Type & EventType.Peek) != EventType.Peek)
+					if (!justPeek)
 					{
 						events.RemoveAt(i);
 					}
@@ -2984,7 +2984,7 @@ namespace Jalsanix
 			celDraw.Remap = entry.accessor.remap_optional;
 
 			// Returns what is erased.
-			return graphics.RecordDrawCel(celDraw);
+			return graphics.RecordDrawCel(celDraw, true);
 		}
 
 		#endregion

@@ -215,6 +215,12 @@ namespace UnityEngine
         }
 
         public Texture2D texture { get; internal set; }
+
+        // Only the texture is kept; rect and pivot are not used here.
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
+        {
+            return new Sprite { texture = texture };
+        }
     }
 
     public static class ImageConversion

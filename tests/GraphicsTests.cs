@@ -1,0 +1,273 @@
+using System.Linq;
+using Host;
+using UnityEngine;
+
+namespace Jalsanix.Tests
+{
+    public class GraphicsTests
+    {
+        // A green picture with a blue row at pic y 45 (screen y 55).
+        static readonly byte[] Backdrop = Res.Pic(Res.Visual(2), Res.Fill(10, 10), Res.Visual(1), Res.AbsLine(0, 45, 319, 45));
+
+        static Scene Start(TinyGame g)
+        {
+            var scene = new Scene(g.Write());
+            scene.Start();
+            return scene;
+        }
+
+        // Runs frames until play has set g0 to phase (play waits after each phase).
+        static void RunTo(Scene scene, int phase)
+        {
+            for (int i = 0; i < 10 && scene.Global(0) != phase; i++)
+            {
+                scene.Frame();
+            }
+            Assert.Equal(phase, scene.Global(0));
+        }
+
+        static Asm Phase(Asm a, int phase) => a.LdI(phase).Sag(0).K("Wait", 1);
+
+        static GraphicsSystem Gfx(Scene scene) => scene.Interpreter.Kernel.Graphics;
+
+        // Pixels of a screen equal to value within [x0, x1] x [y0, y1], and in all the screen.
+        static (int Inside, int All) Count(Screen screen, byte value, int x0, int y0, int x1, int y1)
+        {
+            int inside = 0, all = 0;
+            for (int y = 0; y < screen.Height; y++)
+            {
+                for (int x = 0; x < screen.Width; x++)
+                {
+                    if (screen.Get(x, y) == value)
+                    {
+                        all++;
+                        if (x >= x0 && x <= x1 && y >= y0 && y <= y1)
+                        {
+                            inside++;
+                        }
+                    }
+                }
+            }
+            return (inside, all);
+        }
+
+        static byte[] Abs(int x, int y) => new[] { (byte)(((x >> 4) & 0xF0) | ((y >> 8) & 0x0F)), (byte)x, (byte)y };
+
+        [Fact]
+        public void NewWindowDrawsFrameTitleBackgroundAndTextAndDisposeWindowRestoresTheScreen()
+        {
+            var g = new TinyGame().Add(ResourceType.Pic, 1, Backdrop).Add(ResourceType.Font, 0, Res.Font(4, 6));
+            g.PlayCode(a =>
+            {
+                a.K("DrawPic", 1).K("Animate", 0, 0);
+                Phase(a, 1);
+                // NewWindow(top 40, left 50, bottom 70, right 150, "T", title, priority -1, fore 0, back 15)
+                a.PushI(9).PushI(40).PushI(50).PushI(70).PushI(150).Lofss(a.Str("T")).PushI(4).PushI(-1).PushI(0).PushI(15).CallK("NewWindow", 9).Sag(1);
+                a.PushI(3).Lofss(a.Str("AB")).PushI((int)DisplayOps.colors).PushI(4).CallK("Display", 3);
+                Phase(a, 2);
+                a.PushI(1).Lsg(1).CallK("DisposeWindow", 1);
+                Phase(a, 3).Ret();
+            });
+            var scene = Start(g);
+            var gfx = Gfx(scene);
+
+            RunTo(scene, 1);
+            byte[] visual = (byte[])gfx.VisualScreen.GetBytes().Clone();
+            byte[] shown = (byte[])gfx.PresentationData.Clone();
+            Assert.Equal(0x22, gfx.VisualScreen.Get(100, 70));
+            Assert.Equal(0x11, gfx.VisualScreen.Get(100, 55));
+
+            RunTo(scene, 2);
+            // The client rect is (50, 50)-(150, 80) on screen, below the 10-row menu bar; the frame
+            // is one pixel outside it, the title bar the 10 rows above, the shadow right and below.
+            Screen v = gfx.VisualScreen;
+            Assert.Equal(0x00, v.Get(49, 39));
+            Assert.Equal(0x00, v.Get(150, 60));
+            Assert.Equal(0x00, v.Get(151, 60));
+            Assert.Equal(0x00, v.Get(100, 81));
+            Assert.Equal(0x88, v.Get(60, 44));
+            Assert.Equal(0xFF, v.Get(99, 42));
+            Assert.Equal(0xFF, v.Get(100, 55));
+            Assert.Equal((48, 48), Count(v, 0x44, 50, 50, 57, 55));
+            Assert.Equal(visual[152 + 60 * v.Width], v.Get(152, 60));
+            Assert.Equal(8, gfx.PresentationData[60 + 44 * v.Width]);
+
+            RunTo(scene, 3);
+            Assert.Equal(visual, gfx.VisualScreen.GetBytes());
+            Assert.Equal(shown, gfx.PresentationData);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void DisplaySaveReturnsAHandleAndRestorePutsTheBitsBack()
+        {
+            var g = new TinyGame().Add(ResourceType.Pic, 1, Backdrop).Add(ResourceType.Font, 0, Res.Font(4, 6));
+            g.PlayCode(a =>
+            {
+                a.K("DrawPic", 1).K("Animate", 0, 0);
+                Phase(a, 1);
+                a.PushI(4).Lofss(a.Str("AB")).PushI((int)DisplayOps.save).PushI((int)DisplayOps.colors).PushI(4).CallK("Display", 4).Sag(1);
+                Phase(a, 2);
+                a.PushI(3).Lofss(a.Str("")).PushI((int)DisplayOps.restore).Lsg(1).CallK("Display", 3);
+                Phase(a, 3).Ret();
+            });
+            var scene = Start(g);
+            var gfx = Gfx(scene);
+
+            RunTo(scene, 1);
+            byte[] visual = (byte[])gfx.VisualScreen.GetBytes().Clone();
+            byte[] shown = (byte[])gfx.PresentationData.Clone();
+
+            RunTo(scene, 2);
+            Assert.NotEqual(0, scene.Global(1));
+            // The text is at the picture window's (0, 0), which is screen (0, 10).
+            Assert.Equal((48, 48), Count(gfx.VisualScreen, 0x44, 0, 10, 7, 15));
+            Assert.Equal(4, gfx.PresentationData[3 + 12 * gfx.VisualScreen.Width]);
+
+            RunTo(scene, 3);
+            Assert.Equal(visual, gfx.VisualScreen.GetBytes());
+            Assert.Equal(shown, gfx.PresentationData);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void SetCursorShowsTheCursorTextureWithItsHotspot()
+        {
+            UnityEngine.Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+            var g = new TinyGame().Add(ResourceType.Cursor, 3, Res.Cursor(5, 2));
+            g.PlayCode(a => Phase(a.K("SetCursor", 3), 1).Ret());
+            var scene = Start(g);
+            // The cursor shows only while the mouse has moved lately.
+            Input.mousePosition = new Vector3(17, 23, 0);
+
+            RunTo(scene, 1);
+
+            Assert.True(UnityEngine.Cursor.visible);
+            Assert.Equal(new Vector2(5, 2), UnityEngine.Cursor.CurrentHotspot);
+            Texture2D texture = UnityEngine.Cursor.CurrentTexture;
+            Assert.NotNull(texture);
+            // Texture rows go bottom up: the hotspot pixel is white, the rest of its row clear.
+            Color[] pixels = texture.GetPixels();
+            Assert.Equal(PaletteHelper.g_egaColors[15], pixels[(15 - 2) * 16 + 5]);
+            Assert.Equal(0f, pixels[(15 - 2) * 16 + 4].a);
+            Assert.Equal(0f, pixels[15 * 16 + 5].a);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void DrawPicAndAnimateShowALineAndAFillOnTheVisualAndPriorityScreens()
+        {
+            // A red box of priority 7 from (20, 20) to (60, 40), filled green with priority 9.
+            byte[] pic = Res.Pic(Res.Visual(4), Res.Priority(7),
+                Res.AbsLine(20, 20, 60, 20), Res.AbsLine(60, 20, 60, 40), Res.AbsLine(60, 40, 20, 40), Res.AbsLine(20, 40, 20, 20),
+                Res.Visual(2), Res.Priority(9), Res.Fill(40, 30));
+            var g = new TinyGame().Add(ResourceType.Pic, 1, pic);
+            g.PlayCode(a => Phase(a.K("DrawPic", 1).K("Animate", 0, 0), 1).Ret());
+            var scene = Start(g);
+            var gfx = Gfx(scene);
+
+            RunTo(scene, 1);
+
+            // Drawn 10 rows down, below the menu bar.
+            Assert.Equal((120, 120), Count(gfx.VisualScreen, 0x44, 20, 30, 60, 50));
+            Assert.Equal((120, 120), Count(gfx.PriScreen, 7, 20, 30, 60, 50));
+            Assert.Equal((39 * 19, 39 * 19), Count(gfx.VisualScreen, 0x22, 21, 31, 59, 49));
+            Assert.Equal((39 * 19, 39 * 19), Count(gfx.PriScreen, 9, 21, 31, 59, 49));
+            Assert.Equal(0xFF, gfx.VisualScreen.Get(10, 40));
+            Assert.Equal(0, gfx.PriScreen.Get(10, 40));
+            int w = gfx.VisualScreen.Width;
+            Assert.Equal(4, gfx.PresentationData[20 + 30 * w]);
+            Assert.Equal(2, gfx.PresentationData[40 + 40 * w]);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void DisplayDrawsTextInTheFontAndWrapsAtTheWidth()
+        {
+            var g = new TinyGame().Add(ResourceType.Font, 3, Res.Font(3, 5));
+            g.PlayCode(a =>
+            {
+                a.PushI(10).Lofss(a.Str("AB CD")).PushI((int)DisplayOps.text).PushI(10).PushI(20).PushI((int)DisplayOps.font).PushI(3)
+                    .PushI((int)DisplayOps.colors).PushI(1).PushI((int)DisplayOps.width).PushI(8).CallK("Display", 10);
+                Phase(a, 1).Ret();
+            });
+            var scene = Start(g);
+            var gfx = Gfx(scene);
+
+            RunTo(scene, 1);
+
+            // "AB" then "CD" below it, each 6 x 5, at the picture window's (10, 20) = screen (10, 30).
+            Assert.Equal((60, 60), Count(gfx.VisualScreen, 0x11, 10, 30, 15, 39));
+            Assert.Equal(1, gfx.PresentationData[12 + 37 * gfx.VisualScreen.Width]);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void TextSizeWrapsAtSpacesAndInsideLongWordsAndMeasuresTheLongestLine()
+        {
+            var g = new TinyGame().Add(ResourceType.Font, 0, Res.Font(3, 5));
+            g.PlayCode(a =>
+            {
+                // TextSize(@g10, text, font 0, width): g10..g13 = top, left, bottom, right.
+                void Size(int global, string text, int width) => a.PushI(4).Raw(0x5B, 0, (byte)global).Push().Lofss(a.Str(text)).PushI(0).PushI(width).CallK("TextSize", 4);
+                Size(10, "AB CDE", 0);
+                Size(14, "AB CDE", 9);
+                Size(18, "ABCDEFG", 8);
+                Size(22, "AB\nC", -1);
+                Phase(a, 1).Ret();
+            });
+            var scene = Start(g);
+
+            RunTo(scene, 1);
+
+            int[] Rect(int at) => Enumerable.Range(at, 4).Select(scene.Global).ToArray();
+            Assert.Equal(new[] { 0, 0, 5, 18 }, Rect(10));
+            Assert.Equal(new[] { 0, 0, 10, 9 }, Rect(14));
+            Assert.Equal(new[] { 0, 0, 20, 8 }, Rect(18));
+            Assert.Equal(new[] { 0, 0, 10, 6 }, Rect(22));
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void PicRelativeLinesPatternsAndPaletteEntriesDecode()
+        {
+            byte[] pic = new byte[][] {
+                // Palette 0 entry 1 becomes yellow (0xEE); draw with it.
+                new byte[] { 0xFE, 0x00, 0x01, 0xEE, 0xF0, 0x01 },
+                // Short relative lines: (10,10) +3x -> (13,10) -3y -> (13,7) -4x -> (9,7).
+                new byte[] { 0xF7 }, Abs(10, 10), new byte[] { 0x30, 0x0B, 0xC0 },
+                // Medium relative lines: (100,50) -5y -> (100,45) -20x -> (80,45) +10y -> (80,55).
+                new byte[] { 0xF5 }, Abs(100, 50), new byte[] { 0x85, 0x00, 0x00, 0xEC, 0x0A, 0x00 },
+                // Size 0 rectangle patterns (2 x 1): absolute (200,20); short relative from (200,40)
+                // by -1x +3y; medium relative from (250,40) by -2y +5x.
+                new byte[] { 0xF9, 0x10, 0xFA }, Abs(200, 20),
+                new byte[] { 0xF4 }, Abs(200, 40), new byte[] { 0x93 },
+                new byte[] { 0xFD }, Abs(250, 40), new byte[] { 0x82, 0x05 },
+                // A textured pattern reads its texture byte first: 4 selects a pattern whose first
+                // bit is set and second clear.
+                new byte[] { 0xF9, 0x30, 0xFA, 0x04 }, Abs(150, 100),
+            }.SelectMany(p => p).Append((byte)0xFF).ToArray();
+            var g = new TinyGame().Add(ResourceType.Pic, 1, pic);
+            g.PlayCode(a => Phase(a.K("DrawPic", 1).K("Animate", 0, 0), 1).Ret());
+            var scene = Start(g);
+            Screen v = Gfx(scene).VisualScreen;
+
+            RunTo(scene, 1);
+
+            // Screen y is pic y + 10.
+            Assert.Equal(4 + 3 + 4, Count(v, 0xEE, 9, 17, 13, 20).Inside);
+            Assert.Equal(0xEE, v.Get(9, 17));
+            Assert.Equal(0xEE, v.Get(13, 20));
+            Assert.Equal(6 + 20 + 10, Count(v, 0xEE, 80, 55, 100, 65).Inside);
+            Assert.Equal(0xEE, v.Get(80, 65));
+            Assert.Equal(0xEE, v.Get(100, 60));
+            foreach (var (x, y) in new[] { (200, 30), (201, 30), (200, 50), (201, 50), (199, 53), (200, 53), (250, 50), (251, 50), (255, 48), (256, 48), (150, 110) })
+            {
+                Assert.Equal(0xEE, v.Get(x, y));
+            }
+            Assert.NotEqual(0xEE, v.Get(151, 110));
+            Assert.Equal(11 + 36 + 11, Count(v, 0xEE, 0, 0, 0, 0).All);
+            Assert.Empty(scene.Errors);
+        }
+    }
+}
