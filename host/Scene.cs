@@ -40,8 +40,8 @@ namespace Host
         /// <summary>Frames run so far.</summary>
         public int Frames { get; private set; }
 
-        // Every behaviour of the scene, in the order Unity sends them messages: Interpreter's
-        // Awake must come before Game's, which initialises the interpreter.
+        // Every behaviour of the scene, in the order Unity sends them messages (but Awake, which
+        // Start sends to Interpreter first).
         readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         readonly HashSet<MonoBehaviour> disabled = new HashSet<MonoBehaviour>();
         readonly HashSet<MonoBehaviour> awake = new HashSet<MonoBehaviour>();
@@ -117,8 +117,10 @@ namespace Host
             HeapView.interpreter = Interpreter;
             heapObject.SetActive(false);
 
+            // Game updates before Interpreter, so it sees the frame on which a pause begins
+            // whether the pause came from a button, the start or the interpreter itself.
             behaviours.AddRange(new MonoBehaviour[] {
-                Settings, DebugSettings, Interpreter, Game, SoundPlayer, Console,
+                Settings, DebugSettings, Game, Interpreter, SoundPlayer, Console,
                 Interpreter.ThreeDCamera, eventSystem, Perf, HeapView });
 
             buttons = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase) {
@@ -164,6 +166,9 @@ namespace Host
         /// <summary>Loads the scene: every Awake (and OnEnable), then every Start.</summary>
         public void Start()
         {
+            // Interpreter's Awake must come before Game's, which initialises the interpreter.
+            awake.Add(Interpreter);
+            Call(Interpreter, "Awake");
             Sync();
             StartNew();
         }

@@ -141,6 +141,8 @@ namespace Jalsanix.Tests
             Input.mousePosition = new Vector3(17, 23, 0);
 
             RunTo(scene, 1);
+            // Game shows the cursor on the frame after the script sets it.
+            scene.Frame();
 
             Assert.True(UnityEngine.Cursor.visible);
             Assert.Equal(new Vector2(5, 2), UnityEngine.Cursor.CurrentHotspot);

@@ -58,5 +58,24 @@ namespace Jalsanix.Tests
             Assert.False(scene.Quit);
             Assert.Empty(scene.Errors);
         }
+
+        [Fact]
+        public void BreakAtStartupAndTheBreakButtonShowTheStopLine()
+        {
+            var g = new TinyGame().PlayCode(a => a.Label("loop").K("Wait", 1).Jmp("loop"));
+            var scene = new Scene(g.Write());
+            scene.DebugSettings.BreakAtStartup = true;
+            scene.Start();
+            scene.Frame();
+            Assert.True(scene.Interpreter.IsPaused);
+            Assert.Contains("acc:", scene.NewConsoleOutput());
+
+            scene.Command("g");
+            scene.Run(maxFrames: 3);
+            scene.PressButton("Break");
+            scene.Frame();
+            Assert.True(scene.Console.gameObject.activeSelf);
+            Assert.Contains("acc:", scene.NewConsoleOutput());
+        }
     }
 }

@@ -67,7 +67,7 @@ namespace Jalsanix
             if (commandIndex == 2)
             {
                 // ptr advances by 2, so repeating "dv" walks consecutive words.
-                string s = String.Format("{0}: {1:x4}", ptr, Context.GetSingle(ptr, true));
+                string s = String.Format("{0}: {1:x4}", ptr, Context.Get(ptr).Value);
                 output.Add(s);
                 ptr += 2;
             }
