@@ -1,3 +1,4 @@
+using static Jalsanix.Tests.SceneExtensions;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,26 +24,6 @@ namespace Jalsanix.Tests
             Assert.Equal(phase, scene.Global(0));
         }
 
-        // Pixels of a screen equal to value within [x0, x1] x [y0, y1], and in all the screen.
-        static (int Inside, int All) Count(Screen screen, byte value, int x0, int y0, int x1, int y1)
-        {
-            int inside = 0, all = 0;
-            for (int y = 0; y < screen.Height; y++)
-            {
-                for (int x = 0; x < screen.Width; x++)
-                {
-                    if (screen.Get(x, y) == value)
-                    {
-                        all++;
-                        if (x >= x0 && x <= x1 && y >= y0 && y <= y1)
-                        {
-                            inside++;
-                        }
-                    }
-                }
-            }
-            return (inside, all);
-        }
 
         // Clicks SaveScreenshot with a fresh working directory and decodes the SCI-Capture.png it writes there.
         static Png Screenshot(Scene scene)

@@ -1,3 +1,4 @@
+using static Jalsanix.Tests.SceneExtensions;
 using System.Linq;
 using Host;
 using UnityEngine;
@@ -30,26 +31,6 @@ namespace Jalsanix.Tests
 
         static GraphicsSystem Gfx(Scene scene) => scene.Interpreter.Kernel.Graphics;
 
-        // Pixels of a screen equal to value within [x0, x1] x [y0, y1], and in all the screen.
-        static (int Inside, int All) Count(Screen screen, byte value, int x0, int y0, int x1, int y1)
-        {
-            int inside = 0, all = 0;
-            for (int y = 0; y < screen.Height; y++)
-            {
-                for (int x = 0; x < screen.Width; x++)
-                {
-                    if (screen.Get(x, y) == value)
-                    {
-                        all++;
-                        if (x >= x0 && x <= x1 && y >= y0 && y <= y1)
-                        {
-                            inside++;
-                        }
-                    }
-                }
-            }
-            return (inside, all);
-        }
 
         static byte[] Abs(int x, int y) => new[] { (byte)(((x >> 4) & 0xF0) | ((y >> 8) & 0x0F)), (byte)x, (byte)y };
 

@@ -45,23 +45,6 @@ namespace Jalsanix.Tests
 
         static GraphicsSystem Gfx(Scene scene) => scene.Interpreter.Kernel.Graphics;
 
-        /// <summary>The NUL-terminated text held in the globals from index on.</summary>
-        static string GlobalText(Scene scene, int index)
-        {
-            var sb = new StringBuilder();
-            for (int i = index; ; i++)
-            {
-                int w = scene.Global(i) & 0xFFFF;
-                foreach (int c in new[] { w & 0xFF, w >> 8 })
-                {
-                    if (c == 0)
-                    {
-                        return sb.ToString();
-                    }
-                    sb.Append((char)c);
-                }
-            }
-        }
 
         [Fact]
         public void ATypedKeyAndAMouseClickReachTheScriptThroughGetEvent()
@@ -136,7 +119,7 @@ namespace Jalsanix.Tests
             WithInput(scene, () => Input.KeysDown.Add(KeyCode.Return));
 
             Assert.True(scene.Quit);
-            Assert.Equal("look", GlobalText(scene, 20));
+            Assert.Equal("look", scene.GlobalText(20));
             // Four 4 x 8 blocks in the foreground colour from the control's (20, 50), screen (20, 60),
             // and the one-pixel text cursor after them.
             Screen v = Gfx(scene).VisualScreen;

@@ -46,23 +46,6 @@ namespace Jalsanix.Tests
             return scene;
         }
 
-        /// <summary>The NUL-terminated text held in the globals from index on.</summary>
-        static string GlobalText(Scene scene, int index)
-        {
-            var sb = new StringBuilder();
-            for (int i = index; ; i++)
-            {
-                int w = scene.Global(i) & 0xFFFF;
-                foreach (int c in new[] { w & 0xFF, w >> 8 })
-                {
-                    if (c == 0)
-                    {
-                        return sb.ToString();
-                    }
-                    sb.Append((char)c);
-                }
-            }
-        }
 
         [Fact]
         public void ASentenceThatParsesAndMatchesASaidSpecClaimsTheEvent()
@@ -87,7 +70,7 @@ namespace Jalsanix.Tests
             var scene = Run(g);
 
             // The first unknown word reaches wordFail; the event is claimed and no parse is kept.
-            Assert.Equal("zorkmid", GlobalText(scene, 20));
+            Assert.Equal("zorkmid", scene.GlobalText(20));
             Assert.Equal(new[] { 0, 0, 1 }, new[] { scene.Global(1), scene.Global(2), scene.Global(3) });
             Assert.Equal(0, scene.Global(12));
         }
@@ -103,7 +86,7 @@ namespace Jalsanix.Tests
 
             Assert.Equal(1, scene.Global(12));
             Assert.Equal(new[] { 0, 0, 1 }, new[] { scene.Global(1), scene.Global(2), scene.Global(3) });
-            Assert.Equal("", GlobalText(scene, 20));
+            Assert.Equal("", scene.GlobalText(20));
         }
 
         [Fact]
@@ -153,7 +136,7 @@ namespace Jalsanix.Tests
             var scene = Run(g);
 
             // "man" itself completes nothing; after the first word a noun outranks a verb.
-            Assert.Equal(" mantle manage", GlobalText(scene, 20));
+            Assert.Equal(" mantle manage", scene.GlobalText(20));
         }
 
         [Fact]
@@ -209,8 +192,5 @@ namespace Jalsanix.Tests
 
         /// <summary>g[global] = kernel(said spec).</summary>
         public static Asm Said(this Asm a, string said, int global, string kernel = "Said") => a.PushI(1).Lofss(said).CallK(kernel, 1).Sag(global);
-
-        /// <summary>lea: acc = address of global i.</summary>
-        public static Asm Lea(this Asm a, int global) => a.Raw(0x5B, 0, (byte)global);
     }
 }

@@ -15,8 +15,6 @@ namespace Jalsanix.Tests
             return g;
         }
 
-        static Asm Lea(Asm a, int global) => a.Raw(0x5A, 0, 0, (byte)global, (byte)(global >> 8));
-
         // (SaveGame "tg" slot "desc")
         static Asm Save(Asm a, int slot, string desc) =>
             a.PushI(3).Lofss(a.Str("tg")).PushI(slot).Lofss(a.Str(desc)).CallK("SaveGame", 3);
@@ -54,8 +52,8 @@ namespace Jalsanix.Tests
                 a.LdI(4321).Sag(10);
                 Save(a, 2, "My save").Sag(11);
                 a.PushI(3).Lofss(a.Str("tg"));
-                Lea(a, 40).Push();
-                Lea(a, 210).Push().CallK("GetSaveFiles", 3).Sag(12);
+                a.Lea(40).Push();
+                a.Lea(210).Push().CallK("GetSaveFiles", 3).Sag(12);
                 Slot(a, "CheckSaveGame", 2).Sag(13);
                 Slot(a, "CheckSaveGame", 3).Sag(14);
                 a.Ret();
@@ -163,19 +161,19 @@ namespace Jalsanix.Tests
                 WithName(a, "FOpen", "notes.txt", 1).Sag(22).Lsg(22).LdI(-1).Ne().Bt("read");
                 a.LdI(111).Sag(20).LdI(222).Sag(21);
                 a.K("SaveGameWriteBegin").PushI(2);
-                Lea(a, 20).Push().PushI(2).CallK("SaveGameWrite", 2);
+                a.Lea(20).Push().PushI(2).CallK("SaveGameWrite", 2);
                 WithName(a, "SaveGameWriteCommit", "quick.tbl");
                 WithName(a, "FOpen", "notes.txt", 2).Sag(22);
                 a.PushI(2).Lsg(22).Lofss(a.Str("hello")).CallK("FPuts", 2);
                 a.PushI(2).Lsg(22).Lofss(a.Str("world")).CallK("FPuts", 2);
                 a.PushI(1).Lsg(22).CallK("FClose", 1).Ret();
                 a.Label("read").PushI(3);
-                Lea(a, 40).Push().PushI(20).Lsg(22).CallK("FGets", 3);
+                a.Lea(40).Push().PushI(20).Lsg(22).CallK("FGets", 3);
                 a.PushI(3);
-                Lea(a, 60).Push().PushI(20).Lsg(22).CallK("FGets", 3);
+                a.Lea(60).Push().PushI(20).Lsg(22).CallK("FGets", 3);
                 a.PushI(1).Lsg(22).CallK("FClose", 1);
                 WithName(a, "SaveGameOpen", "quick.tbl").Sag(23).PushI(2);
-                Lea(a, 20).Push().PushI(2).CallK("SaveGameRead", 2).Ret();
+                a.Lea(20).Push().PushI(2).CallK("SaveGameRead", 2).Ret();
             });
             string folder = g.Write();
             var first = Run(folder);

@@ -423,6 +423,8 @@ namespace Jalsanix.Tests
 
         /// <summary>A variable op from 0x80..0xFE (e.g. 0xC0 +ag); byte form for index &lt; 256.</summary>
         public Asm Var(int op, int index) => index < 256 ? Raw((byte)(op | 1), (byte)index) : Raw((byte)op, (byte)index, (byte)(index >> 8));
+        /// <summary>lea: acc = address of global i (its byte form takes signed operands).</summary>
+        public Asm Lea(int global) => global < 128 ? Raw(0x5B, 0, (byte)global) : Raw(0x5A, 0, 0, (byte)global, (byte)(global >> 8));
         public Asm Lag(int i) => Var(0x80, i);
         public Asm Lal(int i) => Var(0x82, i);
         public Asm Lat(int i) => Var(0x84, i);
@@ -488,6 +490,45 @@ namespace Jalsanix.Tests
         public static int Global(this Host.Scene scene, int index)
         {
             return (short)scene.Interpreter.GetHeapBySegmentId(1000).ReadWord((ushort)(1000 + 2 * index)).Value;
+        }
+
+        /// <summary>The NUL-terminated text held in the globals from index on.</summary>
+        public static string GlobalText(this Host.Scene scene, int index)
+        {
+            var sb = new System.Text.StringBuilder();
+            for (int i = index; ; i++)
+            {
+                int w = scene.Global(i) & 0xFFFF;
+                foreach (int c in new[] { w & 0xFF, w >> 8 })
+                {
+                    if (c == 0)
+                    {
+                        return sb.ToString();
+                    }
+                    sb.Append((char)c);
+                }
+            }
+        }
+
+        /// <summary>Pixels of a screen equal to value within [x0, x1] x [y0, y1], and in all the screen.</summary>
+        public static (int Inside, int All) Count(Screen screen, byte value, int x0, int y0, int x1, int y1)
+        {
+            int inside = 0, all = 0;
+            for (int y = 0; y < screen.Height; y++)
+            {
+                for (int x = 0; x < screen.Width; x++)
+                {
+                    if (screen.Get(x, y) == value)
+                    {
+                        all++;
+                        if (x >= x0 && x <= x1 && y >= y0 && y <= y1)
+                        {
+                            inside++;
+                        }
+                    }
+                }
+            }
+            return (inside, all);
         }
     }
 }
