@@ -56,21 +56,23 @@ namespace Jalsanix {
 					state.dwDrawEnable &= ~DrawEnable.Priority;
 					break;
 				case 0xF4: // relative short patterns
+				case 0xFD: // relative medium patterns
 					ReadTexture(ref state);
 					ReadAbsolute(out x, out y);
 					state.DrawPattern((ushort)x, (ushort)y);
 					while (IsOperand()) {
 						ReadTexture(ref state);
-						ReadRelativeShort(ref x, ref y);
+						ReadRelative(opcode == 0xFD, ref x, ref y);
 						state.DrawPattern((ushort)x, (ushort)y);
 					}
 					break;
 				case 0xF5: // relative medium lines
+				case 0xF7: // relative short lines
 					ReadAbsolute(out x, out y);
 					while (IsOperand()) {
 						x2 = x;
 						y2 = y;
-						ReadRelativeMedium(ref x2, ref y2);
+						ReadRelative(opcode == 0xF5, ref x2, ref y2);
 						state.PlotLine((ushort)x, (ushort)y, (ushort)x2, (ushort)y2);
 						x = x2;
 						y = y2;
@@ -80,17 +82,6 @@ namespace Jalsanix {
 					ReadAbsolute(out x, out y);
 					while (IsOperand()) {
 						ReadAbsolute(out x2, out y2);
-						state.PlotLine((ushort)x, (ushort)y, (ushort)x2, (ushort)y2);
-						x = x2;
-						y = y2;
-					}
-					break;
-				case 0xF7: // relative short lines
-					ReadAbsolute(out x, out y);
-					while (IsOperand()) {
-						x2 = x;
-						y2 = y;
-						ReadRelativeShort(ref x2, ref y2);
 						state.PlotLine((ushort)x, (ushort)y, (ushort)x2, (ushort)y2);
 						x = x2;
 						y = y2;
@@ -119,16 +110,6 @@ namespace Jalsanix {
 					break;
 				case 0xFC: // control off
 					state.dwDrawEnable &= ~DrawEnable.Control;
-					break;
-				case 0xFD: // relative medium patterns
-					ReadTexture(ref state);
-					ReadAbsolute(out x, out y);
-					state.DrawPattern((ushort)x, (ushort)y);
-					while (IsOperand()) {
-						ReadTexture(ref state);
-						ReadRelativeMedium(ref x, ref y);
-						state.DrawPattern((ushort)x, (ushort)y);
-					}
 					break;
 				case 0xFE:
 					DrawExtended(ref state);
@@ -203,6 +184,13 @@ namespace Jalsanix {
 			byte high = data[position++];
 			x = ((high & 0xF0) << 4) | data[position++];
 			y = ((high & 0x0F) << 8) | data[position++];
+		}
+
+		void ReadRelative(bool medium, ref int x, ref int y) {
+			if (medium)
+				ReadRelativeMedium(ref x, ref y);
+			else
+				ReadRelativeShort(ref x, ref y);
 		}
 
 		/// <summary>
