@@ -14,13 +14,9 @@ namespace Jalsanix {
 
 		public Cursor(byte[] data) {
 			Cel = new Cel();
-			Cel.Width = Size;
-			Cel.Height = Size;
 			// The hotspot as the host wants it: pixels from the top-left.
 			Cel.XPlacement = (short)(data[0] | (data[1] << 8));
 			Cel.YPlacement = (short)(data[2] | (data[3] << 8));
-			Cel.TransparentColor = Clear;
-			Cel.data = new byte[Size * Size];
 
 			// Texture rows go bottom to top.
 			Color[] pixels = new Color[Size * Size];
@@ -30,7 +26,6 @@ namespace Jalsanix {
 				for (int x = 0; x < Size; x++) {
 					int bit = 0x8000 >> x;
 					byte c = Colors[((mask & bit) != 0 ? 2 : 0) | ((color & bit) != 0 ? 1 : 0)];
-					Cel.data[y * Size + x] = c;
 					pixels[(Size - 1 - y) * Size + x] = c == Clear ? new Color(0, 0, 0, 0) : PaletteHelper.g_egaColors[c];
 				}
 			}
@@ -42,7 +37,7 @@ namespace Jalsanix {
 		public Texture2D Texture { get; }
 
 		/// <summary>
-		/// The 16x16 image in EGA colours, with the hotspot in XPlacement and YPlacement.
+		/// The hotspot, in XPlacement and YPlacement.
 		/// </summary>
 		public Cel Cel { get; }
 	}

@@ -1552,7 +1552,7 @@ namespace Jalsanix
             if(dfc.PriColor != -1 && !direct)
             {
                 dfc.Font.Draw(fontAntiAlias, charCount, PriScreen, Port, dfc.String, dfc.x, dfc.y, dfc.Width,
-                    dfc.PriColor, dfc.BgColor, dfc.Align, (0 != (dfc.State & ControlState.Disabled)), false, dfc.Width == -1, dfc.ColorRanges, dfc.MaxLines);
+                    dfc.PriColor, dfc.BgColor, dfc.Align, (0 != (dfc.State & ControlState.Disabled)), false, dfc.Width == -1, dfc.ColorRanges, dfc.MaxLines, false);
             }
 
             if((dfc.State & ControlState.Selected) != 0)
@@ -2296,8 +2296,7 @@ namespace Jalsanix
             // It's okay to use a mip cel because those will fit EXACTLY
             float mip = Mathf.Log(scale, 0.5f);
             int iMip = Mathf.FloorToInt(mip); // Get next smallest
-            // Clamped to the chain length, not length minus 1.
-            iMip = Mathf.Min(iMip, mipChain.Length);
+            iMip = Mathf.Min(iMip, mipChain.Length - 1);
             iMip = Mathf.Max(0, iMip);
 
             Cel returnCel = mipChain[iMip];

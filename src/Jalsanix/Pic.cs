@@ -158,7 +158,7 @@ namespace Jalsanix {
 				int size = data[position] | (data[position + 1] << 8);
 				position += 2 + size;
 				break;
-			case 0x08: // priority bands: 14 words of band tops; the bands are kept elsewhere
+			case 0x08: // priority bands: 14 bytes of band tops, which PicState2 has no place for
 				position += 14;
 				break;
 			default:

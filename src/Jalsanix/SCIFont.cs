@@ -69,7 +69,7 @@ namespace Jalsanix {
 		/// </summary>
 		public Rectangle Draw(FontAntiAlias antiAlias, int charCount, Screen screen, Port port, string text, int x, int y, int width,
 			int foreground, int background, TextAlignment align, bool disabled, bool calcRectOnly, bool noWrap,
-			List<ColorRange> colorRanges = null, int? maxLines = null) {
+			List<ColorRange> colorRanges = null, int? maxLines = null, bool expandColors = true) {
 			List<Line> lines = BreakLines(text, width, noWrap || width < 0, maxLines);
 			int boxWidth = width > 0 ? width : LongestLine(lines);
 
@@ -93,7 +93,8 @@ namespace Jalsanix {
 			Rectangle clip = port.GlobalClientRect;
 			clip.Clip(new Rectangle(0, 0, screen.Width, screen.Height));
 			byte[] bytes = screen.GetBytes();
-			byte foregroundColor = GraphicsSystem.ExpandColorFor256((byte)foreground);
+			// Visual colours fill both nibbles; other screens (priority) take the plain value.
+			byte foregroundColor = expandColors ? GraphicsSystem.ExpandColorFor256((byte)foreground) : (byte)foreground;
 
 			for (int i = 0; i < lines.Count; i++) {
 				int penX = globalX + offsets[i];
@@ -106,7 +107,7 @@ namespace Jalsanix {
 					if (colorRanges != null) {
 						foreach (ColorRange range in colorRanges) {
 							if (index >= range.start && index < range.end)
-								color = GraphicsSystem.ExpandColorFor256(range.color);
+								color = expandColors ? GraphicsSystem.ExpandColorFor256(range.color) : range.color;
 						}
 					}
 					DrawChar(c, penX, penY, color, disabled, bytes, screen.Width, clip);
