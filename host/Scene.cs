@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using Jalsanix;
 using UnityEngine;
@@ -53,9 +52,7 @@ namespace Host
         public Scene(string gameFolder)
         {
             Resources.GameFolder = gameFolder;
-            PlayerPrefs.FilePath = Path.Combine(gameFolder, "PlayerPrefs.json");
             Application.QuitRequested = false;
-            Application.QuitCancelled = false;
             Input.ClearFrame();
             Input.KeysHeld.Clear();
 
@@ -195,8 +192,7 @@ namespace Host
             if (Application.QuitRequested)
             {
                 Send("OnApplicationQuit");
-                Application.QuitCancelled = false;
-            }
+                }
         }
 
         /// <summary>

@@ -13,18 +13,6 @@ namespace Jalsanix.Tests
         // Byte offset of a property in objects of class c, for pToa/aTop/ipToa.
         static byte Off(ObjDef c, string selector) => (byte)(2 * c.Props.FindIndex(p => p.Sel == selector));
 
-        static GraphicsSystem Gfx(Scene scene) => scene.Interpreter.Kernel.Graphics;
-
-        static void RunTo(Scene scene, int phase, int maxFrames = 10)
-        {
-            for (int i = 0; i < maxFrames && scene.Global(0) != phase; i++)
-            {
-                scene.Frame();
-            }
-            Assert.Equal(phase, scene.Global(0));
-        }
-
-
         // Clicks SaveScreenshot with a fresh working directory and decodes the SCI-Capture.png it writes there.
         static Png Screenshot(Scene scene)
         {
@@ -76,22 +64,22 @@ namespace Jalsanix.Tests
         public void AnimateDrawsTheActorOverThePictureAsItsDoitCyclesTheCelAndMovesIt()
         {
             var scene = WalkingEgo();
-            Screen v = Gfx(scene).VisualScreen;
+            Screen v = scene.Gfx().VisualScreen;
 
-            RunTo(scene, 1);
+            scene.RunTo(1);
             // Cel 1 (blue) at x 70: columns 67..72, rows 97..100 of the picture, 10 lower on screen.
             Assert.Equal((1, 70), (scene.Global(1), scene.Global(2)));
             Assert.Equal((24, 24), Count(v, 0x11, 67, 107, 72, 110));
             Assert.Equal((0, 0), Count(v, 0x44, 0, 0, 0, 0));
             Assert.Equal(0x22, v.Get(66, 108));
-            Assert.Equal(1, Gfx(scene).PresentationData[70 + 108 * v.Width]);
+            Assert.Equal(1, scene.Gfx().PresentationData[70 + 108 * v.Width]);
 
-            RunTo(scene, 2);
+            scene.RunTo(2);
             Assert.Equal((0, 80), (scene.Global(1), scene.Global(2)));
             Assert.Equal((24, 24), Count(v, 0x44, 77, 107, 82, 110));
             Assert.Equal((0, 0), Count(v, 0x11, 0, 0, 0, 0));
-            Assert.Equal(2, Gfx(scene).PresentationData[70 + 108 * v.Width]);
-            Assert.Equal(4, Gfx(scene).PresentationData[80 + 108 * v.Width]);
+            Assert.Equal(2, scene.Gfx().PresentationData[70 + 108 * v.Width]);
+            Assert.Equal(4, scene.Gfx().PresentationData[80 + 108 * v.Width]);
             Assert.Empty(scene.Errors);
         }
 
@@ -99,7 +87,7 @@ namespace Jalsanix.Tests
         public void SaveScreenshotWritesThePictureAndTheActorInTheirEgaColours()
         {
             var scene = WalkingEgo();
-            RunTo(scene, 1);
+            scene.RunTo(1);
 
             Png png = Screenshot(scene);
 
@@ -120,9 +108,9 @@ namespace Jalsanix.Tests
             g.PlayCode(a => a.K("DrawPic", 1).K("Animate", 0, 0).LdI(1).Sag(0).Label("loop").K("Wait", 1).Jmp("loop"));
             var scene = new Scene(g.Write());
             scene.Start();
-            RunTo(scene, 1);
+            scene.RunTo(1);
             scene.Frame();
-            byte[] shown = Gfx(scene).PresentationData;
+            byte[] shown = scene.Gfx().PresentationData;
             int at = 100 + 51 * 356;
 
             // 16 colours: the two halves of the mixed byte in a checkerboard.
@@ -218,7 +206,7 @@ namespace Jalsanix.Tests
             var scene = new Scene(g.Write());
             scene.Start();
 
-            RunTo(scene, 20, 40);
+            scene.RunTo(20, 40);
 
             Assert.Equal((8, 1, 9), (scene.Global(5), scene.Global(6), scene.Global(7)));
             // Steps of 4 from 60: at 96 the base (93..98) is clear; at 100 it would reach the wall.

@@ -20,17 +20,6 @@ namespace Jalsanix.Tests
         // A game's main loop: (Animate) each cycle.
         static Asm AnimateForever(Asm a) => a.Label("cycle").K("Animate").K("Wait", 1).Jmp("cycle");
 
-        // The frame Game.OnPreRender last blitted, read back as Unity would; row y is SCI row y.
-        static Color[] Presented(Scene scene)
-        {
-            var rt = (RenderTexture)scene.Game.regularRenderer.material.mainTexture;
-            RenderTexture.active = rt;
-            var t = new Texture2D(rt.width, rt.height);
-            t.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
-            RenderTexture.active = null;
-            return t.GetPixels();
-        }
-
         // The EGA colour (0..15) presented at x, y; -1 for any other colour.
         static int At(Color[] frame, int x, int y) => System.Array.IndexOf(PaletteHelper.g_egaColors, frame[y * SCIHelper.PicWidth + x]);
 
@@ -180,19 +169,19 @@ namespace Jalsanix.Tests
             var scene = Started(g);
             scene.Run(maxFrames: 10);
 
-            Color[] frame = Presented(scene);
+            Color[] frame = scene.Presented();
             Assert.Equal(0, At(frame, 100, 21));
             Assert.Equal(1, At(frame, 100, 22));
             Assert.Equal(1, At(frame, 100, 177));
             Assert.Equal(0, At(frame, 100, 178));
 
             scene.Run(maxFrames: 40);
-            frame = Presented(scene);
+            frame = scene.Presented();
             int bar = Enumerable.Range(0, 22).TakeWhile(y => At(frame, 100, y) == 0).Count();
             Assert.InRange(bar, 11, 21);
 
             scene.Run(maxFrames: 60);
-            frame = Presented(scene);
+            frame = scene.Presented();
             Assert.Equal(1, At(frame, 100, 10));
             Assert.Equal(1, At(frame, 100, 199));
             Assert.Empty(scene.Errors);
@@ -207,14 +196,14 @@ namespace Jalsanix.Tests
             var scene = Started(g);
 
             scene.Run(maxFrames: 5);
-            Color[] first = Presented(scene);
+            Color[] first = scene.Presented();
             scene.Frame();
-            Color[] second = Presented(scene);
+            Color[] second = scene.Presented();
             Assert.Contains(15, PicColors(first));
             Assert.False(first.SequenceEqual(second));
 
             scene.Run(maxFrames: 15);
-            Assert.Equal(new[] { 1 }, PicColors(Presented(scene)));
+            Assert.Equal(new[] { 1 }, PicColors(scene.Presented()));
             Assert.Empty(scene.Errors);
         }
 
@@ -231,7 +220,7 @@ namespace Jalsanix.Tests
             scene.Start();
             scene.Run(maxFrames: 5);
 
-            Color[] frame = Presented(scene);
+            Color[] frame = scene.Presented();
             // Green (0, 2/3, 0) inverted is light magenta (1, 1/3, 1).
             Assert.Equal(13, At(frame, 70, 70));
             Assert.Equal(1, At(frame, 40, 70));
@@ -245,13 +234,13 @@ namespace Jalsanix.Tests
             var g = BluePicGame().PlayCode(a => Forever(ShowBluePic(a).K("Wait", 3).K("DoAvoider", 18, 1).K("DrawPic", 100).K("Animate")));
             var scene = Started(g);
             scene.Run(maxFrames: 2);
-            Assert.Equal(1, At(Presented(scene), 100, 100));
+            Assert.Equal(1, At(scene.Presented(), 100, 100));
 
             scene.Run(maxFrames: 8);
 
             Assert.True(scene.Settings.CGAEmulation);
             // Blue dithers to magenta on both tables.
-            Assert.Equal(new[] { 13 }, PicColors(Presented(scene)));
+            Assert.Equal(new[] { 13 }, PicColors(scene.Presented()));
             Assert.Empty(scene.Errors);
         }
 
@@ -259,7 +248,7 @@ namespace Jalsanix.Tests
         public void The3DSubCallsMoveTheCameraAndResetIt()
         {
             // (DoAvoider 26 1 TRUE) enable, 2 rotate 90, 3 forward, 4 up 5; later 5 reset.
-            var g = new TinyGame().PlayCode(a => Forever(a.K("DoAvoider", 26, 1, 1).K("DoAvoider", 26, 2, 90).K("DoAvoider", 26, 3)
+            var g = BluePicGame().PlayCode(a => Forever(ShowBluePic(a).K("DoAvoider", 26, 1, 1).K("DoAvoider", 26, 2, 90).K("DoAvoider", 26, 3)
                 .K("DoAvoider", 26, 4, 5).K("Wait", 10).K("DoAvoider", 26, 5)));
             var scene = Started(g);
             Transform camera = scene.Interpreter.ThreeDCamera.transform;
@@ -271,6 +260,8 @@ namespace Jalsanix.Tests
             Assert.Equal(0f, facing.z, 4);
             Assert.Equal(0.1f, camera.localPosition.x, 4);
             Assert.Equal(0.5f, camera.localPosition.y, 4);
+            // The 3D layer is laid over the picture, which still shows where it is clear.
+            Assert.Equal(1, At(scene.Presented(), 100, 100));
 
             scene.Run(maxFrames: 15);
             Assert.Equal(Vector3.zero, camera.localPosition);
@@ -284,11 +275,11 @@ namespace Jalsanix.Tests
             var g = BluePicGame().Add(ResourceType.Font, 106, Res.Font(2, 5)).PlayCode(a => AnimateForever(ShowBluePic(a)));
             var scene = Started(g);
             scene.Run(maxFrames: 5);
-            Color[] before = Presented(scene);
+            Color[] before = scene.Presented();
 
             Assert.True(scene.PressButton("InGamePerf"));
             scene.Run(maxFrames: 5);
-            Color[] shown = Presented(scene);
+            Color[] shown = scene.Presented();
             var corner = Colors(shown, 0, 0, 100, 90);
             // The graphs of update time (238: yellow), DrawPic time (136: grey) and instructions
             // (102: brown) on black, with white labels.
@@ -297,7 +288,7 @@ namespace Jalsanix.Tests
 
             scene.PressButton("InGamePerf");
             scene.Run(maxFrames: 2);
-            Color[] after = Presented(scene);
+            Color[] after = scene.Presented();
             // The picture rows (the menu bar rows were never shown by this game).
             Assert.Equal(before.Skip(10 * SCIHelper.PicWidth), after.Skip(10 * SCIHelper.PicWidth));
             Assert.Empty(scene.Errors);

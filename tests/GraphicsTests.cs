@@ -18,21 +18,8 @@ namespace Jalsanix.Tests
         }
 
         // Runs frames until play has set g0 to phase (play waits after each phase).
-        static void RunTo(Scene scene, int phase)
-        {
-            for (int i = 0; i < 10 && scene.Global(0) != phase; i++)
-            {
-                scene.Frame();
-            }
-            Assert.Equal(phase, scene.Global(0));
-        }
 
         static Asm Phase(Asm a, int phase) => a.LdI(phase).Sag(0).K("Wait", 1);
-
-        static GraphicsSystem Gfx(Scene scene) => scene.Interpreter.Kernel.Graphics;
-
-
-        static byte[] Abs(int x, int y) => new[] { (byte)(((x >> 4) & 0xF0) | ((y >> 8) & 0x0F)), (byte)x, (byte)y };
 
         [Fact]
         public void NewWindowDrawsFrameTitleBackgroundAndTextAndDisposeWindowRestoresTheScreen()
@@ -50,15 +37,15 @@ namespace Jalsanix.Tests
                 Phase(a, 3).Ret();
             });
             var scene = Start(g);
-            var gfx = Gfx(scene);
+            var gfx = scene.Gfx();
 
-            RunTo(scene, 1);
+            scene.RunTo(1);
             byte[] visual = (byte[])gfx.VisualScreen.GetBytes().Clone();
             byte[] shown = (byte[])gfx.PresentationData.Clone();
             Assert.Equal(0x22, gfx.VisualScreen.Get(100, 70));
             Assert.Equal(0x11, gfx.VisualScreen.Get(100, 55));
 
-            RunTo(scene, 2);
+            scene.RunTo(2);
             // The client rect is (50, 50)-(150, 80) on screen, below the 10-row menu bar; the frame
             // is one pixel outside it, the title bar the 10 rows above, the shadow right and below.
             Screen v = gfx.VisualScreen;
@@ -73,7 +60,7 @@ namespace Jalsanix.Tests
             Assert.Equal(visual[152 + 60 * v.Width], v.Get(152, 60));
             Assert.Equal(8, gfx.PresentationData[60 + 44 * v.Width]);
 
-            RunTo(scene, 3);
+            scene.RunTo(3);
             Assert.Equal(visual, gfx.VisualScreen.GetBytes());
             Assert.Equal(shown, gfx.PresentationData);
             Assert.Empty(scene.Errors);
@@ -93,19 +80,19 @@ namespace Jalsanix.Tests
                 Phase(a, 3).Ret();
             });
             var scene = Start(g);
-            var gfx = Gfx(scene);
+            var gfx = scene.Gfx();
 
-            RunTo(scene, 1);
+            scene.RunTo(1);
             byte[] visual = (byte[])gfx.VisualScreen.GetBytes().Clone();
             byte[] shown = (byte[])gfx.PresentationData.Clone();
 
-            RunTo(scene, 2);
+            scene.RunTo(2);
             Assert.NotEqual(0, scene.Global(1));
             // The text is at the picture window's (0, 0), which is screen (0, 10).
             Assert.Equal((48, 48), Count(gfx.VisualScreen, 0x44, 0, 10, 7, 15));
             Assert.Equal(4, gfx.PresentationData[3 + 12 * gfx.VisualScreen.Width]);
 
-            RunTo(scene, 3);
+            scene.RunTo(3);
             Assert.Equal(visual, gfx.VisualScreen.GetBytes());
             Assert.Equal(shown, gfx.PresentationData);
             Assert.Empty(scene.Errors);
@@ -121,7 +108,7 @@ namespace Jalsanix.Tests
             // The cursor shows only while the mouse has moved lately.
             Input.mousePosition = new Vector3(17, 23, 0);
 
-            RunTo(scene, 1);
+            scene.RunTo(1);
             // Game shows the cursor on the frame after the script sets it.
             scene.Frame();
 
@@ -147,9 +134,9 @@ namespace Jalsanix.Tests
             var g = new TinyGame().Add(ResourceType.Pic, 1, pic);
             g.PlayCode(a => Phase(a.K("DrawPic", 1).K("Animate", 0, 0), 1).Ret());
             var scene = Start(g);
-            var gfx = Gfx(scene);
+            var gfx = scene.Gfx();
 
-            RunTo(scene, 1);
+            scene.RunTo(1);
 
             // Drawn 10 rows down, below the menu bar.
             Assert.Equal((120, 120), Count(gfx.VisualScreen, 0x44, 20, 30, 60, 50));
@@ -175,9 +162,9 @@ namespace Jalsanix.Tests
                 Phase(a, 1).Ret();
             });
             var scene = Start(g);
-            var gfx = Gfx(scene);
+            var gfx = scene.Gfx();
 
-            RunTo(scene, 1);
+            scene.RunTo(1);
 
             // "AB" then "CD" below it, each 6 x 5, at the picture window's (10, 20) = screen (10, 30).
             Assert.Equal((60, 60), Count(gfx.VisualScreen, 0x11, 10, 30, 15, 39));
@@ -201,7 +188,7 @@ namespace Jalsanix.Tests
             });
             var scene = Start(g);
 
-            RunTo(scene, 1);
+            scene.RunTo(1);
 
             int[] Rect(int at) => Enumerable.Range(at, 4).Select(scene.Global).ToArray();
             Assert.Equal(new[] { 0, 0, 5, 18 }, Rect(10));
@@ -218,24 +205,24 @@ namespace Jalsanix.Tests
                 // Palette 0 entry 1 becomes yellow (0xEE); draw with it.
                 new byte[] { 0xFE, 0x00, 0x01, 0xEE, 0xF0, 0x01 },
                 // Short relative lines: (10,10) +3x -> (13,10) -3y -> (13,7) -4x -> (9,7).
-                new byte[] { 0xF7 }, Abs(10, 10), new byte[] { 0x30, 0x0B, 0xC0 },
+                new byte[] { 0xF7 }, Res.Point(10, 10), new byte[] { 0x30, 0x0B, 0xC0 },
                 // Medium relative lines: (100,50) -5y -> (100,45) -20x -> (80,45) +10y -> (80,55).
-                new byte[] { 0xF5 }, Abs(100, 50), new byte[] { 0x85, 0x00, 0x00, 0xEC, 0x0A, 0x00 },
+                new byte[] { 0xF5 }, Res.Point(100, 50), new byte[] { 0x85, 0x00, 0x00, 0xEC, 0x0A, 0x00 },
                 // Size 0 rectangle patterns (2 x 1): absolute (200,20); short relative from (200,40)
                 // by -1x +3y; medium relative from (250,40) by -2y +5x.
-                new byte[] { 0xF9, 0x10, 0xFA }, Abs(200, 20),
-                new byte[] { 0xF4 }, Abs(200, 40), new byte[] { 0x93 },
-                new byte[] { 0xFD }, Abs(250, 40), new byte[] { 0x82, 0x05 },
+                new byte[] { 0xF9, 0x10, 0xFA }, Res.Point(200, 20),
+                new byte[] { 0xF4 }, Res.Point(200, 40), new byte[] { 0x93 },
+                new byte[] { 0xFD }, Res.Point(250, 40), new byte[] { 0x82, 0x05 },
                 // A textured pattern reads its texture byte first: 4 selects a pattern whose first
                 // bit is set and second clear.
-                new byte[] { 0xF9, 0x30, 0xFA, 0x04 }, Abs(150, 100),
+                new byte[] { 0xF9, 0x30, 0xFA, 0x04 }, Res.Point(150, 100),
             }.SelectMany(p => p).Append((byte)0xFF).ToArray();
             var g = new TinyGame().Add(ResourceType.Pic, 1, pic);
             g.PlayCode(a => Phase(a.K("DrawPic", 1).K("Animate", 0, 0), 1).Ret());
             var scene = Start(g);
-            Screen v = Gfx(scene).VisualScreen;
+            Screen v = scene.Gfx().VisualScreen;
 
-            RunTo(scene, 1);
+            scene.RunTo(1);
 
             // Screen y is pic y + 10.
             Assert.Equal(4 + 3 + 4, Count(v, 0xEE, 9, 17, 13, 20).Inside);

@@ -43,9 +43,6 @@ namespace Jalsanix.Tests
             return scene.Camera.WorldToScreenPoint(new Vector3(-half + 2 * half * gx / SCIHelper.PicWidth, 5 - 10f * gy / SCIHelper.PicHeight, 0));
         }
 
-        static GraphicsSystem Gfx(Scene scene) => scene.Interpreter.Kernel.Graphics;
-
-
         [Fact]
         public void ATypedKeyAndAMouseClickReachTheScriptThroughGetEvent()
         {
@@ -122,7 +119,7 @@ namespace Jalsanix.Tests
             Assert.Equal("look", scene.GlobalText(20));
             // Four 4 x 8 blocks in the foreground colour from the control's (20, 50), screen (20, 60),
             // and the one-pixel text cursor after them.
-            Screen v = Gfx(scene).VisualScreen;
+            Screen v = scene.Gfx().VisualScreen;
             Assert.Equal(17 * 8, Enumerable.Range(20, 100).Sum(x => Enumerable.Range(60, 8).Count(y => v.Get(x, y) == 0)));
             Assert.Equal(0, v.Get(35, 67));
             Assert.Equal(0xFF, v.Get(37, 63));
@@ -153,15 +150,7 @@ namespace Jalsanix.Tests
         }
 
         /// <summary>The colour the frame shows at game pixel (x, y).</summary>
-        static Color Shown(Scene scene, int x, int y)
-        {
-            var rt = (RenderTexture)scene.Game.regularRenderer.material.mainTexture;
-            RenderTexture.active = rt;
-            var t = new Texture2D(rt.width, rt.height);
-            t.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
-            RenderTexture.active = null;
-            return t.GetPixels()[y * rt.width + x];
-        }
+        static Color Shown(Scene scene, int x, int y) => scene.Presented()[y * SCIHelper.PicWidth + x];
 
         [Fact]
         public void MenusPickItemsByShortcutByKeysByMouseAndByTheQuitKey()
@@ -175,7 +164,7 @@ namespace Jalsanix.Tests
                 .PushI(1).Lofss("ev").CallK("MenuSelect", 1).Bnt("loop")
                 .Sag(1).Var(0xC0, 2).Jmp("loop"));
             var scene = Start(g);
-            GraphicsSystem gfx = Gfx(scene);
+            GraphicsSystem gfx = scene.Gfx();
             int w = gfx.VisualScreen.Width;
 
             // The status line: "Score" (five 4 x 8 blocks from x 4, y 1) on the white bar, the line below.

@@ -55,7 +55,7 @@ namespace Jalsanix.Tests
         /// <summary>F8: a flood fill from an absolute point.</summary>
         public static byte[] Fill(int x, int y) => new byte[] { 0xF8 }.Concat(Point(x, y)).ToArray();
 
-        static byte[] Point(int x, int y) => new[] { (byte)(((x >> 4) & 0xF0) | ((y >> 8) & 0x0F)), (byte)x, (byte)y };
+        public static byte[] Point(int x, int y) => new[] { (byte)(((x >> 4) & 0xF0) | ((y >> 8) & 0x0F)), (byte)x, (byte)y };
 
         /// <summary>
         /// A view (read as VGA cels) with one entry per loop, each a list of cels: solid w x h

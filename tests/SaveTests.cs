@@ -39,9 +39,6 @@ namespace Jalsanix.Tests
             return scene;
         }
 
-        static string ReadGlobalString(Scene scene, int global) =>
-            scene.Interpreter.ReadString(new Reg(1000, (ushort)(1000 + 2 * global)));
-
         [Fact]
         public void SaveGameStoresTheSlotDescriptionAndThumbnailAndGetSaveFilesAndCheckSaveGameSeeIt()
         {
@@ -63,7 +60,7 @@ namespace Jalsanix.Tests
             Assert.True(scene.Quit);
             Assert.Equal(1, scene.Global(11));
             Assert.Equal(1, scene.Global(12));
-            Assert.Equal("My save", ReadGlobalString(scene, 40));
+            Assert.Equal("My save", scene.GlobalText(40));
             Assert.Equal(2, scene.Global(210));
             Assert.Equal(1, scene.Global(13));
             Assert.Equal(0, scene.Global(14));
@@ -181,8 +178,8 @@ namespace Jalsanix.Tests
 
             var scene = Run(folder);
 
-            Assert.Equal("hello", ReadGlobalString(scene, 40));
-            Assert.Equal("world", ReadGlobalString(scene, 60));
+            Assert.Equal("hello", scene.GlobalText(40));
+            Assert.Equal("world", scene.GlobalText(60));
             Assert.Equal(1, scene.Global(23));
             Assert.Equal(111, scene.Global(20));
             Assert.Equal(222, scene.Global(21));

@@ -106,6 +106,8 @@ namespace Jalsanix.Tests
         public string Write(string folder = null)
         {
             folder ??= Directory.CreateTempSubdirectory("tinygame").FullName;
+            // Each game keeps its saves beside its folder, where the host would keep them in the working directory.
+            UnityEngine.PlayerPrefs.FilePath = folder + ".PlayerPrefs.json";
             // Scripts are built first because building them adds selectors and kernel names.
             var built = scripts.Values.Select(s => (ResourceType.Script, s.Number, s.Build())).ToList();
             var all = new List<(ResourceType Type, int Number, byte[] Data)>(added) {
@@ -490,6 +492,29 @@ namespace Jalsanix.Tests
         public static int Global(this Host.Scene scene, int index)
         {
             return (short)scene.Interpreter.GetHeapBySegmentId(1000).ReadWord((ushort)(1000 + 2 * index)).Value;
+        }
+
+        public static GraphicsSystem Gfx(this Host.Scene scene) => scene.Interpreter.Kernel.Graphics;
+
+        /// <summary>Runs frames until the game stores phase in global 0.</summary>
+        public static void RunTo(this Host.Scene scene, int phase, int maxFrames = 10)
+        {
+            for (int i = 0; i < maxFrames && scene.Global(0) != phase; i++)
+            {
+                scene.Frame();
+            }
+            Assert.Equal(phase, scene.Global(0));
+        }
+
+        /// <summary>The frame Game.OnPreRender last blitted, read back as Unity would; row y is SCI row y.</summary>
+        public static UnityEngine.Color[] Presented(this Host.Scene scene)
+        {
+            var rt = (UnityEngine.RenderTexture)scene.Game.regularRenderer.material.mainTexture;
+            UnityEngine.RenderTexture.active = rt;
+            var t = new UnityEngine.Texture2D(rt.width, rt.height);
+            t.ReadPixels(new UnityEngine.Rect(0, 0, rt.width, rt.height), 0, 0);
+            UnityEngine.RenderTexture.active = null;
+            return t.GetPixels();
         }
 
         /// <summary>The NUL-terminated text held in the globals from index on.</summary>

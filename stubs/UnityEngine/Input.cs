@@ -143,9 +143,6 @@ namespace UnityEngine
         /// <summary>Stand-in addition: set by Quit(), cleared by CancelQuit(); the host reads it.</summary>
         public static bool QuitRequested { get; set; }
 
-        /// <summary>Stand-in addition: set by CancelQuit(), so the host knows a quit was refused; the host clears it.</summary>
-        public static bool QuitCancelled { get; set; }
-
         public static bool runInBackground { get; set; }
 
         public static void Quit()
@@ -156,7 +153,6 @@ namespace UnityEngine
         public static void CancelQuit()
         {
             QuitRequested = false;
-            QuitCancelled = true;
         }
     }
 }

@@ -14,25 +14,8 @@ namespace UnityEngine
 
         public string name
         {
-            get
-            {
-                Component component = this as Component;
-                if (component != null && component.gameObject != null)
-                {
-                    return component.gameObject.name;
-                }
-                return m_Name;
-            }
-            set
-            {
-                Component component = this as Component;
-                if (component != null && component.gameObject != null)
-                {
-                    component.gameObject.name = value;
-                    return;
-                }
-                m_Name = value;
-            }
+            get { return m_Name; }
+            set { m_Name = value; }
         }
 
         public static void Destroy(Object obj)
@@ -49,33 +32,14 @@ namespace UnityEngine
                 {
                     component.m_Destroyed = true;
                 }
-                return;
-            }
-            Component c = obj as Component;
-            if (c != null && c.gameObject != null)
-            {
-                c.gameObject.m_Components.Remove(c);
             }
             obj.m_Destroyed = true;
         }
 
         public static T Instantiate<T>(T original) where T : Object
         {
-            GameObject go = original as GameObject;
-            if (go != null)
-            {
-                return (T)(Object)go.Clone();
-            }
-            Component component = original as Component;
-            if (component != null && component.gameObject != null)
-            {
-                int index = component.gameObject.m_Components.IndexOf(component);
-                GameObject clone = component.gameObject.Clone();
-                return (T)(Object)clone.m_Components[index];
-            }
-            Object copy = (Object)original.MemberwiseClone();
-            copy.m_Name = original.m_Name + "(Clone)";
-            return (T)copy;
+            // src instantiates only prefab GameObjects.
+            return (T)(Object)((GameObject)(Object)original).Clone();
         }
     }
 
@@ -105,35 +69,18 @@ namespace UnityEngine
 
     public sealed class Coroutine
     {
-        // Nested IEnumerators yielded by the routine run on top of it until they finish.
-        internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
+        internal IEnumerator m_Routine;
         internal MonoBehaviour m_Owner;
 
         internal Coroutine()
         {
         }
 
-        // Runs the routine up to its next yield; returns false once it has finished.
+        // Runs the routine up to its next yield (any yielded value waits one frame); returns
+        // false once it has finished.
         internal bool Step()
         {
-            while (m_Stack.Count > 0)
-            {
-                IEnumerator top = m_Stack.Peek();
-                if (!top.MoveNext())
-                {
-                    m_Stack.Pop();
-                    continue;
-                }
-                IEnumerator nested = top.Current as IEnumerator;
-                if (nested != null)
-                {
-                    m_Stack.Push(nested);
-                    continue;
-                }
-                // Any other yielded value (null included) waits one frame.
-                return true;
-            }
-            return false;
+            return m_Routine.MoveNext();
         }
     }
 
@@ -146,7 +93,7 @@ namespace UnityEngine
             // As in Unity, the routine runs at once up to its first yield.
             Coroutine coroutine = new Coroutine();
             coroutine.m_Owner = this;
-            coroutine.m_Stack.Push(routine);
+            coroutine.m_Routine = routine;
             if (coroutine.Step())
             {
                 s_Coroutines.Add(coroutine);
@@ -182,8 +129,7 @@ namespace UnityEngine
     {
         /// <summary>
         /// Invokes the parameterless instance method of that name (public or private, declared on
-        /// the component's class or a base class) if it exists. A method returning IEnumerator
-        /// (e.g. Start) is started as a coroutine, as in Unity.
+        /// the component's class or a base class) if it exists.
         /// </summary>
         public static void Call(MonoBehaviour m, string method)
         {
@@ -192,20 +138,14 @@ namespace UnityEngine
                 MethodInfo info = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (info != null)
                 {
-                    object result;
                     try
                     {
-                        result = info.Invoke(m, null);
+                        info.Invoke(m, null);
                     }
                     catch (TargetInvocationException e)
                     {
                         System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                         throw;
-                    }
-                    IEnumerator routine = result as IEnumerator;
-                    if (routine != null)
-                    {
-                        m.StartCoroutine(routine);
                     }
                     return;
                 }

@@ -2,7 +2,6 @@
 // Resources (the game's files as TextAssets) and Debug (log lines to standard error).
 using System;
 using System.IO;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -19,11 +18,6 @@ namespace UnityEngine
         public byte[] bytes
         {
             get { return m_Bytes; }
-        }
-
-        public string text
-        {
-            get { return Encoding.UTF8.GetString(m_Bytes); }
         }
     }
 

@@ -157,15 +157,8 @@ namespace UnityEngine
         // Alpha8: one byte per pixel. ARGB32: four bytes per pixel, A R G B.
         public void LoadRawTextureData(byte[] data)
         {
-            if (m_Alpha != null)
-            {
-                Array.Copy(data, m_Alpha, m_Alpha.Length);
-                return;
-            }
-            for (int i = 0; i < m_Pixels.Length; i++)
-            {
-                m_Pixels[i] = new Color(data[i * 4 + 1] / 255f, data[i * 4 + 2] / 255f, data[i * 4 + 3] / 255f, data[i * 4] / 255f);
-            }
+            // src loads only Alpha8 textures this way.
+            Array.Copy(data, m_Alpha, m_Alpha.Length);
         }
 
         // Copies the rectangle of RenderTexture.active to (destX, destY).
@@ -348,7 +341,8 @@ namespace UnityEngine
         /// <summary>
         /// Fills dest from source, scaled by nearest pixel. An Alpha8 source whose material has a
         /// "_LookupTex" texture is mapped through it: the byte is the index into the lookup's row 0.
-        /// Anything else is copied as it is. A null dest (the screen) is left alone.
+        /// Anything else is copied as it is, but a render texture is laid over the target by its alpha.
+        /// A null dest (the screen) is left alone.
         /// </summary>
         public static void Blit(Texture source, RenderTexture dest, Material mat)
         {
@@ -375,6 +369,11 @@ namespace UnityEngine
                     else
                     {
                         color = source.PixelInternal(index);
+                        if (source2D == null)
+                        {
+                            // A render texture (the 3D layer) composites over the target by its alpha.
+                            color = Color.Lerp(dest.m_Pixels[y * dest.width + x], color, color.a);
+                        }
                     }
                     dest.m_Pixels[y * dest.width + x] = color;
                 }
