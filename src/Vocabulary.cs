@@ -84,7 +84,7 @@ internal class Vocabulary
         suffixes = new SuffixTable(loader, use900Vocab).Suffixes;
         LastUserInput = string.Empty;
 
-        // With the words in vocab 900, the grammar is in vocab 902.
+        // With the words in vocab 900 (not an SCI0 layout), the grammar is taken from vocab 902.
         ResourceData resource = loader.GetResource(ResourceType.Vocab, use900Vocab ? 902 : 900);
         byte[] data = resource.DecompressedData;
         MemoryStream stream = new MemoryStream(data);
@@ -541,16 +541,11 @@ internal class Vocabulary
         List<ushort> seq = said.Sequence;
         int pos = 0;
         SaidParts spec = new SaidParts();
-        if (StartsTerm(seq[pos]))
-        {
-            spec.Terms[0] = ParseAlternatives(seq, ref pos);
-            if (spec.Terms[0] == null)
-                return SaidMatch.None;
-        }
-        if (!ParseParts(seq, ref pos, spec, false))
+        if (!ParsePart(seq, ref pos, spec, 0) || !ParseParts(seq, ref pos, spec, false))
             return SaidMatch.None;
         bool notDone = false;
-        if (seq[pos] == (ushort)SaidToken.NotDone)
+        // SaidRoot, SaidObject and SaidIndirect add a '>' of their own.
+        while (seq[pos] == (ushort)SaidToken.NotDone)
         {
             notDone = true;
             pos++;
@@ -597,12 +592,8 @@ internal class Vocabulary
                     return false;
                 int part = spec.Count++;
                 spec.Optional[part] = optional;
-                if (StartsTerm(seq[pos]))
-                {
-                    spec.Terms[part] = ParseAlternatives(seq, ref pos);
-                    if (spec.Terms[part] == null)
-                        return false;
-                }
+                if (!ParsePart(seq, ref pos, spec, part))
+                    return false;
             }
             else if (seq[pos] == (ushort)SaidToken.StartOptionalGroup && seq[pos + 1] == (ushort)SaidToken.Separator)
             {
@@ -616,6 +607,30 @@ internal class Vocabulary
                 return true;
             }
         }
+    }
+
+    /// <summary>
+    /// A part's terms: alternatives, '[' alternatives ']' (which makes the part optional), or
+    /// nothing; false on a malformed spec.
+    /// </summary>
+    private bool ParsePart(List<ushort> seq, ref int pos, SaidParts spec, int part)
+    {
+        bool bracketed = seq[pos] == (ushort)SaidToken.StartOptionalGroup && StartsTerm(seq[pos + 1]);
+        if (bracketed)
+            pos++;
+        else if (!StartsTerm(seq[pos]))
+            return true;
+        spec.Terms[part] = ParseAlternatives(seq, ref pos);
+        if (spec.Terms[part] == null)
+            return false;
+        if (bracketed)
+        {
+            if (seq[pos] != (ushort)SaidToken.EndOptionalGroup)
+                return false;
+            pos++;
+            spec.Optional[part] = true;
+        }
+        return true;
     }
 
     /// <summary>

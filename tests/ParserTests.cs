@@ -149,19 +149,23 @@ namespace Jalsanix.Tests
             string giveOrLookDoor = g.Main.Said(0, Give, Comma, 0, Look, Slash, 0, Door);
             string lookDoor = g.Main.Said(0, Look, Slash, 0, Door);
             string lookMaybeDoor = g.Main.Said(0, Look, Open, Slash, 0, Door, Close);
+            string lookSlashMaybeDoor = g.Main.Said(0, Look, Slash, Open, 0, Door, Close);
+            g.Main.Instance("ev3", "Event");
             g.PlayCode(a => a
                 .Parse("look door", "ev")
                 .Said(look, 1).Said(lookMore, 2).Said(lookOrGiveKey, 3).Said(giveOrLookDoor, 4).Said(lookDoor, 5)
                 .Parse("look", "ev2")
                 .Said(lookDoor, 6).Said(lookMaybeDoor, 7)
+                .Parse("look", "ev3")
+                .Said(lookSlashMaybeDoor, 8)
                 .Ret());
 
             var scene = Run(g);
 
             // A part the spec leaves out must be missing unless '>' ends it; '>' does not claim,
             // so the later full match does, and the claimed event matches nothing more. A part in
-            // [ ] may be missing.
-            Assert.Equal(new[] { 0, 1, 0, 1, 0, 0, 1 }, Enumerable.Range(1, 7).Select(scene.Global).ToArray());
+            // [ ], or a part's words in [ ], may be missing.
+            Assert.Equal(new[] { 0, 1, 0, 1, 0, 0, 1, 1 }, Enumerable.Range(1, 8).Select(scene.Global).ToArray());
         }
 
         [Fact]
@@ -172,16 +176,18 @@ namespace Jalsanix.Tests
             string man = g.Main.Said(0, Man);
             string key = g.Main.Said(0, Key);
             string giveKeyMan = g.Main.Said(0, Give, Slash, 0, Key, Slash, 0, Man);
+            string giveMore = g.Main.Said(0, Give, More);
             g.PlayCode(a => a
                 .Parse("give man key", "ev")
                 .Said(man, 1, "SaidIndirect").Said(man, 2, "SaidObject").Said(key, 3, "SaidObject").Said(give, 4, "SaidRoot")
+                .Said(giveMore, 7, "SaidRoot")
                 .Send("ev", "claimed").Sag(5)
                 .Said(giveKeyMan, 6)
                 .Ret());
 
             var scene = Run(g);
 
-            Assert.Equal(new[] { 1, 0, 1, 1, 0, 1 }, Enumerable.Range(1, 6).Select(scene.Global).ToArray());
+            Assert.Equal(new[] { 1, 0, 1, 1, 0, 1, 1 }, Enumerable.Range(1, 7).Select(scene.Global).ToArray());
         }
     }
 

@@ -26,7 +26,6 @@ namespace Jalsanix
         {
             string target = parameters[0];
             Breakpoint breakpoint = new Breakpoint();
-            breakpoint.Active = true;
 
             if (commandIndex == 0)
             {
