@@ -83,7 +83,7 @@ namespace Jalsanix
         public void StaticWriteImmediateQuick(ushort address, ushort value)
         {
             int index = (address - minValue) / 2;
-            // The value is stored with the Script segment, which marks it as an immediate number.
+            // The value is stored with the immediate segment, which marks it as a number.
             memory[index].Segment = (ushort)SegmentIds.Immediate;
             memory[index].Value = value;
         }
