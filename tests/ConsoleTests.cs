@@ -245,12 +245,15 @@ namespace Jalsanix.Tests
             Assert.Equal("4 on  [Memory] 03e8:03ee", Lines(scene.Command("bpw 3e8:3ee"))[0]);
             Assert.Equal(5, Lines(scene.Command("bl")).Length);
 
-            // Only one breakpoint is on at a time: g would stop again at the one just hit.
             scene.Command("bd *");
             scene.Command("be 0");
             string stop = Type(scene, "g");
             Assert.Contains("Breakpoint 0 hit: on  [Instruction]", stop);
             Assert.Contains(": Box:tick+0()", Lines(scene.Command("k"))[0]);
+            // g runs the instruction it stopped at, so the next tick stops again.
+            int ticks = scene.Global(3);
+            Assert.Contains("Breakpoint 0 hit", Type(scene, "g", 5));
+            Assert.Equal(ticks + 1, scene.Global(3));
 
             scene.Command("bd 0");
             Assert.StartsWith("0 off [Instruction]", Lines(scene.Command("bl"))[0]);

@@ -915,6 +915,7 @@ namespace Jalsanix {
 		[HideInInspector]
 		public bool CheckNextBreakpointBefore;
 		bool temporaryBreakpointHit;
+		Reg breakpointStoppedAt = Reg.Null;
 		Instruction nextInstruction;
 		internal TemporaryBreakpoint TemporaryBreakpoint;
 		/// <summary>
@@ -935,7 +936,8 @@ namespace Jalsanix {
 
 			temporaryBreakpointHit = temporaryBreakpointHit || TemporaryBreakpoint != null && TemporaryBreakpoint.ShouldBreak(true, instruction, this.ExecutionContext);
 
-			if (instruction != null) {
+			// The instruction a breakpoint stopped at runs when the game resumes.
+			if (instruction != null && context.InstructionPtr != breakpointStoppedAt) {
 				foreach (Breakpoint breakpoint in Breakpoints) {
 					if (breakpoint.Active) {
 						if ((breakpoint.Type & BreakpointType.Instruction) != 0) {
@@ -959,9 +961,11 @@ namespace Jalsanix {
 
 			// BreakpointHit is reset to -1 immediately, so it only signals a break within this
 			// call.
+			breakpointStoppedAt = Reg.Null;
 			if (BreakpointHit != -1) {
 				BreakpointHit = -1;
 				IsPaused = true;
+				breakpointStoppedAt = context.InstructionPtr;
 			}
 			if (temporaryBreakpointHit) {
 				temporaryBreakpointHit = false;
