@@ -17,8 +17,7 @@ namespace Jalsanix.Tests
             return scene;
         }
 
-        // Runs frames until play has set g0 to phase (play waits after each phase).
-
+        // play stores each phase in g0, then waits a frame.
         static Asm Phase(Asm a, int phase) => a.LdI(phase).Sag(0).K("Wait", 1);
 
         [Fact]
