@@ -182,9 +182,10 @@ namespace Jalsanix.Tests
             Assert.Equal((0x0101, 1), (scene.Global(1), scene.Global(2)));
 
             // Esc opens the bar at File, its first item lit; the titles replace the status line.
+            // The open title is white on a black box, the others black on white.
             WithInput(scene, () => Input.KeysDown.Add(KeyCode.Escape));
             Color black = PaletteHelper.g_egaColors[0], white = PaletteHelper.g_egaColors[15];
-            Assert.Equal(new[] { white, black, black, white, black }, new[] { (34, 4), (37, 4), (9, 12), (9, 20), (17, 20) }.Select(p => Shown(scene, p.Item1, p.Item2)).ToArray());
+            Assert.Equal(new[] { black, white, white, black, black, white, black }, new[] { (9, 4), (13, 4), (34, 4), (37, 4), (9, 12), (9, 20), (17, 20) }.Select(p => Shown(scene, p.Item1, p.Item2)).ToArray());
             // Left wraps to Do; Down skips the divider to Go; Enter picks it.
             foreach (KeyCode key in new[] { KeyCode.LeftArrow, KeyCode.DownArrow, KeyCode.Return })
             {

@@ -392,7 +392,7 @@ namespace Jalsanix
 
                 Rectangle invertRect = new Rectangle(xStart, menuBarRect.y, width, menuBarRect.Height);
                 if (selectedIndex == i)
-                    FillRect(invertRect, DrawEnable.Direct, (byte)MenuPort.Background, 0, 0, menuScreen.GetBytes());
+                    FillRect(invertRect, DrawEnable.Direct, (byte)MenuPort.Foreground, 0, 0, menuScreen.GetBytes());
                 xStart += width;
             }
             xStart = 8;
