@@ -1,16 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 
 namespace Host
 {
     /// <summary>
-    /// dotnet run --project host -- GAMEFOLDER. Runs the game in the folder (RESOURCE.MAP,
-    /// RESOURCE.00n) until it quits. Keys typed in the terminal are the game's input; while the
-    /// interpreter is paused, whole lines are read: a control panel button name clicks it, any
-    /// other line goes to the debugger console, whose output is printed.
+    /// dotnet run --project host -- GAMEFOLDER [Name=value ...]. Runs the game in the folder
+    /// (RESOURCE.MAP, RESOURCE.00n) until it quits; each Name=value sets an inspector field first.
+    /// Keys typed in the terminal are the game's input; while the interpreter is paused, whole
+    /// lines are read: a control panel button name clicks it, any other line goes to the debugger
+    /// console, whose output is printed.
     /// </summary>
     public static class Program
     {
@@ -33,33 +36,74 @@ namespace Host
 
         public static int Main(string[] args)
         {
-            if (args.Length != 1 || !Directory.Exists(args[0]))
+            Scene scene = args.Length >= 1 && Directory.Exists(args[0]) ? new Scene(Path.GetFullPath(args[0])) : null;
+            for (int i = 1; scene != null && i < args.Length; i++)
             {
-                System.Console.Error.WriteLine("usage: Host GAMEFOLDER (a folder with RESOURCE.MAP and RESOURCE.00n)");
+                if (!Set(scene, args[i]))
+                {
+                    scene = null;
+                }
+            }
+            if (scene == null)
+            {
+                System.Console.Error.WriteLine("usage: Host GAMEFOLDER [Name=value ...] (a folder with RESOURCE.MAP and RESOURCE.00n; "
+                    + "each Name=value sets that public field of the scene's DebugSettings, GameSettings or Game)");
                 return 2;
             }
-            Scene scene = new Scene(Path.GetFullPath(args[0]));
             scene.Start();
             scene.Run(beforeFrame: () => BeforeFrame(scene), realTime: true);
             System.Console.Write(scene.NewConsoleOutput());
             return 0;
         }
 
+        // Name=value, as the inspector would set it: the public bool or number field of that name
+        // on the scene's DebugSettings, GameSettings or Game. False if there is none or the value
+        // doesn't fit it.
+        static bool Set(Scene scene, string setting)
+        {
+            int equals = setting.IndexOf('=');
+            foreach (object target in new object[] { scene.DebugSettings, scene.Settings, scene.Game })
+            {
+                FieldInfo field = equals > 0 ? target.GetType().GetField(setting.Substring(0, equals), BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) : null;
+                if (field == null || !field.FieldType.IsPrimitive || field.FieldType == typeof(char))
+                {
+                    continue;
+                }
+                string value = setting.Substring(equals + 1);
+                try
+                {
+                    field.SetValue(target, field.FieldType == typeof(bool) ? bool.Parse(value) : Convert.ChangeType(value, field.FieldType, CultureInfo.InvariantCulture));
+                    return true;
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException)
+                {
+                    return false;
+                }
+            }
+            return false;
+        }
+
+        // Frames go on while the game is paused, as in Unity: the frame after a pause begins
+        // prints its stop line, and a button's effect is presented. Once the pause has been
+        // shown, one typed line is read a frame; keys typed while paused are not the game's.
         static void BeforeFrame(Scene scene)
         {
             System.Console.Write(scene.NewConsoleOutput());
-            while (scene.Interpreter.IsPaused)
+            if (scene.Interpreter.IsPaused)
             {
-                System.Console.Write("> ");
-                string line = System.Console.ReadLine();
-                if (line == null)
+                if (scene.Interpreter.WasPaused)
                 {
-                    Application.Quit();
-                    return;
+                    System.Console.Write("> ");
+                    string line = System.Console.ReadLine();
+                    if (line == null)
+                    {
+                        Application.Quit();
+                        return;
+                    }
+                    System.Console.Write(scene.Command(line));
                 }
-                System.Console.Write(scene.Command(line));
             }
-            if (!System.Console.IsInputRedirected)
+            else if (!System.Console.IsInputRedirected)
             {
                 ReadKeys();
             }

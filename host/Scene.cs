@@ -192,7 +192,7 @@ namespace Host
             if (Application.QuitRequested)
             {
                 Send("OnApplicationQuit");
-                }
+            }
         }
 
         /// <summary>

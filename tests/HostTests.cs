@@ -1,3 +1,7 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BigGustave;
 using Host;
 using UnityEngine;
 
@@ -76,6 +80,73 @@ namespace Jalsanix.Tests
             scene.Frame();
             Assert.True(scene.Console.gameObject.activeSelf);
             Assert.Contains("acc:", scene.NewConsoleOutput());
+        }
+
+        // Program.Main with these lines as standard input, in a fresh working directory; its exit
+        // code and what it printed to standard output and standard error.
+        static (int Code, string Out, string Error, string Dir) Host(string input, params string[] args)
+        {
+            TextReader stdin = System.Console.In;
+            TextWriter stdout = System.Console.Out, stderr = System.Console.Error;
+            string cwd = Directory.GetCurrentDirectory();
+            string dir = Directory.CreateTempSubdirectory("host").FullName;
+            var output = new StringWriter();
+            var error = new StringWriter();
+            try
+            {
+                Directory.SetCurrentDirectory(dir);
+                System.Console.SetIn(new StringReader(input));
+                System.Console.SetOut(output);
+                System.Console.SetError(error);
+                return (Program.Main(args), output.ToString(), error.ToString(), dir);
+            }
+            finally
+            {
+                System.Console.SetIn(stdin);
+                System.Console.SetOut(stdout);
+                System.Console.SetError(stderr);
+                Directory.SetCurrentDirectory(cwd);
+            }
+        }
+
+        [Fact]
+        public void WhilePausedTheHostRunsFramesSoStopLinesAndButtonsShowBeforeTheNextLine()
+        {
+            // A green picture of priority 9, then loop { Wait(1) }.
+            var g = new TinyGame().Add(ResourceType.Pic, 1, Res.Pic(Res.Visual(2), Res.Priority(9), Res.Fill(10, 10)));
+            g.PlayCode(a => a.K("DrawPic", 1).K("Animate", 0, 0).Label("loop").K("Wait", 1).Jmp("loop"));
+
+            var run = Host("bp Wait\ng\np\nToggle256\nShowPriority\nSaveScreenshot\n", g.Write(), "BreakAtStartup=true");
+
+            Assert.Equal(0, run.Code);
+            // Every stop line comes before the next prompt (the host's "> ", then the console's echo).
+            string[] parts = run.Out.Split("> > ");
+            Assert.Contains("acc:", parts[0]);
+            Assert.StartsWith("g\nBreakpoint 0 hit: ", parts[2]);
+            Assert.StartsWith("p\n", parts[3]);
+            Assert.Contains("acc:", parts[3]);
+            Png png = Png.Open(File.ReadAllBytes(Path.Combine(run.Dir, "SCI-Capture.png")));
+            Pixel shot = png.GetPixel(100, 51);
+            Color priority = PaletteHelper.g_egaColors[9];
+            Assert.Equal(((byte)(priority.r * 255), (byte)(priority.g * 255), (byte)(priority.b * 255)), (shot.R, shot.G, shot.B));
+        }
+
+        [Fact]
+        public void SettingsOnTheCommandLineSetTheScenesFieldsAndOthersAreAUsageError()
+        {
+            string folder = new TinyGame().PlayCode(a => a.Label("loop").K("Wait", 1).Jmp("loop")).Write();
+
+            var run = Host("", folder, "BreakAtStartup=true", "CursorHideSeconds=0.5", "Widescreen=false");
+            Assert.Equal(0, run.Code);
+            Assert.Contains("acc:", run.Out);
+
+            foreach (string wrong in new[] { "Frob=1", "RoomNumber=70000", "BreakAtStartup=1", "console=x", "Strict" })
+            {
+                run = Host("", folder, wrong);
+                Assert.Equal(2, run.Code);
+                Assert.StartsWith("usage: ", run.Error);
+                Assert.Equal("", run.Out);
+            }
         }
     }
 }
