@@ -30,9 +30,9 @@ namespace Jalsanix.Tests
             }
         }
 
-        static (byte, byte, byte) Rgb(Pixel p) => (p.R, p.G, p.B);
+        internal static (byte, byte, byte) Rgb(Pixel p) => (p.R, p.G, p.B);
 
-        static (byte, byte, byte) Rgb(Color c) => ((byte)Math.Round(c.r * 255), (byte)Math.Round(c.g * 255), (byte)Math.Round(c.b * 255));
+        internal static (byte, byte, byte) Rgb(Color c) => ((byte)Math.Round(c.r * 255), (byte)Math.Round(c.g * 255), (byte)Math.Round(c.b * 255));
 
         // A green picture and ego (view 0: loop 0 has a red 6 x 4 cel and a blue one) at (60, 100).
         // Ego's doit flips its cel and moves it 10 right; play animates every frame, then copies

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using BigGustave;
 using Host;
 using UnityEngine;
@@ -126,9 +124,7 @@ namespace Jalsanix.Tests
             Assert.StartsWith("p\n", parts[3]);
             Assert.Contains("acc:", parts[3]);
             Png png = Png.Open(File.ReadAllBytes(Path.Combine(run.Dir, "SCI-Capture.png")));
-            Pixel shot = png.GetPixel(100, 51);
-            Color priority = PaletteHelper.g_egaColors[9];
-            Assert.Equal(((byte)(priority.r * 255), (byte)(priority.g * 255), (byte)(priority.b * 255)), (shot.R, shot.G, shot.B));
+            Assert.Equal(AnimationTests.Rgb(PaletteHelper.g_egaColors[9]), AnimationTests.Rgb(png.GetPixel(100, 51)));
         }
 
         [Fact]
