@@ -157,7 +157,8 @@ namespace Jalsanix.Tests
         {
             // Each MenuSelect result goes to g1 and counts in g2.
             var g = Game().PlayCode(a => a
-                .AddMenu(" File ", "Save`^s:Quit`^q").AddMenu(" Do ", "Look`^l:--!:Go`#3")
+                .AddMenu(" File ", "Save`^s:Quit`^q").AddMenu(" Do ", "Look`@l:--!:Go`#3:Back`^h:Hide`^x")
+                .K("SetMenu", 0x0205, 112, 0)
                 .PushI(1).Lofss(a.Str(" Score ")).CallK("DrawStatus", 1)
                 .K("DrawMenuBar", 1)
                 .NextEvent(0x7FFF, "loop")
@@ -180,18 +181,31 @@ namespace Jalsanix.Tests
             });
             Input.KeysHeld.Clear();
             Assert.Equal((0x0101, 1), (scene.Global(1), scene.Global(2)));
+            // A plain Backspace is not Back's Ctrl+H; Alt+L picks Look; Ctrl+X picks nothing, as Hide is disabled.
+            WithInput(scene, () => Input.inputString = "\b");
+            foreach (var (held, letter) in new[] { (KeyCode.LeftAlt, 11), (KeyCode.LeftControl, 23) })
+            {
+                WithInput(scene, () =>
+                {
+                    Input.KeysHeld.Add(held);
+                    Input.KeysDown.Add(KeyCode.A + letter);
+                });
+                Input.KeysHeld.Clear();
+            }
+            Assert.Equal((0x0201, 2), (scene.Global(1), scene.Global(2)));
 
             // Esc opens the bar at File, its first item lit; the titles replace the status line.
             // The open title is white on a black box, the others black on white.
             WithInput(scene, () => Input.KeysDown.Add(KeyCode.Escape));
             Color black = PaletteHelper.g_egaColors[0], white = PaletteHelper.g_egaColors[15];
             Assert.Equal(new[] { black, white, white, black, black, white, black }, new[] { (9, 4), (13, 4), (34, 4), (37, 4), (9, 12), (9, 20), (17, 20) }.Select(p => Shown(scene, p.Item1, p.Item2)).ToArray());
-            // Left wraps to Do; Down skips the divider to Go; Enter picks it.
-            foreach (KeyCode key in new[] { KeyCode.LeftArrow, KeyCode.DownArrow, KeyCode.Return })
+            // Left wraps to Do; Down skips the divider to Go; Enter picks it. Up from Look wraps to
+            // the disabled Hide, which Enter does not pick.
+            foreach (KeyCode key in new[] { KeyCode.LeftArrow, KeyCode.DownArrow, KeyCode.Return, KeyCode.Escape, KeyCode.LeftArrow, KeyCode.UpArrow, KeyCode.Return })
             {
                 WithInput(scene, () => Input.KeysDown.Add(key));
             }
-            Assert.Equal((0x0203, 2), (scene.Global(1), scene.Global(2)));
+            Assert.Equal((0x0203, 3), (scene.Global(1), scene.Global(2)));
 
             // A click on the Do title, a move to Look, the release.
             WithInput(scene, () =>
@@ -201,12 +215,12 @@ namespace Jalsanix.Tests
             });
             WithInput(scene, () => Input.mousePosition = ScreenAt(scene, 40, 13));
             WithInput(scene, () => Input.MouseButtonsUp.Add(0));
-            Assert.Equal((0x0201, 3), (scene.Global(1), scene.Global(2)));
+            Assert.Equal((0x0201, 4), (scene.Global(1), scene.Global(2)));
 
             // Quitting the application sends the key of the item named Quit.
             Assert.True(scene.PressButton("TestApplicationQuit"));
             scene.Run(maxFrames: 10);
-            Assert.Equal((0x0102, 4), (scene.Global(1), scene.Global(2)));
+            Assert.Equal((0x0102, 5), (scene.Global(1), scene.Global(2)));
             Assert.False(scene.Quit);
             Assert.Empty(scene.Errors);
         }

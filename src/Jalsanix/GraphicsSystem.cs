@@ -341,6 +341,8 @@ namespace Jalsanix
 
             int menuItemHeight = GetMenuItemHeight();
 
+            // Every row is as wide as the widest item, as DrawMenu draws it.
+            int maxWidth = 0;
             for (int i = 0; i < menu.Items.Count; ++i)
             {
                 MenuItem item = menu.Items[i];
@@ -352,10 +354,14 @@ namespace Jalsanix
                 // *not* considered when calculating the divider width.
 
                 width += leftMargin + rightMargin + labelKeyGap;
+                maxWidth = Mathf.Max(maxWidth, width);
+            }
 
+            for (int i = 0; i < menu.Items.Count; ++i)
+            {
                 Rectangle itemRect = new Rectangle(xStart,
                     menuBarRect.Bottom + 1 + i * menuItemHeight,
-                    width,
+                    maxWidth,
                     menuItemHeight);
 
                 if (itemRect.Contains(xMouse, yMouse))

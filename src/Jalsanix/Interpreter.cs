@@ -470,9 +470,9 @@ namespace Jalsanix {
 							Event keyEvent = new Event();
 							keyEvent.Type = EventType.Keyboard;
 							// Alt+letter sends the letter's scan code in the high byte, so Alt+A
-							// becomes 0x1E00. It is tagged with Ctrl.
+							// becomes 0x1E00. It is tagged with Alt.
 							keyEvent.Message = (ushort)(AltKeys[k] << 8);
-							keyEvent.Modifiers = EventModifiers.Ctrl;
+							keyEvent.Modifiers = EventModifiers.Alt;
 							Kernel.AddEvent(keyEvent);
 						}
 					}

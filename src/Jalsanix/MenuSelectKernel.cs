@@ -69,6 +69,7 @@ namespace Jalsanix {
 						ushort key = eventObject.message;
 						if(key == (ushort)SCIKey.Esc) {
 							OnOpenMenu();
+							chosenMenuItemByInteraction = null;
 							StartMenuInteraction();
 							operationState = MenuSelectKernel.MenuOperationState.Keyboard;
 							break;
@@ -82,8 +83,9 @@ namespace Jalsanix {
 							}
 							foreach(Menu menu in kernel.Menus) {
 								foreach(MenuItem item in menu.Items) {
-									// The first item in menu order with a matching key wins.
-									if(item.Key == key) {
+									// The first enabled item in menu order whose key matches and whose
+									// modifiers are all held wins.
+									if(item.Key == key && item.Enabled && (item.Modifiers & modifiers) == item.Modifiers) {
 										chosenItem = item;
 										break;
 									}
@@ -262,9 +264,10 @@ namespace Jalsanix {
 							graphics.DisplayDirty = true;
 							break;
 						case (ushort)SCIKey.Enter:
-							// Enter takes the highlighted item as it is, without checking whether
-							// it is enabled.
-							chosenMenuItemByInteraction = menus[kernel.menuIndex].Items[kernel.itemIndex];
+							// As with the mouse, a disabled item is not chosen.
+							if(menus[kernel.menuIndex].Items[kernel.itemIndex].Enabled) {
+								chosenMenuItemByInteraction = menus[kernel.menuIndex].Items[kernel.itemIndex];
+							}
 							done = true;
 							break;
 					}
