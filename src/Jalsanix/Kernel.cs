@@ -1044,10 +1044,10 @@ namespace Jalsanix
 			int menuIndex = (0xFF00 & menuId) >> 8;
 			int itemIndex = 0xFF & menuId;
 			int menuArrayIndex = menuIndex - 1;
-			if (menuArrayIndex < menus.Count)
+			if (menuArrayIndex >= 0 && menuArrayIndex < menus.Count)
 			{
 				int itemArrayIndex = itemIndex - 1;
-				if (itemArrayIndex < menus[menuArrayIndex].Items.Count)
+				if (itemArrayIndex >= 0 && itemArrayIndex < menus[menuArrayIndex].Items.Count)
 				{
 					return menus[menuIndex - 1].Items[itemIndex - 1];
 				}
@@ -1699,7 +1699,7 @@ namespace Jalsanix
 			// Marks the picture invalid so the next animate cycle frees saved bits instead of
 			// restoring them.
 			picNotValid = 1;
-			if (command.ClearScreen && args.Count > 4)
+			if (command.ClearScreen && args.Count > 5)
 			{
 				context.Set(args[4], Reg.MakeImmediate(offsetX));
 				context.Set(args[5], Reg.MakeImmediate(offsetY));
