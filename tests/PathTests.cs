@@ -119,6 +119,8 @@ namespace Jalsanix.Tests
             int[] reversed = { 100, 120, 220, 120, 220, 80, 100, 80 };
             var scene = Run(60, 100, 260, 100, (Barred, reversed));
             Assert.Equal(new List<(int, int)> { (60, 100), (260, 100) }, Read(scene, Route));
+            // With no polygons at all, on the game's first request, the whole picture is walkable.
+            Assert.Equal(new List<(int, int)> { (60, 100), (260, 100) }, Read(Run(60, 100, 260, 100), Route));
 
             // A room with a notch from its top edge down to y 110 between x 130 and 150.
             int[] room = { 40, 140, 280, 140, 280, 60, 150, 60, 150, 110, 130, 110, 130, 60, 40, 60 };

@@ -36,6 +36,7 @@ namespace Jalsanix
   {
     private int checkIndex;
     private bool isSame;
+    private bool started;
     List<int> values = new List<int>();
 
     public PolygonSignature() { }
@@ -43,7 +44,9 @@ namespace Jalsanix
     public void Start()
     {
       checkIndex = 0;
-      isSame = true;
+      // The first sequence, even an empty one, counts as a change.
+      isSame = started;
+      started = true;
     }
 
     /// <summary>
@@ -250,6 +253,10 @@ namespace Jalsanix
             lastPolygonSignature.AddPoints(points);
             break;
           case PNearestAccess:
+            foreach (var borrowed in pointListsToReturn)
+            {
+              borrowed.Return();
+            }
             throw new NotImplementedException("Nearest polygons not implemented");
           case PBarredAccess:
             clipper.AddPath(points, PolyType.ptClip, true);
