@@ -43,7 +43,7 @@ namespace Jalsanix
 		/// equals KeyInsert; a switch cannot list both constants of such a pair.
 		/// </summary>
 		public const ushort KeyNumPad0 = 0x52 << 8;
-		public const ushort KeyNumPad1 = 0x45 << 8;
+		public const ushort KeyNumPad1 = 0x4f << 8;
 		public const ushort KeyNumPad2 = 0x50 << 8;
 		public const ushort KeyNumPad3 = 0x51 << 8;
 		public const ushort KeyNumPad4 = 0x4b << 8;
@@ -76,27 +76,27 @@ namespace Jalsanix
 		#endregion
 		#region Static Vars
 		/// <summary>
-		/// Sixteen-entry table of channel values on a 0-255 scale passed to Color, whose channels
-		/// are floats.
+		/// Sixteen-entry table of channel values on a 0-255 scale, divided down to Color's 0-1
+		/// float channels.
 		/// </summary>
 		public static Color[] ColorRefs =
 		{
-			new Color(0, 0, 0, 255),
-			new Color(0, 0, 160, 255),
-			new Color(0, 160, 0, 255),
-			new Color(0, 160, 160, 255),
-			new Color(160, 0, 0, 255),
-			new Color(160, 0, 160, 255),
-			new Color(160, 80, 0, 255),
-			new Color(160, 160, 160, 255),
-			new Color(80, 80, 80, 255),
-			new Color(80, 80, 255, 255),
-			new Color(80, 255, 0, 255),
-			new Color(80, 255, 255, 255),
-			new Color(255, 80, 80, 255),
-			new Color(255, 80, 255, 255),
-			new Color(255, 255, 80, 255),
-			new Color(255, 255, 255, 255)
+			new Color(0, 0, 0, 255) / 255f,
+			new Color(0, 0, 160, 255) / 255f,
+			new Color(0, 160, 0, 255) / 255f,
+			new Color(0, 160, 160, 255) / 255f,
+			new Color(160, 0, 0, 255) / 255f,
+			new Color(160, 0, 160, 255) / 255f,
+			new Color(160, 80, 0, 255) / 255f,
+			new Color(160, 160, 160, 255) / 255f,
+			new Color(80, 80, 80, 255) / 255f,
+			new Color(80, 80, 255, 255) / 255f,
+			new Color(80, 255, 0, 255) / 255f,
+			new Color(80, 255, 255, 255) / 255f,
+			new Color(255, 80, 80, 255) / 255f,
+			new Color(255, 80, 255, 255) / 255f,
+			new Color(255, 255, 80, 255) / 255f,
+			new Color(255, 255, 255, 255) / 255f
 		};
 
 		public static int PicWidth = 0;
