@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using Host;
 using UnityEngine;
 
 namespace Jalsanix.Tests
@@ -36,9 +37,15 @@ namespace Jalsanix.Tests
                 volume.Write(text, 0, text.Length);
                 File.WriteAllBytes(Path.Combine(folder, "RESOURCE.001.bytes"), volume.ToArray());
             }
+            // Volumes 10 and 40 hold the same bytes; volume 2 is missing.
+            File.Copy(Path.Combine(folder, "RESOURCE.001.bytes"), Path.Combine(folder, "RESOURCE.010"));
+            File.Copy(Path.Combine(folder, "RESOURCE.001.bytes"), Path.Combine(folder, "RESOURCE.040"));
             using (MemoryStream map = new MemoryStream())
             {
                 map.Write(MapEntry(ResourceType.Text, 5, 1, 3), 0, 6);
+                map.Write(MapEntry(ResourceType.Text, 7, 10, 3), 0, 6);
+                map.Write(MapEntry(ResourceType.Text, 8, 40, 3), 0, 6);
+                map.Write(MapEntry(ResourceType.Text, 9, 2, 3), 0, 6);
                 map.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 6);
                 File.WriteAllBytes(Path.Combine(folder, "RESOURCE.MAP"), map.ToArray());
             }
@@ -49,8 +56,36 @@ namespace Jalsanix.Tests
 
             Assert.Equal(text, data.DecompressedData);
             Assert.Null(loader.GetResource(ResourceType.Text, 6));
+            Assert.Equal(text, loader.GetResource(ResourceType.Text, 7).DecompressedData);
+            Assert.Equal(text, loader.GetResource(ResourceType.Text, 8).DecompressedData);
+            Assert.Null(loader.GetResource(ResourceType.Text, 9));
             // The first volume read takes the volume's CRC.
             Assert.Equal(Crc32.Compute(File.ReadAllBytes(Path.Combine(folder, "RESOURCE.001.bytes"))), loader.ResourceFileHash);
+        }
+
+        [Fact]
+        public void GetFarTextReadsATextResourceWhoseLastStringHasNoTerminator()
+        {
+            var g = new TinyGame().Add(ResourceType.Text, 5, Encoding.ASCII.GetBytes("hello\0world"));
+            g.PlayCode(a => a.PushI(3).PushI(5).PushI(1).Lea(20).Push().CallK("GetFarText", 3).Ret());
+            var scene = new Scene(g.Write());
+            scene.Start();
+            scene.Run(maxFrames: 20);
+
+            Assert.Equal("world", scene.GlobalText(20));
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void MersenneGivesTheStandardTwisterSequence()
+        {
+            Mersenne mersenne = new Mersenne(5489);
+            Assert.Equal(3499211612u, mersenne.ExtractNumber());
+            for (int i = 1; i < 9999; i++)
+            {
+                mersenne.ExtractNumber();
+            }
+            Assert.Equal(4123659995u, mersenne.ExtractNumber());
         }
 
         [Fact]

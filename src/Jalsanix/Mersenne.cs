@@ -87,7 +87,7 @@ namespace Jalsanix
 			for (int i = 0; i < 624; i++)
 			{
 				// Combines the top bit of mt[i] with the low 31 bits of the next word.
-				uint y = (1u & mt[i]) + (0xFFFFFFFEu & mt[(i + 1) % 624]);
+				uint y = (0x80000000u & mt[i]) + (0x7FFFFFFFu & mt[(i + 1) % 624]);
 				mt[i] = mt[(i + 397) % 624] ^ (y >> 1);
 				if ((y % 2u) != 0u)
 				{

@@ -115,17 +115,18 @@ namespace Jalsanix {
             ResourceData data = null;
             foreach (ResourceMapEntry entry in resources) {
                 if (entry.Type == type && entry.Number == number) {
-                    // The file name is "resource.00" plus the number, so numbers of 10 or more
-                    // give five-character extensions.
-                    Stream stream = StreamFromResource("resource.00" + entry.FileNumber, true);
+                    // The file name is "resource." plus the number in three digits, e.g. resource.010.
+                    Stream stream = StreamFromResource("resource." + entry.FileNumber.ToString("D3"), true);
                     stream.Seek(entry.Offset, SeekOrigin.Begin);
                     data = new ResourceData(stream);
                     stream.Close();
                     break;
                 }
             }
-            if (data == null) {
+            // A volume too short for the header (missing, or the offset past its end) gives no data.
+            if (data == null || data.DecompressedData == null) {
                 Debug.Log("Unable to find " + type + " " + number);
+                data = null;
             }
             else if (data.DecompressedData.Length >= 65535) {
                 Debug.Log("Corrupt resource of type " + type + " " + number);
@@ -157,9 +158,7 @@ namespace Jalsanix {
                 Type = (ResourceType)(resourceID >> 11 & 0x1f);
                 Number = resourceID & 0x7FF;
                 int resourceOffset = (data[2] + (data[3] << 8) + (data[4] << 16) + (data[5] << 24));
-                // The shift is arithmetic on a signed int, so a set top bit gives a negative
-                // FileNumber.
-                FileNumber = resourceOffset >> 26; // 6 bits;
+                FileNumber = resourceOffset >> 26 & 0x3F; // 6 bits;
                 Offset = resourceOffset & 0x3FFFFFF;
                 // An id and offset of all ones marks the end of the map.
                 if (resourceID == -1 && resourceOffset == -1) {

@@ -241,14 +241,13 @@ namespace Jalsanix
 		}
 
 		/// <summary>
-		/// Reads a zero-terminated string, mapping each byte straight to a char. At end of stream
-		/// ReadByte gives -1, which casts to 255 rather than 0, so an unterminated string keeps
-		/// appending.
+		/// Reads a zero-terminated string, mapping each byte straight to a char. The end of the
+		/// stream (ReadByte gives -1) also ends the string.
 		/// </summary>
 		public static string ReadString(Stream stream)
 		{
 			StringBuilder builder = new StringBuilder(200);
-			for (byte i = (byte)stream.ReadByte(); i != 0; i = (byte)stream.ReadByte())
+			for (int i = stream.ReadByte(); i > 0; i = stream.ReadByte())
 			{
 				builder.Append((char)i);
 			}
