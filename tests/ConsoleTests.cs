@@ -97,7 +97,7 @@ namespace Jalsanix.Tests
             Assert.StartsWith("object:theGame ", r[2]);
             Assert.EndsWith(": ReturnInstruction", r[3]);
 
-            Assert.Contains("(00): 4660 ($1234)", scene.Command("global 5"));
+            Assert.Contains("(05): 4660 ($1234)", scene.Command("global 5"));
             Assert.Contains("(05): 4660 ($1234)", scene.Command("local"));
             Assert.Contains("Set global to 171 ($00ab)", scene.Command("global 5 ab"));
             Assert.Equal(0xAB, scene.Global(5));

@@ -9,6 +9,7 @@ namespace Jalsanix {
 class Compression {
 	private static ushort numbits	= 0, bitstring = 0, lastbits = 0;
 	private static ushort decryptstart;
+	private static uint tmp = 0;	// bit position of gbits in the source
 	private static short curtoken, endtoken;
 
 	// LZW stacknode
@@ -30,7 +31,6 @@ class Compression {
 	static uint gbits(int numbits, byte[] data, int dataIndex, int dlen)	{
 		int off;
 		uint retVal = 0;
-		uint tmp = 0;
 		int i;
 
 		if (numbits == 0) {
@@ -60,6 +60,7 @@ class Compression {
 		lastbits = (ushort)(bitstring = 0);		// initialise to 0
 		stakptr = 0; lastchar = 0;
 		numbits = 9;
+		tmp = 0;
 		// Codes 0x100 (reset) and 0x101 (end) are reserved, so new entries start at 0x102; 9-bit
 		// codes end at 0x1FF.
 		curtoken = 0x102; endtoken = 0x1ff;		// 16-bit signed

@@ -38,6 +38,7 @@ namespace Jalsanix
 
             Reg start = Reg.Null;
             int count = 0;
+            int parameter = 0;
 
             StackFrame frame = Context.GetFrameAtIndex(console.CurrentStackFrameDisplay);
 
@@ -66,7 +67,7 @@ namespace Jalsanix
             {
                 // The index is parsed as hex, so "local 10" is slot 16. The address is computed
                 // before the bounds check, but it is not used if the check throws.
-                int parameter = GetHexNumber(parameters[0]);
+                parameter = GetHexNumber(parameters[0]);
                 start += (2 * parameter);
                 if (parameter >= count)
                     throw new InvalidOperationException("Index out of bounds");
@@ -85,7 +86,7 @@ namespace Jalsanix
                 {
                     Reg address = start + (i * 2);
                     // Each line is "address(index): value".
-                    output.Add(String.Format("{0}({1:x2}): {2}", address, i, Interpreter.GetFriendlyName(Context.Get(address), true, false)));
+                    output.Add(String.Format("{0}({1:x2}): {2}", address, parameter + i, Interpreter.GetFriendlyName(Context.Get(address), true, false)));
                 }
         }
     }

@@ -3052,9 +3052,9 @@ namespace Jalsanix
 
 			try
 			{
-				return Reg.MakeImmediate((UInt16) (multIn / angle));
+				return Reg.MakeImmediate((UInt16) checked((Int16) (multIn / angle)));
 			}
-			catch (DivideByZeroException)
+			catch (OverflowException)
 			{
 				return Reg.MakeImmediate(0xffff);
 			}
@@ -3066,9 +3066,9 @@ namespace Jalsanix
 			Int16 horizontalMultIn = (Int16) multIn;
 			try
 			{
-				return (UInt16) (horizontalMultIn / cosAngle);
+				return (UInt16) checked((Int16) (horizontalMultIn / cosAngle));
 			}
-			catch (DivideByZeroException)
+			catch (OverflowException)
 			{
 				return 0xffff;
 			}
@@ -3543,9 +3543,15 @@ namespace Jalsanix
 						ushort handleImage = fileSystem.FOpen(fileNameImage, 1);
 						if (handleImage != 0)
 						{
-							SavePixels image = LoadImageFromFile(handleImage);
-							saveGameImages[i] = interpreter.AllocateSavePixels(image);
-							fileSystem.FClose(handleImage);
+							try
+							{
+								SavePixels image = LoadImageFromFile(handleImage);
+								saveGameImages[i] = interpreter.AllocateSavePixels(image);
+							}
+							finally
+							{
+								fileSystem.FClose(handleImage);
+							}
 						}
 					}
 				}
@@ -4450,7 +4456,7 @@ namespace Jalsanix
 
 				case dGetRecentAnimTime:
 					// Average time per alpha draw, in microseconds.
-					long ticksPerDraw = GraphicsSystem.g_alphaTicks / GraphicsSystem.g_alphaDraws;
+					long ticksPerDraw = GraphicsSystem.g_alphaDraws == 0 ? 0 : GraphicsSystem.g_alphaTicks / GraphicsSystem.g_alphaDraws;
 					result = Reg.MakeImmediate((UInt16)(ticksPerDraw / 10));
 					break;
 
