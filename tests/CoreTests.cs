@@ -23,6 +23,103 @@ namespace Jalsanix.Tests
             return new byte[] { (byte)id, (byte)(id >> 8), (byte)packed, (byte)(packed >> 8), (byte)(packed >> 16), (byte)(packed >> 24) };
         }
 
+        static Scene Play(TinyGame g)
+        {
+            var scene = new Scene(g.Write());
+            scene.Start();
+            scene.Run(maxFrames: 5);
+            return scene;
+        }
+
+        // (Memory 5 global): the word at the address a global holds.
+        static Asm Peek(Asm a, int global) => a.PushI(2).PushI(5).Lsg(global).CallK("Memory", 2);
+
+        static Asm Free(Asm a, int global) => a.PushI(2).PushI(3).Lsg(global).CallK("Memory", 2);
+
+        [Fact]
+        public void DivisionByZeroPopsTheDividendAndDecrementingAParamLoadsIt()
+        {
+            var g = new TinyGame();
+            // dec: -ap 1, so it returns its argument less 1.
+            g.Main.Proc("dec", a => a.Raw(0xE7, 1).Ret());
+            // 9, then 7 / 0: acc stays 0 and 7 is gone, so the add takes the 9.
+            var scene = Play(g.PlayCode(a => a.PushI(9).PushI(7).LdI(0).Raw(0x08).LdI(1).Add().Sag(1)
+                .Push1().PushI(5).Call("dec", 1).Sag(2).Ret()));
+
+            Assert.Equal(10, scene.Global(1));
+            Assert.Equal(4, scene.Global(2));
+            Assert.Null(scene.Interpreter.FatalError);
+        }
+
+        [Fact]
+        public void BadPropertyWritesAndLookupsStopTheGameWithTheirOwnError()
+        {
+            // A property write past theGame's four properties (aTop 20).
+            var scene = Play(new TinyGame().PlayCode(a => a.LdI(5).Raw(0x65, 20).Ret()));
+            Assert.Equal("Invalid property index: 10", scene.Interpreter.FatalError);
+            Assert.Empty(scene.Errors);
+
+            // A sound object with no state property.
+            var g = new TinyGame();
+            g.Sel("state");
+            g.Main.Instance("noise", "Obj");
+            scene = Play(g.PlayCode(a => a.PushI(2).PushI(6).Lofss("noise").CallK("DoSound", 2).Ret()));
+            Assert.StartsWith("No selector state on ", scene.Interpreter.FatalError);
+
+            // (RespondsTo 0 doit): 0 is no object.
+            g = new TinyGame();
+            scene = Play(g.PlayCode(a => a.K("RespondsTo", 0, g.Sel("doit")).Ret()));
+            Assert.StartsWith("Invalid class", scene.Interpreter.FatalError);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void FreedMemoryBlocksGoBackToTheFreeListWithoutCoveringLiveBlocks()
+        {
+            var scene = Play(new TinyGame().PlayCode(a =>
+            {
+                // The whole heap (64535 bytes) in one block, then freed with no free block left.
+                a.K("Memory", 1, 64530).Sag(1);
+                Free(a, 1);
+                // A and B, then A freed; C takes all the rest, and B lies between A and C.
+                a.K("Memory", 1, 8).Sag(1).K("Memory", 1, 8).Sag(2);
+                Free(a, 1);
+                a.K("Memory", 1, 64510).Sag(3);
+                a.PushI(3).PushI(6).Lsg(2).PushI(0x55).CallK("Memory", 3);
+                Free(a, 3);
+                Peek(a, 2).Sag(4).Ret();
+            }));
+
+            Assert.Null(scene.Interpreter.FatalError);
+            Assert.Equal(0x55, scene.Global(4));
+        }
+
+        [Fact]
+        public void YieldAndRestoreResumeTheRoutineInItsOwnScriptWithAllItsTemps()
+        {
+            var g = new TinyGame();
+            // Yielder::resume restores; Far::go (script 1) yields, then sets g2 when resumed.
+            g.Main.Class("Yielder", "Obj", "state").Method("small", a => a.Raw(0x4C)).Method("big", a => a.Link(5).LdI(3).Sat(1).Raw(0x4C))
+                .Method("resume", a => a.Raw(0x4E).Ret());
+            g.Main.Instance("yo", "Yielder");
+            g.Script(1).Class("Far", "Yielder").Method("go", a => a.Raw(0x4C).LdI(77).Sag(2).Ret());
+            var scene = Play(g.PlayCode(a =>
+            {
+                // yo yields with no temps, B is taken after its state block, then yo yields with 5.
+                a.Send("yo", "small").K("Memory", 1, 8).Sag(1);
+                a.PushI(3).PushI(6).Lsg(1).PushI(0x55).CallK("Memory", 3);
+                a.Send("yo", "big");
+                Peek(a, 1).Sag(3);
+                a.PushSel("go").Push0().Class("Far").Send(2);
+                a.PushSel("resume").Push0().Class("Far").Send(2).Ret();
+            }));
+
+            Assert.Equal(0x55, scene.Global(3));
+            Assert.Equal(77, scene.Global(2));
+            Assert.Null(scene.Interpreter.FatalError);
+            Assert.Empty(scene.Errors);
+        }
+
         [Fact]
         public void ResourceLoaderReadsTheMapAndVolumeThroughResources()
         {

@@ -114,7 +114,12 @@ namespace Jalsanix
             Reg super;
             Object obj = interpreter.GetObject(classAddress, true);
             // A class links to its superclass, while an instance links to its species. Either way
-            // the chain walk moves up one level.
+            // the chain walk moves up one level. A non-object (GetObject has recorded the error)
+            // has none.
+            if (obj == null)
+            {
+                return Reg.Null;
+            }
             if (obj.IsClass())
             {
                 super = obj.GetSuperClassAddress();
@@ -135,7 +140,10 @@ namespace Jalsanix
 
         private Reg GetCodeAddressForMethodLocal(Reg classAddress, ushort selector)
         {
-            AssertClassOrObj(classAddress);
+            if (!AssertClassOrObj(classAddress))
+            {
+                return Reg.Null;
+            }
             Reg methodTable = GetMethodTableAddress(classAddress);
 
             HeapBase heap = interpreter.GetHeapBySegmentId(methodTable.GetSegment());
@@ -188,7 +196,10 @@ namespace Jalsanix
 
         public Reg GetMethodTableAddress(Reg classAddress)
         {
-            AssertClassOrObj(classAddress);
+            if (!AssertClassOrObj(classAddress))
+            {
+                return Reg.Null;
+            }
             Object @class = interpreter.GetObject(classAddress, true);
             return @class.FunctionTableAddress;
 
@@ -319,6 +330,7 @@ namespace Jalsanix
                 if (varIndex == -1)
                 {
                     interpreter.FatalError = (string.Format("No selector {0:s} on {1}", selectorName, classAddress));
+                    return;
                 }
                 SetVariable(classAddress, varIndex, value);
             }
@@ -341,6 +353,7 @@ namespace Jalsanix
                 if (index >= obj.propertyValues.Length)
                 {
                     interpreter.FatalError = ("Invalid property index: " + index);
+                    return;
                 }
                 obj.SetProperty(index, value, interpreter);
             }

@@ -189,7 +189,7 @@ namespace Jalsanix
         /// <summary>
         /// The free list is kept sorted by position. A freed block is merged with the next free
         /// block or the one before it, or else inserted before the first free block that follows
-        /// it.
+        /// it, or at the end of the list.
         /// </summary>
         public override void FreeMemory(ushort heapAddress, bool blankOutHeap)
         {
@@ -246,9 +246,15 @@ namespace Jalsanix
                         pFreeBlockInfo = pFreeBlockInfo.Next;
                     }
 
-                    // No free block lies after the freed one, so its size is added to the last
-                    // free block. If the free list is empty, lastFree is null.
+                    // No free block lies after the freed one. It ends the free list, unless the
+                    // last free block ends where it begins, which then takes its size.
                     LinkedListNode<MemHandle> lastFree = freeBlocks.Last;
+                    if (lastFree == null || !AreMemoryNodesAdjacent(lastFree, pUsedBlockInfo))
+                    {
+                        usedBlocks.Remove(pUsedBlockInfo);
+                        freeBlocks.AddLast(pUsedBlockInfo);
+                        return;
+                    }
                     lastFree.Value.Size += size;
                     //don't need to do anything else, lastFree turned into
                     //the new pUsedBlockInfo and that represents the current memory block

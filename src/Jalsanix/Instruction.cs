@@ -303,10 +303,10 @@ namespace Jalsanix
 
         public override StepResult Do(byte opcode)
         {
-            // When the divisor is zero the popped dividend is not consumed and Acc keeps its
-            // value.
+            // When the divisor is zero the dividend is still popped and Acc keeps its value.
+            Reg dividend = context.Pop();
             if (context.Acc.Value != 0)     // SCI does "safe" division by zero
-                context.Acc = context.Pop() / context.Acc;
+                context.Acc = dividend / context.Acc;
             return StepResult.Done;
         }
     }

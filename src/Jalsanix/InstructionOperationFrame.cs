@@ -28,10 +28,10 @@ namespace Jalsanix {
 		public override StepResult Continue() {
 			StepResult finalResult = StepResult.Done;
 			bool done = false;
-			// The heap is read once, so every instruction in this loop comes from the same script
-			// heap.
-			ScriptHeap scriptHeap = context.GetCurrentInstructionHeap();
 			while(!done && finalResult == StepResult.Done) {
+				// The heap is read for each instruction, as a restore can move the pointer into
+				// another script's heap.
+				ScriptHeap scriptHeap = context.GetCurrentInstructionHeap();
 				Reg instructionReg = context.InstructionPtr;
 				byte opcode = scriptHeap.ReadByte(instructionReg.Value);
 				ushort operand0, operand1, operand2;

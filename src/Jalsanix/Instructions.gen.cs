@@ -1006,9 +1006,10 @@ namespace Jalsanix {
         public Dlap() { }
 
         public override StepResult Do(byte opcode, ushort operand1) {
-            // The whole operation is handed to the context, so the accumulator result depends on
-            // Dlap there.
+            // The context decrements the param; the new value then goes to the accumulator, as
+            // in the other -a forms.
             context.Dlap(operand1);
+            context.Acc = context.StackGet(context.VarParam + 2 * operand1);
             return StepResult.Done;
         }
 

@@ -57,12 +57,18 @@ namespace Jalsanix
         {
             Accessor a = new Accessor(context.CurrentObject, this.classHelper);
             Reg memBase = a.delegateState;
-            // yield has never been called before
+            // The block of an earlier yield was sized for that routine, which may have had fewer
+            // params or temps than this one, so it is given back and a block sized anew.
+            if (memBase.Segment == SegmentIds.Memory)
+            {
+                interpreter.GetMemoryHeap().FreeMemory(memBase.Value, false);
+                memBase = Reg.Null;
+            }
             if (memBase == Reg.Null)
             {
-                // Block is sized from the maxima at first use: four header words plus every param
+                // Block is sized from this yield's counts: four header words plus every param
                 // and temp, two bytes each. With 3 params and 5 temps this is 8 + 6 + 10 = 24
-                // bytes. A later call with larger counts would write past it.
+                // bytes.
                 int memSize = 0;
                 memSize += context.MaxParam * 2;
                 memSize += context.MaxTemp * 2;
@@ -115,7 +121,7 @@ namespace Jalsanix
             // yield has been called before
             if (memBase != Reg.Null)
             {
-                c.InstructionPtr = c.Get(memBase);
+                c.SetInstructionPtr(c.Get(memBase));
                 memBase += 2;
 
                 c.RestModifier = c.Get(memBase).GetImmediate();
