@@ -20,7 +20,7 @@ namespace Jalsanix
         /// Frames are stored by value. A push copies the caller's frame, and the property setters
         /// below act on the current frame only.
         /// </summary>
-        StackFrame[] stackFrames = new StackFrame[MaxStackFrames];
+        StackFrame[] stackFrames = new StackFrame[MaxStackFrames + 1];
         Stack<ushort> sendFrames = new Stack<ushort>();
         Stack<OperationStateFrame> operationStateFrames = new Stack<OperationStateFrame>();
 
@@ -357,14 +357,15 @@ namespace Jalsanix
         public void PushStackFrame(bool isSend)
         {
             ++currentStackFrame;
+            // The array has room for the frame past the limit, so the call that overflows still
+            // has a frame to finish in; the pause stops the code before it runs.
+            stackFrames[currentStackFrame] = stackFrames[currentStackFrame - 1];
             if (currentStackFrame >= MaxStackFrames)
             {
                 interpreter.FatalError = "Stack overflow detected.";
+                interpreter.IsPaused = true;
                 return;
             }
-            // On overflow, currentStackFrame has already been moved past the array, so any frame
-            // access after the fatal error would go out of bounds.
-            stackFrames[currentStackFrame] = stackFrames[currentStackFrame - 1];
             IsSendDirect = isSend;
         }
 

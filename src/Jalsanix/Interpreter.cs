@@ -1727,12 +1727,14 @@ namespace Jalsanix {
 
 				saveGame.Serialize(writer);
 
-				// On success the stream is closed here. On an exception it is left open and false
-				// is returned.
+				// The stream is closed here on success, and below after an exception, which is
+				// logged before false is returned.
 				stream.Close();
 
 				return true;
-			} catch (Exception) {
+			} catch (Exception e) {
+				Debug.Log("Save error: " + e.Message + "\nstack: " + e.StackTrace);
+				stream.Close();
 				return false;
 			}
 		}
