@@ -84,6 +84,30 @@ namespace Jalsanix.Tests
         }
 
         [Fact]
+        public void AnimateDrawsAnActorScaledBelowItsSmallestMipLevel()
+        {
+            // A 6 x 4 cel has mip levels of 8 x 4, 4 x 2 and 2 x 1; scale 10 asks for a fourth.
+            var g = new TinyGame()
+                .Add(ResourceType.Pic, 1, Res.Pic(Res.Visual(2), Res.Fill(10, 10)))
+                .Add(ResourceType.View, 0, Res.View(new[] { (6, 4, 4) }));
+            g.Main.Class("Act", "Obj", "x", "y", "view", "loop", "cel", "priority", "signal", "lsTop", "lsLeft", "lsBottom", "lsRight", "scale");
+            g.Main.Instance("ego", "Act").Prop("x", 60).Prop("y", 100).Prop("scale", 10);
+            g.PlayCode(a =>
+            {
+                a.K("DrawPic", 1).K("NewList").Sag(4);
+                a.PushI(2).Lsg(4).PushI(2).Lofss("ego").Lofss("ego").CallK("NewNode", 2).Push().CallK("AddToEnd", 2);
+                a.PushI(1).Lsg(4).CallK("Animate", 1).LdI(1).Sag(0).Label("end").K("Wait", 1).Jmp("end");
+            });
+            var scene = new Scene(g.Write());
+            scene.Start();
+
+            scene.RunTo(1);
+
+            Assert.Equal(0x22, scene.Gfx().VisualScreen.Get(20, 50));
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
         public void SaveScreenshotWritesThePictureAndTheActorInTheirEgaColours()
         {
             var scene = WalkingEgo();

@@ -124,6 +124,72 @@ namespace Jalsanix.Tests
         }
 
         [Fact]
+        public void AnimateWithoutACastListShowsThePictureAndKeepsTheCursorShown()
+        {
+            var g = new TinyGame().Add(ResourceType.Cursor, 3, Res.Cursor(0, 0)).Add(ResourceType.Pic, 1, Backdrop);
+            g.PlayCode(a => Phase(a.K("SetCursor", 3).K("DrawPic", 1).K("Animate"), 1).Ret());
+            var scene = Start(g);
+            Input.mousePosition = new Vector3(17, 23, 0);
+
+            scene.RunTo(1);
+            scene.Frame();
+
+            Assert.True(UnityEngine.Cursor.visible);
+            Assert.Equal(2, scene.Gfx().PresentationData[100 + 70 * scene.Gfx().VisualScreen.Width]);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void AnUnknownTransitionStyleShowsThePictureAtOnceAndAnimateReturns()
+        {
+            var g = new TinyGame().Add(ResourceType.Pic, 1, Backdrop);
+            g.PlayCode(a => Phase(a.K("DrawPic", 1, 20).K("Animate"), 1).Ret());
+            var scene = Start(g);
+
+            scene.RunTo(1);
+
+            Assert.Equal(2, scene.Gfx().PresentationData[100 + 70 * scene.Gfx().VisualScreen.Width]);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void DrawCelDrawsACelWithAnOverlongLastRunAtItsPlaceInThePictureWindow()
+        {
+            // Two red 6 x 4 cels whose one run is stretched to 30 pixels: a fill run in cel 0, a
+            // transparent run in cel 1.
+            byte[] view = Res.View(new[] { (6, 4, 4), (6, 4, 4) });
+            view[view.Length - 12] = 0x80 | 30;
+            view[view.Length - 2] = 0xC0 | 30;
+            var g = new TinyGame().Add(ResourceType.View, 0, view);
+            g.PlayCode(a => Phase(a.K("DrawCel", 0, 0, 0, 100, 100, 15), 1).Ret());
+            var scene = Start(g);
+            var gfx = scene.Gfx();
+
+            scene.RunTo(1);
+
+            // Columns 97..102, picture rows 97..100, which are screen rows 107..110.
+            Assert.Equal((24, 24), Count(gfx.VisualScreen, 0x44, 97, 107, 102, 110));
+            Assert.Equal(4, gfx.PresentationData[100 + 108 * gfx.VisualScreen.Width]);
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void DrawStatusDrawsTheBarAndItsTextInTheGivenColours()
+        {
+            var g = new TinyGame().Add(ResourceType.Font, 0, Res.Font(4, 6));
+            g.PlayCode(a => Phase(a.PushI(3).Lofss(a.Str("A")).PushI(4).PushI(2).CallK("DrawStatus", 3), 1).Ret());
+            var scene = Start(g);
+            Screen v = scene.Gfx().VisualScreen;
+
+            scene.RunTo(1);
+
+            // "A" is a 4 x 6 block at (0, 1) on the bar (rows 0..8).
+            Assert.Equal((24, 24), Count(v, 0x44, 0, 1, 3, 6));
+            Assert.Equal(0x22, v.Get(10, 4));
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
         public void DrawPicAndAnimateShowALineAndAFillOnTheVisualAndPriorityScreens()
         {
             // A red box of priority 7 from (20, 20) to (60, 40), filled green with priority 9.
@@ -194,6 +260,27 @@ namespace Jalsanix.Tests
             Assert.Equal(new[] { 0, 0, 10, 9 }, Rect(14));
             Assert.Equal(new[] { 0, 0, 20, 8 }, Rect(18));
             Assert.Equal(new[] { 0, 0, 10, 6 }, Rect(22));
+            Assert.Empty(scene.Errors);
+        }
+
+        [Fact]
+        public void AFillPassesTheWhiteDotsOfADitheredLineAndStopsAtItsColouredDots()
+        {
+            // Palette entry 1 is 0xF4: white where x ^ y is even, red where it is odd. A line of
+            // it at pic row 45 (screen row 55), then a green fill from above.
+            byte[] pic = Res.Pic(new byte[] { 0xFE, 0x00, 0x01, 0xF4 }, Res.Visual(1), Res.AbsLine(0, 45, 319, 45), Res.Visual(2), Res.Fill(10, 10));
+            var g = new TinyGame().Add(ResourceType.Pic, 1, pic);
+            g.PlayCode(a => Phase(a.K("DrawPic", 1).K("Animate"), 1).Ret());
+            var scene = Start(g);
+            var gfx = scene.Gfx();
+
+            scene.RunTo(1);
+
+            // (100, 55) shows red and (101, 55) white, which the fill takes.
+            Assert.Equal(0xF4, gfx.VisualScreen.Get(100, 55));
+            Assert.Equal(0x22, gfx.VisualScreen.Get(101, 55));
+            Assert.Equal(0x22, gfx.VisualScreen.Get(100, 100));
+            Assert.Equal((4, 2), (gfx.PresentationData[100 + 55 * gfx.VisualScreen.Width], gfx.PresentationData[101 + 55 * gfx.VisualScreen.Width]));
             Assert.Empty(scene.Errors);
         }
 

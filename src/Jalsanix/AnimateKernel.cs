@@ -82,7 +82,7 @@ namespace Jalsanix
 			}
 			else if (kernel.picNotValid != 0)
 			{
-				stage = AnimateStage.PicTransitions;
+				stage = AnimateStage.PicTransitionsPre;
 			}
 
 			kernel.Graphics.RefreshBackground();

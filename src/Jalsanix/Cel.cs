@@ -78,8 +78,7 @@ namespace Jalsanix {
 
 					if (repeatCode == 2) {
 						byte fillColor = (byte)stream.ReadByte();
-						// Fill runs are not clipped to the cel size like literal runs are, so an
-						// oversized run overruns data.
+						repeatCount = Math.Min(remainingRawDataLength, repeatCount);
 						remainingRawDataLength -= repeatCount;
 						while (repeatCount > 0) {
 							data[dataIndex] = fillColor;
@@ -89,6 +88,7 @@ namespace Jalsanix {
 					}
 
 					if (repeatCode == 3) {
+						repeatCount = Math.Min(remainingRawDataLength, repeatCount);
 						remainingRawDataLength -= repeatCount;
 						while (repeatCount > 0) {
 							data[dataIndex] = TransparentColor;

@@ -523,7 +523,8 @@ namespace Jalsanix
             Rectangle textRect = menuBarRect;
             ++textRect.y;
             --textRect.Bottom;
-            DrawMenuStringHelper(text, textRect.x, textRect.y, GetScreen(DrawEnable.Visual));
+            SCIFont font = ((SCIFont)interpreter.LoadResource(ResourceType.Font, MenuPort.FontId));
+            font.Draw(fontAntiAlias, -1, GetScreen(DrawEnable.Visual), MenuPort, text, textRect.x, textRect.y, -1, fgColor, bgColor, TextAlignment.Left, false, false, true);
             PaintRect(menuBarLine, DrawEnable.Visual);
             BitsShow(menuBarRect, true);
             SetPort(oldPort);
@@ -2765,6 +2766,8 @@ namespace Jalsanix
                 effY = dvc.y - scaledCel.Height + 1;
                 effX += Mathf.RoundToInt(scaledCel.XPlacement);
                 effY += Mathf.RoundToInt(scaledCel.YPlacement);
+                effX += globalClientRect.x;
+                effY += globalClientRect.y;
                 celRectF.x += globalClientRect.x;
                 celRectF.y += globalClientRect.y;
 

@@ -377,9 +377,7 @@ namespace Jalsanix {
                     // other edges use 0, picMaxX and 199, which ignore the clip offset.
                     if (cy != yOffset) {
                         uint buff = pixels[x1 + (y1 * bufferWidth)];
-                        // The parity nibbles here are the reverse of those in IsOkToFill and
-                        // FillBounds for the same (x ^ y).
-                        uint pix = (((x1 ^ y1) & 1) != 0) ? 0xF0000000u : 0x0F000000u;
+                        uint pix = (((x1 ^ y1) & 1) != 0) ? 0x0F000000u : 0xF0000000u;
                         if (((auxMask & buff) == 0) || (((auxMask & 1) != 0)) && (pix == (pix & buff))) {
                             if (pt < MAX_BUFF) {
                                 buf[pt].X = x1;
@@ -398,7 +396,7 @@ namespace Jalsanix {
                     short x1 = (short)(cx - 1), y1 = cy;
                     if (cx != 0) {
                         uint buff = pixels[x1 + (y1 * bufferWidth)];
-                        uint pix = (((x1 ^ y1) & 1) != 0) ? 0xF0000000u : 0x0F000000u;
+                        uint pix = (((x1 ^ y1) & 1) != 0) ? 0x0F000000u : 0xF0000000u;
                         if (((auxMask & buff) == 0) || (((auxMask & 1) != 0)) && (pix == (pix & buff))) {
                             if (pt < MAX_BUFF) {
                                 buf[pt].X = x1;
@@ -415,7 +413,7 @@ namespace Jalsanix {
                     short x1 = (short)(cx + 1), y1 = cy;
                     if (cx != picMaxX) {
                         uint buff = pixels[x1 + (y1 * bufferWidth)];
-                        uint pix = (((x1 ^ y1) & 1) != 0) ? 0xF0000000u : 0x0F000000u;
+                        uint pix = (((x1 ^ y1) & 1) != 0) ? 0x0F000000u : 0xF0000000u;
                         if (((auxMask & buff) == 0) || (((auxMask & 1) != 0)) && (pix == (pix & buff))) {
                             if (pt < MAX_BUFF) {
                                 buf[pt].X = x1;
@@ -432,7 +430,7 @@ namespace Jalsanix {
                     short x1 = cx, y1 = (short)(cy + 1);
                     if (cy != 199) {
                         uint buff = pixels[x1 + (y1 * bufferWidth)];
-                        uint pix = (((x1 ^ y1) & 1) != 0) ? 0xF0000000u : 0x0F000000u;
+                        uint pix = (((x1 ^ y1) & 1) != 0) ? 0x0F000000u : 0xF0000000u;
                         if (((auxMask & buff) == 0) || (((auxMask & 1) != 0)) && (pix == (pix & buff))) {
                             if (pt < MAX_BUFF) {
                                 buf[pt].X = x1;

@@ -72,7 +72,7 @@ namespace Jalsanix {
 				Debug.Log("invalid pic animation: " + animation);
 				// An unknown style shows the whole port at once and ends without animating.
 				graphics.BitsShowGlobal(graphics.Port.GlobalRect, true);
-				stepResult = StepResult.Done;
+				done = true;
 			}
 			if(!done) {
 				stepResult = StepResult.Yield;
