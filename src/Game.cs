@@ -60,6 +60,7 @@ public class Game : MonoBehaviour
 		// Relative path, so the file lands in the process working directory and overwrites any
 		// earlier capture.
 		File.WriteAllBytes("SCI-Capture.png", image.EncodeToPNG());
+		Destroy(image);
 		// Must be reset after reading, otherwise later rendering keeps targeting the capture
 		// source.
 		RenderTexture.active = null;

@@ -34,5 +34,6 @@ public class TestPaletteColors : MonoBehaviour
 		// The angle is kept in [0,360) so it cannot grow without bound.
 		currentAngle += Time.deltaTime * degreesPerSecond;
 		currentAngle %= 360f;
+		transform.rotation = Quaternion.AngleAxis(currentAngle, Vector3.up);
 	}
 }

@@ -470,7 +470,7 @@ namespace Jalsanix
                     // An item with key 0 is drawn as a divider line at mid height instead of text.
                     if (item.Key == 0)
                     {
-                        FillRect(new Rectangle(rect.x, itemY + GetMenuItemHeight() / 2, rect.Width, 1), DrawEnable.Direct, (byte)MenuPort.Background, 0, 0, menuScreen.GetBytes());
+                        FillRect(new Rectangle(rect.x, itemY + GetMenuItemHeight() / 2, rect.Width, 1), DrawEnable.Direct, (byte)(invert ? MenuPort.Background : MenuPort.Foreground), 0, 0, menuScreen.GetBytes());
                     }
                     else
                     {
@@ -856,7 +856,7 @@ namespace Jalsanix
                 break;
             case ShowStyle.SlideDown:
                 offset = (int)Mathf.Lerp(bottom, top, percentDone) - top;
-                CopyRect(rect, presentationCache, PresentationData, rect.Width, rect.Height, bottom, 0, top, 0, top + rect.Bottom  - offset);
+                CopyRect(rect, presentationCache, PresentationData, rect.Width, rect.Height, bottom, 0, top, 0, top + rect.Height - offset);
                 CopyRect(rect, sourceBytes,       PresentationData, rect.Width, rect.Height, bottom, 0, top, 0, top - offset);
                 break;
             }
@@ -982,17 +982,17 @@ namespace Jalsanix
                 simpleRect = false;
                 break;
             case ShowStyle.HorizontalShutterClose:
-                // 2 Rectangles that match with shutter open
-                int left2 = (int)Mathf.Lerp(xCenter, left, percentDone);
-                int right2 = (int)Mathf.Lerp(xCenter, right, percentDone);
+                // 2 Rectangles that grow from the edges to the center
+                int left2 = (int)Mathf.Lerp(left, xCenter, percentDone);
+                int right2 = (int)Mathf.Lerp(right, xCenter, percentDone);
                 BitsShowGlobalWorker(new Rectangle(left, top, left2 - left, bottom - top), true, sourceBytes, remapBytes);
                 BitsShowGlobalWorker(new Rectangle(right2, top, right - right2, bottom - top), true, sourceBytes, remapBytes);
                 simpleRect = false;
                 break;
             case ShowStyle.VerticalShutterClose:
-                // 2 Rectangles that match with shutter open
-                int top2 = (int)Mathf.Lerp(yCenter, top, percentDone);
-                int bottom2 = (int)Mathf.Lerp(yCenter, bottom, percentDone);
+                // 2 Rectangles that grow from the edges to the center
+                int top2 = (int)Mathf.Lerp(top, yCenter, percentDone);
+                int bottom2 = (int)Mathf.Lerp(bottom, yCenter, percentDone);
                 BitsShowGlobalWorker(new Rectangle(left, top, right - left, top2 - top), true, sourceBytes, remapBytes);
                 BitsShowGlobalWorker(new Rectangle(left, bottom2, right - left, bottom - bottom2), true, sourceBytes, remapBytes);
                 simpleRect = false;

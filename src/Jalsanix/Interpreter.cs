@@ -481,10 +481,9 @@ namespace Jalsanix {
 
 			{
 				float tickAmount = Time.deltaTime / VignettePeriod;
-				// The direction is never reset when the target is reached. The amount keeps
-				// drifting until it hits the 0 or 1 clamp, and may pass the target.
+				// The amount moves toward the target and stops there.
 				currentVignetteAmount += tickAmount * currentVignetteDirection;
-				currentVignetteAmount = Mathf.Clamp01(currentVignetteAmount);
+				currentVignetteAmount = currentVignetteDirection > 0 ? Mathf.Min(currentVignetteAmount, vignetteTarget) : Mathf.Max(currentVignetteAmount, vignetteTarget);
 				PushVignette(currentVignetteAmount);
 			}
 
