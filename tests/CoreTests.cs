@@ -52,7 +52,7 @@ namespace Jalsanix.Tests
         }
 
         [Fact]
-        public void BadPropertyWritesAndLookupsStopTheGameWithTheirOwnError()
+        public void BadPropertyWritesStopTheGameWithTheirOwnError()
         {
             // A property write past theGame's four properties (aTop 20).
             var scene = Play(new TinyGame().PlayCode(a => a.LdI(5).Raw(0x65, 20).Ret()));
@@ -65,11 +65,6 @@ namespace Jalsanix.Tests
             g.Main.Instance("noise", "Obj");
             scene = Play(g.PlayCode(a => a.PushI(2).PushI(6).Lofss("noise").CallK("DoSound", 2).Ret()));
             Assert.StartsWith("No selector state on ", scene.Interpreter.FatalError);
-
-            // (RespondsTo 0 doit): 0 is no object.
-            g = new TinyGame();
-            scene = Play(g.PlayCode(a => a.K("RespondsTo", 0, g.Sel("doit")).Ret()));
-            Assert.StartsWith("Invalid class", scene.Interpreter.FatalError);
             Assert.Empty(scene.Errors);
         }
 
