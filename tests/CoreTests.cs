@@ -159,10 +159,7 @@ namespace Jalsanix.Tests
         public void GetFarTextReadsATextResourceWhoseLastStringHasNoTerminator()
         {
             var g = new TinyGame().Add(ResourceType.Text, 5, Encoding.ASCII.GetBytes("hello\0world"));
-            g.PlayCode(a => a.PushI(3).PushI(5).PushI(1).Lea(20).Push().CallK("GetFarText", 3).Ret());
-            var scene = new Scene(g.Write());
-            scene.Start();
-            scene.Run(maxFrames: 20);
+            var scene = Play(g.PlayCode(a => a.PushI(3).PushI(5).PushI(1).Lea(20).Push().CallK("GetFarText", 3).Ret()));
 
             Assert.Equal("world", scene.GlobalText(20));
             Assert.Empty(scene.Errors);
