@@ -38,12 +38,11 @@ namespace Jalsanix
       }
 
       var new_g_score = polyNodes[current].GScore + costForDirection;
-      var inOpenSet = false;
+      var newlyAdded = false;
       if (!polyNodes[neighbor].InOpenSet)
       {
         polyNodes[neighbor].InOpenSet = true;
-        // This local actually means "newly added", which selects insertion over re-sorting below.
-        inOpenSet = true;
+        newlyAdded = true;
       }
       else if (new_g_score >= polyNodes[neighbor].GScore)
       {
@@ -53,7 +52,7 @@ namespace Jalsanix
       polyNodes[neighbor].CameFrom = current;
       polyNodes[neighbor].GScore = new_g_score;
       polyNodes[neighbor].FScore = polyNodes[neighbor].GScore + polyNodes[neighbor].HScore;
-      if (inOpenSet)
+      if (newlyAdded)
       {
         AddToOpenSet(neighbor);
       }
