@@ -127,10 +127,10 @@ namespace Jalsanix
 
       for (ushort i = 0; i < numPoints; i++)
       {
-        var point = interpreter.ExecutionContext;
-        var x = point.Get(currentPoint).GetSImmediate(interpreter);
+        var context = interpreter.ExecutionContext;
+        var x = context.Get(currentPoint).GetSImmediate(interpreter);
         currentPoint += 2;
-        var y = point.Get(currentPoint).GetSImmediate(interpreter);
+        var y = context.Get(currentPoint).GetSImmediate(interpreter);
         currentPoint += 2;
         points.Add(new Vector2(x, y));
       }
@@ -147,10 +147,10 @@ namespace Jalsanix
 
       for (ushort i = 0; i < numPoints; i++)
       {
-        var point = interpreter.ExecutionContext;
-        var x = point.Get(currentPoint).GetSImmediate(interpreter);
+        var context = interpreter.ExecutionContext;
+        var x = context.Get(currentPoint).GetSImmediate(interpreter);
         currentPoint += 2;
-        var y = point.Get(currentPoint).GetSImmediate(interpreter);
+        var y = context.Get(currentPoint).GetSImmediate(interpreter);
         currentPoint += 2;
         points.Add(new IntPoint(x, y));
       }
