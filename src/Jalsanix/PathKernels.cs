@@ -323,11 +323,11 @@ namespace Jalsanix
       short yStart,
       short xEnd,
       short yEnd,
-      bool includeTotalAcces
+      bool includeTotalAccess
     )
     {
 
-      bool recomputed = _GetPolygonSolution(polygons, polyCount, xStart, yStart, xEnd, yEnd, includeTotalAcces, lastSolution);
+      bool recomputed = _GetPolygonSolution(polygons, polyCount, xStart, yStart, xEnd, yEnd, includeTotalAccess, lastSolution);
       if (recomputed)
       {
         lastSolutionDebug = lastSolution;
