@@ -338,7 +338,7 @@ namespace Jalsanix
         {
           // Clockwise results become outer rings after being flipped; the other orientation is
           // treated as holes.
-          if (Polygons.DetermineWindingOrder(lastSolution[i]) == Polygons.Orientation.CLOCKWISE)
+          if (Polygons.DetermineWindingOrder(lastSolution[i]) == WindingOrder.CW)
           {
             Polygons.FlipWindingOrder(lastSolution[i]);
             myPolyWorker.AddOuter(lastSolution[i]);

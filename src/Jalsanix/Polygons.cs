@@ -11,14 +11,6 @@ namespace Jalsanix
   static class Polygons
   {
     /// <summary>
-    /// C# cannot alias a type inside a class, so this only names WindingOrder's values.
-    /// </summary>
-    public static class Orientation
-    {
-      public const WindingOrder CLOCKWISE = WindingOrder.CW;
-    }
-
-    /// <summary>
     /// The graph of the last RunAStar, for the path display; null before the first.
     /// </summary>
     public static List<PolyNode> lastGraphDebug;
