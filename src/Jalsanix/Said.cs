@@ -92,8 +92,8 @@ namespace Jalsanix {
         /// Compares a full 16-bit value against byte codes, so it matches only unshifted token
         /// codes.
         /// </summary>
-        bool IsToken(ushort hmm) {
-            return hmm >= 0xF0 && hmm <= 0xf9;
+        bool IsToken(ushort value) {
+            return value >= 0xF0 && value <= 0xf9;
         }
 
         /// <summary>
