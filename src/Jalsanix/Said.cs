@@ -85,7 +85,7 @@ namespace Jalsanix {
                 }
             } while (!term);
 
-            sequence.Add(0xff00);
+            sequence.Add((ushort)SaidToken.Terminator);
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Jalsanix {
 
             int length = 0;
             for (int i = 0; i < prependSeparatorCount; i++) {
-                sequence.Add(0xF200);
+                sequence.Add((ushort)SaidToken.Separator);
             }
             // The address bound stops the read at the end of the 16-bit space even without a 0xFF
             // terminator.
@@ -122,9 +122,9 @@ namespace Jalsanix {
                 length++;
             }
             if (appendNotDone) {
-                sequence.Add(0xF900);
+                sequence.Add((ushort)SaidToken.NotDone);
             }
-            sequence.Add(0xff00);
+            sequence.Add((ushort)SaidToken.Terminator);
 
             return length < MaxSaidSize;
         }
