@@ -36,14 +36,14 @@ internal class ParseRule
             uint tok = Tokens [i];
             // 0xff000000 and 0xfe000000 mark an opening and closing bracket; the flag tests below
             // never see them.
-            if (tok == 0xff000000) {
+            if (tok == Vocabulary.OpenParen) {
                 // The underscore lands both before and after the token at FirstSpecial, bracketing
                 // it as "_tok_".
                 if (i == FirstSpecial)
                     s += "_";
                 s += "(";
                 doneIndent = false;
-            } else if (tok == 0xfe000000) {
+            } else if (tok == Vocabulary.CloseParen) {
                 if (i == FirstSpecial)
                     s += "_";
                 s += ")";
@@ -56,13 +56,13 @@ internal class ParseRule
                     s += "_";
                 // Flag bits are tested in this order, so a token with several set prints by the
                 // lowest one; the low 16 bits hold the value.
-                if ((tok & 0x00010000) != 0)
+                if ((tok & Vocabulary.TerminalClass) != 0)
                     s += string.Format ("C({0:x3})", (tok & 0xffff));
-                else if ((tok & 0x00020000) != 0)
+                else if ((tok & Vocabulary.TerminalGroup) != 0)
                     s += string.Format ("G({0:x3})", (tok & 0xffff));
-                else if ((tok & 0x00040000) != 0)
+                else if ((tok & Vocabulary.StuffingLeaf) != 0)
                     s += string.Format ("{0:x3}", (tok & 0xffff));
-                else if ((tok & 0x00080000) != 0)
+                else if ((tok & Vocabulary.StuffingWord) != 0)
                     s += string.Format ("{{{0:x3}}}", (tok & 0xffff));
                 else
                     s += string.Format ("[{0:x3}]", tok);
@@ -103,10 +103,10 @@ internal class ParseRule
         for (int i = 0; i < Tokens.Length; i++) {
             uint tok = Tokens [i];
             // Brackets carry no said text and are skipped.
-            if (tok == 0xff000000 || tok == 0xfe000000)
+            if (tok == Vocabulary.OpenParen || tok == Vocabulary.CloseParen)
                 continue;
             uint val = (tok & 0xffff);
-            if ((tok & 0x00040000) != 0) {
+            if ((tok & Vocabulary.StuffingLeaf) != 0) {
                 Jalsanix.Meaning meaning = (Jalsanix.Meaning)val;
 
                 switch (meaning) {
@@ -129,7 +129,7 @@ internal class ParseRule
                         hadDO = true;
                         break;
                 }
-            } else if ((tok & 0x00080000) != 0) {
+            } else if ((tok & Vocabulary.StuffingWord) != 0) {
                 string s = vocab.WordTable.GetStringForGroup ((int)val);
                 curGroup.Add (s);
                 // A word straight after a Modifier marker is not counted as the root; the flag

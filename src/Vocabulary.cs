@@ -12,12 +12,12 @@ using Jalsanix;
 internal class Vocabulary
 {
     // Token flags shared with ParseRule.
-    const uint TerminalClass = 0x00010000;
-    const uint TerminalGroup = 0x00020000;
-    const uint StuffingLeaf = 0x00040000;
-    const uint StuffingWord = 0x00080000;
-    const uint OpenParen = 0xff000000;
-    const uint CloseParen = 0xfe000000;
+    internal const uint TerminalClass = 0x00010000;
+    internal const uint TerminalGroup = 0x00020000;
+    internal const uint StuffingLeaf = 0x00040000;
+    internal const uint StuffingWord = 0x00080000;
+    internal const uint OpenParen = 0xff000000;
+    internal const uint CloseParen = 0xfe000000;
 
     // Word groups with a fixed meaning: numbers typed by the player, and in said specs "!*"
     // (matches only a missing part) and "*" (matches any word).
