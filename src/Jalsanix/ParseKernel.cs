@@ -29,12 +29,12 @@ namespace Jalsanix {
 				case ParseState.Begin:
 					
 
-					List<string> matches;
+					List<string> unmatchedWords;
 					bool foundSyntaxFail;
-					interpreter.Vocabulary.Parse(interpreter.VocabAutocomplete, text, out matches, out foundSyntaxFail);
+					interpreter.Vocabulary.Parse(interpreter.VocabAutocomplete, text, out unmatchedWords, out foundSyntaxFail);
 
 					// Unmatched words take priority over a syntax failure.
-					if(matches.Count > 0) {
+					if(unmatchedWords.Count > 0) {
 						returnValue = Reg.False;
 						parseState = ParseState.Call;
 
@@ -45,28 +45,28 @@ namespace Jalsanix {
 
 						// The unmatched word is copied onto the stack and the stack pointer is
 						// moved past it, so it stays alive during the send.
-						interpreter.WriteString(context.StackPtr, matches[0]);
+						interpreter.WriteString(context.StackPtr, unmatchedWords[0]);
 						// Length includes the terminator, rounded up to even, e.g. "key" gives 4
 						// and "door" gives 5, rounded to 6.
-						ushort matchLength = (ushort)(matches[0].Length + 1);
+						ushort wordLength = (ushort)(unmatchedWords[0].Length + 1);
 						// make the text aligned on 2.
-						if(matchLength % 2 == 1) {
-							++matchLength;
+						if(wordLength % 2 == 1) {
+							++wordLength;
 						}
 
-						Reg matchPtr = context.StackPtr; // Save because the send will move this.
-						context.StackPtr += matchLength;
+						Reg wordPtr = context.StackPtr; // Save because the send will move this.
+						context.StackPtr += wordLength;
 
 						context.Push(Reg.MakeImmediate(wordFailSelector));
 						context.Push(Reg.MakeImmediate(1));
-						context.Push(matchPtr);
+						context.Push(wordPtr);
 
 						Reg objectAddressForMethods = interpreter.GetGameObjectClassAddress();
 						// Three ushort slots are sent: the selector, an argument count of 1, and
 						// the pointer to the word.
 						stepResult = Instruction.DoSend(interpreter, objectAddressForMethods, sizeof(ushort) * 3, objectAddressForMethods);
 
-						context.StackPtr -= matchLength;
+						context.StackPtr -= wordLength;
 						eventObj.claimed = 1;
 					} else if(foundSyntaxFail) {
 						returnValue = Reg.False;
