@@ -74,8 +74,8 @@ namespace Jalsanix
             WordClass wordClass = wordTable.GetWordClass(word);
             // First word should be a verb; later words score for number, preposition, adjective,
             // noun or adverb classes.
-            if (isFirst && (wordClass & (WordClass.ImperativeVerb | WordClass.IndicativeVerb)) != 0
-                || (!isFirst && (wordClass & (WordClass.Number | WordClass.Preposition | WordClass.QualifyingAdjective | WordClass.Noun | WordClass.Adverb)) != 0))
+            if (isFirst && (wordClass & FirstWordClasses) != 0
+                || (!isFirst && (wordClass & SubsequentWordClasses) != 0))
             {
                 wordRelevance += MatchWordClassBoost;
             }
