@@ -148,8 +148,7 @@ namespace Jalsanix
                 // Words equal in length to the prefix would complete nothing, so they are dropped.
                 if (completion.Length > prefix.Length)
                 {
-                    var sao = new StringAndOrder(completion, GetWordRelevance(interpreter, completion, isFirstWord, currentRoom));
-                    orderedStrings.Add(sao);
+                    orderedStrings.Add(new StringAndOrder(completion, GetWordRelevance(interpreter, completion, isFirstWord, currentRoom)));
                 }
             }
 
