@@ -5,7 +5,7 @@ internal enum SaidMatch
 {
     Invalid = 0x0000,
     Something = 0x0001,
-    None = 0xFFfe,
+    None = 0xfffe,
     Full = 0xffff,
     Partial = 0xfffd
 }
