@@ -54,17 +54,17 @@ namespace Jalsanix {
 
 			string word = sb.ToString(0, i);
 
-			uint pos = 0;
+			uint classAndGroup = 0;
 			// Three big-endian bytes: the top 12 bits are the class, the low 12 bits the group.
 			// For example 0x012345 gives class 0x012 and group 0x345.
 			byte high = (byte)stream.ReadByte();
-			pos |= (uint)high << 16;
+			classAndGroup |= (uint)high << 16;
 			byte mid = (byte)stream.ReadByte();
-			pos |= (uint)mid << 8;
+			classAndGroup |= (uint)mid << 8;
 			byte low = (byte)stream.ReadByte();
-			pos |= low;
-			uint wordGroup = pos & 0x0fff;
-			uint wordClass = (pos & 0xfff000) >> 12;
+			classAndGroup |= low;
+			uint wordGroup = classAndGroup & 0x0fff;
+			uint wordClass = (classAndGroup & 0xfff000) >> 12;
 			AddToGroup((int)wordGroup, word, (WordClass)wordClass);
 			return word;
 		}
