@@ -83,7 +83,7 @@ namespace Jalsanix
                     }
                 }
             }
-            else if (address.Segment == 2005)
+            else if (address.Segment == SegmentIds.Lists)
             {
                 bool disposed = false;
                 SCILinkedList sciList = Interpreter.GetListHeap().GetDebugKernelObject(address, out disposed);
@@ -98,7 +98,7 @@ namespace Jalsanix
                 } else
                     throw new DebuggerException($"Invalid list {address}");
             }
-            else if(address.Segment == 2002)
+            else if(address.Segment == SegmentIds.Clones)
             {
                 Object obj = null;
                 if((obj = Interpreter.GetCloneHeap().GetDisposedKernelObject(address)) != null)
