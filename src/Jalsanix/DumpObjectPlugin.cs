@@ -48,11 +48,11 @@ namespace Jalsanix
                 // shown as an instance.
                 switch (o.GetInfo())
                 {
-                    case 0x8000:
+                    case ClassHelper.ClassSentinel:
                         s += " (class)";
                         break;
 
-                    case 1:
+                    case ClassHelper.CloneSentinel:
                         s += " (clone)";
                         break;
 
