@@ -196,7 +196,7 @@ public class Game : MonoBehaviour
 			SCIHelper.PicHeight = 200;
 			SCIHelper.PicWidth = 320;
 		}
-		SCIHelper.SCIRect = new Rectangle(0, 0, (int)SCIHelper.PicWidth, (int)SCIHelper.PicHeight);
+		SCIHelper.SCIRect = new Rectangle(0, 0, SCIHelper.PicWidth, SCIHelper.PicHeight);
 		ScaleOutputPlane(ourRenderer.transform);
 		ScaleOutputPlane(regularRenderer.transform);
 
