@@ -18,7 +18,7 @@ public class TestPaletteColors : MonoBehaviour
 
 		for(int i = 0; i < PaletteHelper.g_egaColorsUnditheredCompactGamma.Length; ++i)
 		{
-			GameObject cube = Instantiate(LittleCubePrefab) as GameObject;
+			GameObject cube = Instantiate(LittleCubePrefab);
 			cube.transform.parent = this.transform;
 			Color thisColor = PaletteHelper.g_egaColorsUnditheredCompactGamma[i];
 			// Colour to Vector4 to Vector3 keeps r,g,b as x,y,z and drops alpha.
