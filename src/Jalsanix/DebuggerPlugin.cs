@@ -206,9 +206,9 @@ namespace Jalsanix
         /// </summary>
         public static string DisassembleInstruction(Interpreter interpreter, Reg instructionPtr, out Reg nextInstructionPtr)
         {
-            ushort opAddress, opAddress2, opAddress3;
+            ushort op1, op2, op3;
 
-            Instruction instruction = interpreter.GetInstructionAt(interpreter.ExecutionContext.GetCurrentInstructionHeap(), instructionPtr, out opAddress, out opAddress2, out opAddress3, out nextInstructionPtr);
+            Instruction instruction = interpreter.GetInstructionAt(interpreter.ExecutionContext.GetCurrentInstructionHeap(), instructionPtr, out op1, out op2, out op3, out nextInstructionPtr);
             string instructionString;
             if (instruction != null)
             {
@@ -218,30 +218,30 @@ namespace Jalsanix
                 // annotation using the same operand count.
                 if (instruction.NumberOfOperands >= 1)
                 {
-                    instructionString += String.Format(" ${0:x4} ", opAddress);
+                    instructionString += String.Format(" ${0:x4} ", op1);
                 }
 
                 if (instruction.NumberOfOperands >= 2)
                 {
-                    instructionString += String.Format("${0:x4} ", opAddress2);
+                    instructionString += String.Format("${0:x4} ", op2);
                 }
 
                 if (instruction.NumberOfOperands >= 3)
                 {
-                    instructionString += String.Format("${0:x4} ", opAddress3);
+                    instructionString += String.Format("${0:x4} ", op3);
                 }
 
                 if (instruction.NumberOfOperands == 1)
                 {
-                    instructionString += instruction.ExtraInfo(opAddress);
+                    instructionString += instruction.ExtraInfo(op1);
                 }
                 else if (instruction.NumberOfOperands == 2)
                 {
-                    instructionString += instruction.ExtraInfo(opAddress, opAddress2);
+                    instructionString += instruction.ExtraInfo(op1, op2);
                 }
                 else if (instruction.NumberOfOperands == 3)
                 {
-                    instructionString += instruction.ExtraInfo(opAddress, opAddress2, opAddress3);
+                    instructionString += instruction.ExtraInfo(op1, op2, op3);
                 }
             }
             else
