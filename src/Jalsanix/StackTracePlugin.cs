@@ -31,10 +31,10 @@ namespace Jalsanix
             {
                 case DebugInfoType.Send:
                     {
-                        Reg className = debugInfo.CodeObject;
+                        Reg codeObject = debugInfo.CodeObject;
                         ushort method = (ushort)debugInfo.MethodSelector;
                         string varName;
-                        int varSelectorIndex = classHelper.IsVariableSelector(className, nameSelector, out varName);
+                        int varSelectorIndex = classHelper.IsVariableSelector(codeObject, nameSelector, out varName);
 
                         string name;
                         // When the object has no name property, the frame is labelled "Unknown".
@@ -44,7 +44,7 @@ namespace Jalsanix
                         }
                         else
                         {
-                            name = interpreter.ReadString(classHelper.GetVariable(className, varSelectorIndex));
+                            name = interpreter.ReadString(classHelper.GetVariable(codeObject, varSelectorIndex));
                         }
                         stPart = string.Format("{0:s}:{1:s}+{2:x}", name, selectors.Strings[method], opAddress);
                     }
