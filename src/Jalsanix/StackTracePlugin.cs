@@ -25,7 +25,7 @@ namespace Jalsanix
         static string AddStackString(int index, ClassHelper classHelper, Interpreter interpreter, ushort nameSelector, Selectors selectors, ExecutionContext context, DebugInfo debugInfo, Reg codeAddress, Reg paramStart, int paramCount, Reg stackBase)
         {
             // The offset within the function, printed as "+x".
-            ushort opAddress = (codeAddress - debugInfo.FunctionAddress).Value;
+            ushort offset = (codeAddress - debugInfo.FunctionAddress).Value;
             string stPart;
             switch (debugInfo.Type)
             {
@@ -46,17 +46,17 @@ namespace Jalsanix
                         {
                             name = interpreter.ReadString(classHelper.GetVariable(codeObject, varSelectorIndex));
                         }
-                        stPart = string.Format("{0:s}:{1:s}+{2:x}", name, selectors.Strings[method], opAddress);
+                        stPart = string.Format("{0:s}:{1:s}+{2:x}", name, selectors.Strings[method], offset);
                     }
                     break;
                 case DebugInfoType.Kernel:
                     stPart = interpreter.Kernel.Strings[debugInfo.KernelCall];
                     break;
                 case DebugInfoType.CallExport:
-                    stPart = string.Format("proc#{0:x3}({1:x})+{2:x}", debugInfo.ProcedureScript, debugInfo.ProcedureIndex, opAddress);
+                    stPart = string.Format("proc#{0:x3}({1:x})+{2:x}", debugInfo.ProcedureScript, debugInfo.ProcedureIndex, offset);
                     break;
                 case DebugInfoType.CallInternal:
-                    stPart = string.Format("proc_{0}+{1:x}", debugInfo.ProcedureOffset, opAddress);
+                    stPart = string.Format("proc_{0}+{1:x}", debugInfo.ProcedureOffset, offset);
                     break;
                 default:
                     throw new InvalidOperationException();
