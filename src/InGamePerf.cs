@@ -89,7 +89,7 @@ public class InGamePerf : MonoBehaviour
                     // Starting at currentIndex+1 draws oldest to newest, left to right. Bar height
                     // is scaled so that the window maximum spans the full 30 pixels.
                     int index = (i + currentIndex + 1) % LastNToShow;
-                    graphics.DrawLine(x + i, y, x + i, (int)(y - values[index] * (Height - 0) / max), -1, -1, -1, counterInfos[counterIndex].Color);
+                    graphics.DrawLine(x + i, y, x + i, (int)(y - values[index] * Height / max), -1, -1, -1, counterInfos[counterIndex].Color);
                 }
 
                 DrawFontCommand fontCmd = new DrawFontCommand();
