@@ -25,7 +25,7 @@ namespace Jalsanix
             }
             else if ((Type & BreakpointType.Provisional) != 0)
             {
-                target = (ProvisionalSymbol.ClassNmae == null ? "" : ProvisionalSymbol.ClassNmae + " ") + "selector " + ProvisionalSymbol.Selector;
+                target = (ProvisionalSymbol.ClassName == null ? "" : ProvisionalSymbol.ClassName + " ") + "selector " + ProvisionalSymbol.Selector;
             }
             else if ((Type & BreakpointType.PropertyWrite) != 0)
             {

@@ -48,7 +48,7 @@ namespace Jalsanix
                         // A Class:method whose class has no code loaded yet is matched by name
                         // when something is sent the method.
                         ProvisionalSymbol ps;
-                        if (!GetProvisionalSymbol(target, out ps) || Interpreter.SearchForClassAddress(ps.ClassNmae) != Reg.Null)
+                        if (!GetProvisionalSymbol(target, out ps) || Interpreter.SearchForClassAddress(ps.ClassName) != Reg.Null)
                         {
                             throw;
                         }
@@ -62,10 +62,10 @@ namespace Jalsanix
                 ProvisionalSymbol ps;
                 if (GetProvisionalSymbol(target, out ps))
                 {
-                    Reg objectAddress = Interpreter.SearchForClassAddress(ps.ClassNmae);
+                    Reg objectAddress = Interpreter.SearchForClassAddress(ps.ClassName);
                     if (objectAddress == Reg.Null)
                     {
-                        throw new DebuggerException("Can't find object " + ps.ClassNmae);
+                        throw new DebuggerException("Can't find object " + ps.ClassName);
                     }
                     Object o = Interpreter.GetObject(objectAddress, true);
                     int propIndex = o.GetVariableIndex(ps.Selector);

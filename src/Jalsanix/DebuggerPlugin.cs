@@ -87,14 +87,14 @@ namespace Jalsanix
         /// </summary>
         protected bool GetProvisionalSymbol(string text, out ProvisionalSymbol ps)
         {
-            ps.ClassNmae = String.Empty;
+            ps.ClassName = String.Empty;
             ps.Selector = 0;
 
             string[] tokens = text.Split(delimiterCM);
 
             if (tokens.Length == 2)
             {
-                ps.ClassNmae = tokens[0];
+                ps.ClassName = tokens[0];
                 return Selectors.GetNumber(tokens[1], out ps.Selector);
             }
 

@@ -3,7 +3,7 @@ namespace Jalsanix
     internal struct ProvisionalSymbol
     {
         // If null, then selector; otherwise fully qualified property.
-        public string ClassNmae;
+        public string ClassName;
         public ushort Selector;
     }
 }

@@ -180,7 +180,7 @@ namespace Jalsanix {
 									if(breakpoint.Active &&
 										(breakpoint.Type & BreakpointType.Provisional) != 0) {
 										if(breakpoint.ProvisionalSymbol.Selector == sendGroups[sendGroupIndex].selector) {
-											if(breakpoint.ProvisionalSymbol.ClassNmae == classHelper.GetName(objectAddressForMethods)) {
+											if(breakpoint.ProvisionalSymbol.ClassName == classHelper.GetName(objectAddressForMethods)) {
 												breakpointOnSend = true;
 												interpreter.BreakpointHit = interpreter.Breakpoints.IndexOf(breakpoint);
 											}
