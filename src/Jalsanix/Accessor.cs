@@ -476,7 +476,7 @@ namespace Jalsanix
         }
 
 
-        public int BlitDi
+        public int b_di
         {
             get { return (short)GetImmediate("b-di"); }
             set { SetImmediate("b-di", (ushort)value); }

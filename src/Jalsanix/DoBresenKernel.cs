@@ -61,7 +61,7 @@ namespace Jalsanix
 					{
 						// The counter starts again from zero whenever a move is attempted.
 						b_moveCnt = 0;
-						b_di = mover.BlitDi;
+						b_di = mover.b_di;
 						b_i1 = mover.BlitI1;
 						b_i2 = mover.BlitI2;
 						// remember that to recover them for mover when the client can't be moved in this subcycle
@@ -163,7 +163,7 @@ namespace Jalsanix
 					// Store modified var-selectors
 					mover.BlitI1 = b_i1;
 					mover.BlitI2 = b_i2;
-					mover.BlitDi = b_di;
+					mover.b_di = b_di;
 					if (SCIHelper.Version >= SCIVersion.SCI1)
 					{
 						// Client is done with this move
