@@ -482,7 +482,7 @@ namespace Jalsanix
             set { SetImmediate("b-di", (ushort)value); }
         }
 
-        public int BlitI1
+        public int b_i1
         {
             get { return (short)GetImmediate("b-i1"); }
             set { SetImmediate("b-i1", (ushort)value); }

@@ -62,7 +62,7 @@ namespace Jalsanix
 						// The counter starts again from zero whenever a move is attempted.
 						b_moveCnt = 0;
 						b_di = mover.b_di;
-						b_i1 = mover.BlitI1;
+						b_i1 = mover.b_i1;
 						b_i2 = mover.BlitI2;
 						// remember that to recover them for mover when the client can't be moved in this subcycle
 						orig_b_di = b_di;
@@ -161,7 +161,7 @@ namespace Jalsanix
 						b_moveCnt = originalMoveCnt;
 					}
 					// Store modified var-selectors
-					mover.BlitI1 = b_i1;
+					mover.b_i1 = b_i1;
 					mover.BlitI2 = b_i2;
 					mover.b_di = b_di;
 					if (SCIHelper.Version >= SCIVersion.SCI1)
