@@ -488,7 +488,7 @@ namespace Jalsanix
             set { SetImmediate("b-i1", (ushort)value); }
         }
 
-        public int BlitI2
+        public int b_i2
         {
             get { return (short)GetImmediate("b-i2"); }
             set { SetImmediate("b-i2", (ushort)value); }

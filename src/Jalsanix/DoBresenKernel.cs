@@ -63,7 +63,7 @@ namespace Jalsanix
 						b_moveCnt = 0;
 						b_di = mover.b_di;
 						b_i1 = mover.b_i1;
-						b_i2 = mover.BlitI2;
+						b_i2 = mover.b_i2;
 						// remember that to recover them for mover when the client can't be moved in this subcycle
 						orig_b_di = b_di;
 						orig_b_i1 = b_i1;
@@ -162,7 +162,7 @@ namespace Jalsanix
 					}
 					// Store modified var-selectors
 					mover.b_i1 = b_i1;
-					mover.BlitI2 = b_i2;
+					mover.b_i2 = b_i2;
 					mover.b_di = b_di;
 					if (SCIHelper.Version >= SCIVersion.SCI1)
 					{

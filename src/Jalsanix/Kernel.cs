@@ -1990,7 +1990,7 @@ namespace Jalsanix
 		/// <summary>
 		/// Sets up the mover's line-drawing step state toward its client. vdx and vdy are the
 		/// mover's point minus the client's position. For vdx 10, vdy 5, xStep 3, yStep 2 and step
-		/// size 1, the results are DeltaX 3, DeltaY 1, b_i1 10, BlitI2 -10, b_di 0, b_incr 1
+		/// size 1, the results are DeltaX 3, DeltaY 1, b_i1 10, b_i2 -10, b_di 0, b_incr 1
 		/// and b_xAxis 1.
 		/// </summary>
 		void InitBresen(List<Reg> args)
@@ -2114,7 +2114,7 @@ namespace Jalsanix
 			mover.DeltaX = baseSize_X;
 			mover.DeltaY = numStepsAltAxis;
 			mover.b_i1 = error;
-			mover.BlitI2 = error_2;
+			mover.b_i2 = error_2;
 			mover.b_di = error_di;
 			mover.b_incr = error_Incr;
 			// 1 when x is the major axis, 0 when y is.
