@@ -479,7 +479,7 @@ namespace Jalsanix
             stackFrames[currentStackFrame].InstructionPtr.Value += offset;
         }
 
-        public void Dlap(ushort paramIndex)
+        public void DecrementParam(ushort paramIndex)
         {
             stackHeap.StaticDecrement((ushort)(stackFrames[currentStackFrame].VarParam.Value + 2 * paramIndex));
         }

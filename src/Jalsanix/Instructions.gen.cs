@@ -1008,7 +1008,7 @@ namespace Jalsanix {
         public override StepResult Do(byte opcode, ushort operand1) {
             // The context decrements the param; the new value then goes to the accumulator, as
             // in the other -a forms.
-            context.Dlap(operand1);
+            context.DecrementParam(operand1);
             context.Acc = context.StackGet(context.VarParam + 2 * operand1);
             return StepResult.Done;
         }
