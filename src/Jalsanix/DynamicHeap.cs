@@ -26,8 +26,8 @@ namespace Jalsanix
         Reg heapStart;
         const ushort endTag = 0;
 
-        public DynamicHeap(Interpreter interpreter, ushort segmentType)
-            : base(segmentType)
+        public DynamicHeap(Interpreter interpreter, ushort segmentId)
+            : base(segmentId)
         {
             this.interpreter = interpreter;
             // Allocation starts at offset 1000. No block sits at 0, so AllocateMemory can treat 0

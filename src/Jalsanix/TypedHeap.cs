@@ -19,7 +19,7 @@ namespace Jalsanix
         /// </summary>
         Dictionary<ushort, T> debugDisposedObjects;
 
-        public TypedHeap(ushort segmentType, DebugSettings debugSettings) : base(segmentType)
+        public TypedHeap(ushort segmentId, DebugSettings debugSettings) : base(segmentId)
         {
             if (debugSettings.EnabledDebug)
             {
