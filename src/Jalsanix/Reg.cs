@@ -9,14 +9,14 @@ namespace Jalsanix {
 /** SCI Register u for 16-bit segmented references */
 public struct Reg
 {
-	public static Reg Invalid = new Reg(0xFFFF, 9876);
+	public static Reg Invalid = new Reg(SegmentIds.Invalid, 9876);
 
 	/** null */
-	public static Reg Null = new Reg(2000, 0);
+	public static Reg Null = new Reg(SegmentIds.Immediate, 0);
 	/** true */
-	public static Reg True = new Reg(2000, 1);
+	public static Reg True = new Reg(SegmentIds.Immediate, 1);
 	/** false */
-	public static Reg False = new Reg(2000, 0);
+	public static Reg False = new Reg(SegmentIds.Immediate, 0);
 
 	public enum RegSegment { SegmentImmediate = SegmentIds.Immediate }
 
@@ -85,11 +85,11 @@ public struct Reg
 	/// Segment 2000 marks a plain number, not a reference. Null and False are both 2000:0 and
 	/// compare equal.
 	/// </summary>
-	public static Reg MakeImmediate(ushort value) { return new Reg(2000, value); }
+	public static Reg MakeImmediate(ushort value) { return new Reg(SegmentIds.Immediate, value); }
 
 	public ushort GetImmediate(Interpreter interpreter = null)
 	{
-		if (Segment != 2000)
+		if (Segment != SegmentIds.Immediate)
 		{
             // With an interpreter the error is only recorded and Value is still returned; without
             // one it throws.
@@ -107,7 +107,7 @@ public struct Reg
 
 	public short GetSImmediate(Interpreter interpreter = null)
 	{
-		if (Segment != 2000)
+		if (Segment != SegmentIds.Immediate)
 		{
 			if (interpreter != null)
 			{
@@ -128,7 +128,7 @@ public struct Reg
 
 	public override string ToString()
 	{
-		if (Segment == 2000)
+		if (Segment == SegmentIds.Immediate)
 			return String.Format("{0} (${0:x4})", Value);
 
 		return String.Format("{0:x4}:{1:x4}", Segment, Value);
@@ -150,7 +150,7 @@ public struct Reg
 	{
 		// Swapped so the result keeps the reference's segment whatever the operand order: 2000:5 +
 		// 0012:0010 gives 0012:0015.
-		if (one.GetSegment() == 2000 && two.GetSegment() != 2000)
+		if (one.GetSegment() == SegmentIds.Immediate && two.GetSegment() != SegmentIds.Immediate)
 		{
 			Reg temp = one;
 			one = two;
