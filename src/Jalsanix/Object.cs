@@ -27,7 +27,7 @@ namespace Jalsanix
 
 			ushort info = GetInfo();
 			// Bit 0x0001 of the info property marks a clone and bit 0x8000 marks a class.
-			info |= 0x0001; // clone bit
+			info |= ClassHelper.CloneSentinel; // clone bit
 			if (IsClass())
 			{
 				// A clone of a class is an instance whose super class is that class.
@@ -154,17 +154,17 @@ namespace Jalsanix
 
 		public bool IsClass()
 		{
-			return (GetInfo() & 0x8000) != 0;
+			return (GetInfo() & ClassHelper.ClassSentinel) != 0;
 		}
 
 		public bool IsInstance()
 		{
-			return (GetInfo() & 0x8000) == 0;
+			return (GetInfo() & ClassHelper.ClassSentinel) == 0;
 		}
 
 		public bool IsClone()
 		{
-			return (GetInfo() & 0x0001) != 0;
+			return (GetInfo() & ClassHelper.CloneSentinel) != 0;
 		}
 
 		public void SetInfo(ushort info)
