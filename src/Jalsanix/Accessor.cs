@@ -367,14 +367,14 @@ namespace Jalsanix
 
         public ushort loop
         {
-            get { return ((ushort)GetImmediate("loop")); }
-            set { SetImmediate("loop", (ushort)value); }
+            get { return GetImmediate("loop"); }
+            set { SetImmediate("loop", value); }
         }
 
         public ushort cel
         {
-            get { return ((ushort)GetImmediate("cel")); }
-            set { SetImmediate("cel", (ushort)value); }
+            get { return GetImmediate("cel"); }
+            set { SetImmediate("cel", value); }
         }
 
         public void SetSignal(SignalBits value)
@@ -403,8 +403,8 @@ namespace Jalsanix
 
         public ushort size
         {
-            get { return ((ushort)GetImmediate("size")); }
-            set { SetImmediate("size", (ushort)value); }
+            get { return GetImmediate("size"); }
+            set { SetImmediate("size", value); }
         }
 
         public Reg points
@@ -420,13 +420,13 @@ namespace Jalsanix
         {
             // Uses the same "signal" selector as the signal property, but without the SignalBits
             // typing.
-            get { return (ushort)GetImmediate("signal"); }
+            get { return GetImmediate("signal"); }
             set { SetImmediate("signal", value); }
         }
 
         public ushort illegalBits
         {
-            get { return (ushort)GetImmediate("illegalBits"); }
+            get { return GetImmediate("illegalBits"); }
             set { SetImmediate("illegalBits", value); }
         }
         #endregion
@@ -579,20 +579,20 @@ namespace Jalsanix
 
         public ushort moveSpeed
         {
-            get { return (ushort)GetImmediate("moveSpeed"); }
-            set { SetImmediate("moveSpeed", (ushort)value); }
+            get { return GetImmediate("moveSpeed"); }
+            set { SetImmediate("moveSpeed", value); }
         }
 
         public ushort number
         {
-            get { return (ushort)GetImmediate("number"); }
-            set { SetImmediate("number", (ushort)value); }
+            get { return GetImmediate("number"); }
+            set { SetImmediate("number", value); }
         }
 
         public ushort b_moveCnt
         {
-            get { return (ushort)GetImmediate("b-moveCnt"); }
-            set { SetImmediate("b-moveCnt", (ushort)value); }
+            get { return GetImmediate("b-moveCnt"); }
+            set { SetImmediate("b-moveCnt", value); }
         }
         #endregion
 
@@ -642,7 +642,7 @@ namespace Jalsanix
         public ushort message
         {
             get { return GetImmediate("message"); }
-            set { SetImmediate("message", (ushort)value); }
+            set { SetImmediate("message", value); }
         }
 
         public int nsTop
@@ -671,8 +671,8 @@ namespace Jalsanix
 
         public ushort claimed
         {
-            get { return (ushort)GetImmediate("claimed"); }
-            set { SetImmediate("claimed", (ushort)value); }
+            get { return GetImmediate("claimed"); }
+            set { SetImmediate("claimed", value); }
         }
         #endregion
 
@@ -727,14 +727,14 @@ namespace Jalsanix
 
         public ushort font
         {
-            get { return (ushort)GetImmediate("font"); }
-            set { SetImmediate("font", (ushort)value); }
+            get { return GetImmediate("font"); }
+            set { SetImmediate("font", value); }
         }
 
         public ushort mode
         {
-            get { return (ushort)GetImmediate("mode"); }
-            set { SetImmediate("mode", (ushort)value); }
+            get { return GetImmediate("mode"); }
+            set { SetImmediate("mode", value); }
         }
 
         public Reg text
