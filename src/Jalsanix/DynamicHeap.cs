@@ -120,8 +120,8 @@ namespace Jalsanix
 
                 for (ushort walk = usedBlockNode.Value.Position; walk < endPointer; walk += 2)
                 {
-                    writer.Write((ushort)memory[walk / 2].Segment);
-                    writer.Write((ushort)memory[walk / 2].Value);
+                    writer.Write(memory[walk / 2].Segment);
+                    writer.Write(memory[walk / 2].Value);
                 }
             }
             writer.Write(endTag);
