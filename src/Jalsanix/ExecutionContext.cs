@@ -35,7 +35,7 @@ namespace Jalsanix
         public ExecutionContext(Interpreter interpreter)
         {
             this.interpreter = interpreter;
-            stackHeap = (FixedHeap)interpreter.GetHeapBySegmentId((ushort)SegmentIds.Stack);
+            stackHeap = (FixedHeap)interpreter.GetHeapBySegmentId(SegmentIds.Stack);
         }
 
         public void MemCpy(Reg dest, Reg src, ushort wordCount)
@@ -462,7 +462,7 @@ namespace Jalsanix
         {
             // Reads the top stack word without moving StackPtr.
             Reg address = StackPtr - 2;
-            return interpreter.GetHeapBySegmentId((ushort)SegmentIds.Stack).ReadWord(address.Value);
+            return interpreter.GetHeapBySegmentId(SegmentIds.Stack).ReadWord(address.Value);
         }
 
         public void Push(Reg value)
