@@ -84,7 +84,7 @@ namespace Jalsanix
         {
             int index = (address - minValue) / 2;
             // The value is stored with the immediate segment, which marks it as a number.
-            memory[index].Segment = (ushort)SegmentIds.Immediate;
+            memory[index].Segment = SegmentIds.Immediate;
             memory[index].Value = value;
         }
 
