@@ -790,7 +790,7 @@ namespace Jalsanix
 			context.RestModifier = 0;
 			context.PushStackFrame(false);
 			// VarParam points at the count word, the lowest of the argument words.
-			context.VarParam = (Reg)(context.StackPtr - (totalArgumentCount * 2));
+			context.VarParam = context.StackPtr - (totalArgumentCount * 2);
 
 			// for exception stack trace purposes
 			var dbg = context.DebugInfo;
