@@ -182,8 +182,7 @@ namespace Jalsanix
             int maxLocal;
             Reg varLocal = scriptHelper.GetLocalVarAddress(script.LoadAddress, out maxLocal);
             // The local count is narrowed to ushort to match the frame's MaxLocal type.
-            var max_local_as_ushort = (ushort) maxLocal;
-            return DoCallWorker(interpreter, codeAddress, paramByteCount, varLocal, max_local_as_ushort, debugInfo);
+            return DoCallWorker(interpreter, codeAddress, paramByteCount, varLocal, (ushort)maxLocal, debugInfo);
         }
        
         protected StepResult DoCall(Reg codeAddress, ushort paramByteCount)
