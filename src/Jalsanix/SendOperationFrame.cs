@@ -106,7 +106,7 @@ namespace Jalsanix {
 					type = ParseFailType.Syntax;
 				}
 				if(type != ParseFailType.None) {
-					interpreter.GetDebugSettings().ReportFailedInput((int)context.GetGlobal((int)Kernel.CurrentRoomGlobalIndex).Value, type, line);
+					interpreter.GetDebugSettings().ReportFailedInput((int)context.GetGlobal(Kernel.CurrentRoomGlobalIndex).Value, type, line);
 				}
 			}
 		}
