@@ -559,7 +559,7 @@ namespace Jalsanix
             {
                 return
                     (classHelper.HasVarSelector(heapPtr, "rotation")) ?
-                    (short)(classHelper.GetVariable(heapPtr, "rotation").GetSImmediate()) : (short)0;
+                    classHelper.GetVariable(heapPtr, "rotation").GetSImmediate() : (short)0;
             }
         }
 
@@ -570,7 +570,7 @@ namespace Jalsanix
                 // Defaults to 100 when the class has no "scale" selector.
                 return
                     (classHelper.HasVarSelector(heapPtr, "scale")) ?
-                    (short)(classHelper.GetVariable(heapPtr, "scale").GetSImmediate()) : (short)100;
+                    classHelper.GetVariable(heapPtr, "scale").GetSImmediate() : (short)100;
             }
         }
         #endregion
