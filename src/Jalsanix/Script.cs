@@ -255,8 +255,8 @@ namespace Jalsanix
 					{
 						// Method function offsets are relocated here as well, because they are not
 						// in the relocation table.
-						ushort methodSelector = classHelper.GetMethodTableAddressPreLoad(stream, (ushort)stream.Position);
-						stream.Position = methodSelector;
+						ushort methodTable = classHelper.GetMethodTableAddressPreLoad(stream, (ushort)stream.Position);
+						stream.Position = methodTable;
 						ushort methodCount = SCIHelper.ReadWord(stream);
 						// Function selector offset table.
 						stream.Seek((methodCount * 2) + 2, SeekOrigin.Current);
