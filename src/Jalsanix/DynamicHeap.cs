@@ -26,8 +26,8 @@ namespace Jalsanix
         Reg heapStart;
         const ushort endTag = 0;
 
-        public DynamicHeap(Interpreter interpreter, ushort segmentType)
-            : base(segmentType)
+        public DynamicHeap(Interpreter interpreter, ushort segmentId)
+            : base(segmentId)
         {
             this.interpreter = interpreter;
             // Allocation starts at offset 1000. No block sits at 0, so AllocateMemory can treat 0
@@ -120,8 +120,8 @@ namespace Jalsanix
 
                 for (ushort walk = usedBlockNode.Value.Position; walk < endPointer; walk += 2)
                 {
-                    writer.Write((ushort)memory[walk / 2].Segment);
-                    writer.Write((ushort)memory[walk / 2].Value);
+                    writer.Write(memory[walk / 2].Segment);
+                    writer.Write(memory[walk / 2].Value);
                 }
             }
             writer.Write(endTag);

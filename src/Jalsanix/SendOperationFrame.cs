@@ -106,7 +106,7 @@ namespace Jalsanix {
 					type = ParseFailType.Syntax;
 				}
 				if(type != ParseFailType.None) {
-					interpreter.GetDebugSettings().ReportFailedInput((int)context.GetGlobal((int)Kernel.CurrentRoomGlobalIndex).Value, type, line);
+					interpreter.GetDebugSettings().ReportFailedInput((int)context.GetGlobal(Kernel.CurrentRoomGlobalIndex).Value, type, line);
 				}
 			}
 		}
@@ -180,7 +180,7 @@ namespace Jalsanix {
 									if(breakpoint.Active &&
 										(breakpoint.Type & BreakpointType.Provisional) != 0) {
 										if(breakpoint.ProvisionalSymbol.Selector == sendGroups[sendGroupIndex].selector) {
-											if(breakpoint.ProvisionalSymbol.ClassNmae == classHelper.GetName(objectAddressForMethods)) {
+											if(breakpoint.ProvisionalSymbol.ClassName == classHelper.GetName(objectAddressForMethods)) {
 												breakpointOnSend = true;
 												interpreter.BreakpointHit = interpreter.Breakpoints.IndexOf(breakpoint);
 											}
