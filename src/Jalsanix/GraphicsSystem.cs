@@ -11,15 +11,15 @@ namespace Jalsanix
         public Port MenuPort;
         public Rectangle menuBarRect;
         public Rectangle menuBarLine;
-        PicState2 picState;
-        PicState2 picState2;
+        PicState picState;
+        PicState picState2;
         public const ushort ColorWhite = 15;
         class PicCache
         {
             public ushort picNumber = 65535;
             public int paletteNumber;
             public byte[] colorMap;
-            public PicState2 picState2;
+            public PicState picState2;
             public DisplayBuffer buffer = new DisplayBuffer(0, 0, 0);
         }
         GameSettings settings;

@@ -4,8 +4,8 @@ using System.Diagnostics;
 namespace Jalsanix {
 	/// <summary>
 	/// An SCI0 picture resource: a stream of vector opcodes (F0-FF) with their operand bytes.
-	/// Draw replays it through the PicState2 primitives; the pen, palettes and pattern settings
-	/// live in the PicState2, so a picture drawn over another one continues from its state.
+	/// Draw replays it through the PicState primitives; the pen, palettes and pattern settings
+	/// live in the PicState, so a picture drawn over another one continues from its state.
 	/// </summary>
 	class Pic {
 		byte[] data;
@@ -32,7 +32,7 @@ namespace Jalsanix {
 			position = 0;
 		}
 
-		public void Draw(ref PicState2 state) {
+		public void Draw(ref PicState state) {
 			Stopwatch sw = Stopwatch.StartNew();
 			state.SetPicDimensions(320, 200);
 
@@ -127,7 +127,7 @@ namespace Jalsanix {
 			lastRenderPicTime = sw.ElapsedTicks;
 		}
 
-		void DrawExtended(ref PicState2 state) {
+		void DrawExtended(ref PicState state) {
 			byte subOpcode = data[position++];
 			switch (subOpcode) {
 			case 0x00: // set palette entries: pairs of (palette * 40 + entry, colour)
@@ -158,7 +158,7 @@ namespace Jalsanix {
 				int size = data[position] | (data[position + 1] << 8);
 				position += 2 + size;
 				break;
-			case 0x08: // priority bands: 14 bytes of band tops, which PicState2 has no place for
+			case 0x08: // priority bands: 14 bytes of band tops, which PicState has no place for
 				position += 14;
 				break;
 			default:
@@ -170,7 +170,7 @@ namespace Jalsanix {
 			return position < data.Length && data[position] < FirstOpcode;
 		}
 
-		void ReadTexture(ref PicState2 state) {
+		void ReadTexture(ref PicState state) {
 			if ((state.bPatternCode & 0x20) != 0) {
 				state.bPatternNR = (byte)(data[position++] >> 1);
 			}

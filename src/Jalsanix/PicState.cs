@@ -12,7 +12,7 @@ namespace Jalsanix {
     /// layered pixel target. Reset must run before any draw call, since it binds the buffers and
     /// allocates the palettes.
     /// </summary>
-    struct PicState2 {
+    struct PicState {
         uint penValue;
         uint readMask, writeMask, auxMask;
         ushort xOffset, yOffset;
