@@ -773,7 +773,7 @@ namespace Jalsanix
             // base buffers.
             if(!foundInCache)
             {
-                dpc.Pic.ResetThing();
+                dpc.Pic.Rewind();
                 dpc.Pic.Draw(ref picState2);
 
                 // A newly drawn clearing picture replaces cache entries round robin.

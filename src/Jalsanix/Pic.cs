@@ -28,7 +28,7 @@ namespace Jalsanix {
 		/// <summary>
 		/// Rewinds the opcode reader to the start of the resource.
 		/// </summary>
-		public void ResetThing() {
+		public void Rewind() {
 			position = 0;
 		}
 
