@@ -61,13 +61,13 @@ namespace Jalsanix {
             new byte[] { 0x07, 0xC0, 0x1F, 0xF0, 0x3F, 0xF8, 0x7F, 0xFC, 0x7F, 0xFC, 0xFF, 0xFE, 0xFF, 0xFE, 0xFF, 0xFE, 0xFF, 0xFE, 0xFF, 0xFE, 0x7F, 0xFC, 0x7F, 0xFC, 0x3F, 0xF8, 0x1F, 0xF0, 0x07, 0xC0 } // 8x8
         };
 
-        static byte[] junq = new byte[] {
+        static byte[] textureBits = new byte[] {
             0x20, 0x94, 0x02, 0x24, 0x90, 0x82, 0xA4, 0xA2, 0x82, 0x09, 0x0A, 0x22,
             0x12, 0x10, 0x42, 0x14, 0x91, 0x4A, 0x91, 0x11, 0x08, 0x12, 0x25, 0x10, 0x22, 0xA8, 0x14,
             0x24, 0x00, 0x50, 0x24, 0x04
         };
 
-        static byte[] junqindex = new byte[] {
+        static byte[] textureBitStart = new byte[] {
             0x00, 0x18, 0x30, 0xC4, 0xDC, 0x65, 0xEB, 0x48, 0x60, 0xBD, 0x89, 0x05, 0x0A, 0xF4, 0x7D, 0x7D,
             0x85, 0xB0, 0x8E, 0x95, 0x1F, 0x22, 0x0D, 0xDF, 0x2A, 0x78, 0xD5, 0x73, 0x1C, 0xB4, 0x40, 0xA1,
             0xB9, 0x3C, 0xCA, 0x58, 0x92, 0x34, 0xCC, 0xCE, 0xD7, 0x42, 0x90, 0x0F, 0x8B, 0x7F, 0x32, 0xED,
@@ -198,7 +198,7 @@ namespace Jalsanix {
 
         /// <summary>
         /// Stamps the current brush at (x, y) plus the clip offset. The brush is a rectangle or a
-        /// circle mask, optionally thinned by the bit pattern in junq.
+        /// circle mask, optionally thinned by the bit pattern in textureBits.
         /// </summary>
         public void DrawPattern(ushort x, ushort y) {
             uint[] pixels = pixelsM;
@@ -207,7 +207,7 @@ namespace Jalsanix {
 
             ushort i, j; // counter
 
-            bool bUsesJunq = ((bPatternCode & PATTERN_FLAG_USE_PATTERN) != 0);
+            bool bUsesTexture = ((bPatternCode & PATTERN_FLAG_USE_PATTERN) != 0);
             bool bIsRect = ((bPatternCode & PATTERN_FLAG_RECTANGLE) != 0);
 
             ushort s = bPatternSize;
@@ -224,20 +224,20 @@ namespace Jalsanix {
                 y = (ushort)(199 - s);
 
             CalcPenMask();
-            // bPatternNR selects the starting bit in junq. Values at or above the table length
+            // bPatternNR selects the starting bit in textureBits. Values at or above the table length
             // throw rather than index out of range.
-            if (bPatternNR >= junqindex.Length) {
+            if (bPatternNR >= textureBitStart.Length) {
                 throw new InvalidOperationException();
             }
 
-            byte index = junqindex[bPatternNR];
+            byte index = textureBitStart[bPatternNR];
             if (bIsRect) {
                 for (j = (ushort)(y - s); j <= (ushort)(y + s); j++) {
                     // Each row spans 2s+2 columns, one wider than it is tall, matching the circle
                     // masks' row width.
                     for (i = (ushort)(x - s); i <= (ushort)(x + s + 1); i++) {
-                        if (bUsesJunq) {
-                            if ((junq[index >> 3] >> (7 - (index & 7)) & 1) != 0) {
+                        if (bUsesTexture) {
+                            if ((textureBits[index >> 3] >> (7 - (index & 7)) & 1) != 0) {
                                 if (i < picWidth && j < picHeight) {
                                     int ind = i + j * bufferWidth;
                                     uint pix = pixels[ind];
@@ -265,8 +265,8 @@ namespace Jalsanix {
                         // The length check makes cells past the end of a short bitmap count as
                         // unset. circles has 8 entries, so bPatternSize above 7 throws.
                         if (circles[bPatternSize].Length > coor >> 3 && (circles[bPatternSize][coor >> 3] >> (7 - (coor & 7)) & 1) != 0) {
-                            if (bUsesJunq) {
-                                if ((junq[index >> 3] >> (7 - (index & 7)) & 1) != 0) {
+                            if (bUsesTexture) {
+                                if ((textureBits[index >> 3] >> (7 - (index & 7)) & 1) != 0) {
                                     if (i < picWidth && j < picHeight) {
                                         int ind = i + j * bufferWidth;
                                         uint pix = pixels[ind];
