@@ -48,7 +48,7 @@ namespace Jalsanix {
             0x08,0x91,0x2a,0x3b,0x4c,0x5d,0x6e,0x88
         };
 
-        sPOINT g_pEmpty;
+        sPOINT emptyPoint;
 
         static byte[][] circles = new[] {
             new byte[] { 0x80 }, // 1x1
@@ -177,7 +177,7 @@ namespace Jalsanix {
             for (int i = 0; i < pPalettes.Length; i++) {
                 pPalettes[i] = g_defaultPaletteInit[i % g_defaultPaletteInit.Length];
             }
-            g_pEmpty = new sPOINT {
+            emptyPoint = new sPOINT {
                 X = EMPTY,
                 Y = EMPTY
             };
@@ -347,12 +347,12 @@ namespace Jalsanix {
             pt++;
 
 
-            // An empty stack pops g_pEmpty (-1, -1), which ends the fill. Its coordinates must
+            // An empty stack pops emptyPoint (-1, -1), which ends the fill. Its coordinates must
             // stay -1 for the loop to terminate.
             while (true) {
                 sPOINT p;
                 if (pt == 0) {
-                    p = g_pEmpty;
+                    p = emptyPoint;
                 } else {
                     pt--;
                     p = buf[pt];
