@@ -42,7 +42,7 @@ namespace Jalsanix
         const ushort ppDISABLE = 0;
         const ushort ppENABLE = 1;
 
-        byte[] yetAnAdditionalBuffer;
+        byte[] colorMappedBytes;
         public byte[] LastDataWePresented;
         int lastPicCacheIndex = 0;
 
@@ -601,8 +601,8 @@ namespace Jalsanix
                 return visualBytes;
             }
 
-            if(yetAnAdditionalBuffer == null)
-                yetAnAdditionalBuffer = new byte[visualBytes.Length];
+            if(colorMappedBytes == null)
+                colorMappedBytes = new byte[visualBytes.Length];
 
             // Add the window's color map in case it was remapped but never drawn
             foreach(Port port in windows)
@@ -618,7 +618,7 @@ namespace Jalsanix
                 for(int i = 0; i < visualBytes.Length; i++)
                 {
                     if(remapBytes[i] == colorMapIndex) // remap and apply in one step
-                        yetAnAdditionalBuffer[i] = colorMap[visualBytes[i]];
+                        colorMappedBytes[i] = colorMap[visualBytes[i]];
                 }
             }
             // The maps used this frame are kept for GetPreviousColorMaps, then the list is emptied
@@ -627,7 +627,7 @@ namespace Jalsanix
             previousColorMapsToRender.AddRange(colorMapsToRender);
             colorMapsToRender.Clear();
 
-            visualBytes = yetAnAdditionalBuffer;
+            visualBytes = colorMappedBytes;
             // Enabled post-processes run in list order, each taking the previous one's output.
             foreach(PostProcess pp in postProcesses)
             {
