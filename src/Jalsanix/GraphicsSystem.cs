@@ -2005,8 +2005,8 @@ namespace Jalsanix
                                         byte vector = cel.vectorMap[iCelX + iCel * cel.Width];
                                         // Two 2-bit fields of the vector byte each give an offset
                                         // of -1, 0, 1 or 2 on their axis.
-                                        int xOffset = (int)(vector / 4) % 4 - 1;
-                                        int yOffset = (int)(vector / 1) % 4 - 1;
+                                        int xOffset = (vector / 4) % 4 - 1;
+                                        int yOffset = (vector / 1) % 4 - 1;
 
                                         int newX = x + xOffset;
                                         int newY = y + yOffset;
