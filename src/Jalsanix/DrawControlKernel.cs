@@ -27,7 +27,7 @@ namespace Jalsanix
 			classHelper = interpreter.ClassHelper;
 			doTypeWriter = false;
 			Accessor ojo = new Accessor(GetArg(0), classHelper);
-		    ControlState state = (ControlState)ojo.state;
+		    ControlState state = ojo.state;
 			switch (ojo.ControlType)
 			{
 				case ControlType.Edit:
