@@ -150,7 +150,7 @@ namespace Jalsanix {
 					eventObject.claimed = 1;
 					// The script receives the item index from GetMenuItemIndex, or null when
 					// nothing was chosen.
-					returnValue = Reg.MakeImmediate((ushort)kernel.GetMenuItemIndex(chosenItem));
+					returnValue = Reg.MakeImmediate(kernel.GetMenuItemIndex(chosenItem));
 				} else {
 					returnValue = Reg.Null;
 				}
