@@ -26,26 +26,26 @@ namespace Jalsanix
 			graphics = interpreter.Kernel.Graphics;
 			classHelper = interpreter.ClassHelper;
 			doTypeWriter = false;
-			Accessor ojo = new Accessor(GetArg(0), classHelper);
-		    ControlState state = ojo.state;
-			switch (ojo.ControlType)
+			Accessor control = new Accessor(GetArg(0), classHelper);
+		    ControlState state = control.state;
+			switch (control.ControlType)
 			{
 				case ControlType.Edit:
                     DrawFontCommand dfc;
                     dfc = new DrawFontCommand();
                     dfc.PriColor = -1;
                     dfc.State = state;
-                    dfc.Type = ojo.ControlType;
-                    dfc.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font);
-                    Rectangle r = ojo.nsRect;
+                    dfc.Type = control.ControlType;
+                    dfc.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, control.font);
+                    Rectangle r = control.nsRect;
                     dfc.x = r.x;
                     dfc.y = r.y;
                     dfc.Width = r.Width;
                     dfc.TextColor = graphics.Port.Foreground;
                     dfc.BgColor = graphics.Port.Background;
-                    dfc.String = interpreter.ReadString(ojo.text);
+                    dfc.String = interpreter.ReadString(control.text);
 
-                    short cursor = (short)ojo.cursor;
+                    short cursor = (short)control.cursor;
                     graphics.RecordDrawEdit(dfc, r, kernel.picNotValid != 0, cursor);
 					break;
 				case ControlType.Icon:
@@ -54,13 +54,13 @@ namespace Jalsanix
 					// A scale of 100 draws the icon at its natural size.
 					dvc.Scale = 100;    // don't scale.
 					dvc.ChannelMask = 0x00FF;	// all hues.
-					dvc.Number = ojo.view;
-					dvc.View = (View)interpreter.LoadResource(ResourceType.View, ojo.view);
-					dvc.Loop = ojo.loop;
-					dvc.Cel = ojo.cel;
+					dvc.Number = control.view;
+					dvc.View = (View)interpreter.LoadResource(ResourceType.View, control.view);
+					dvc.Loop = control.loop;
+					dvc.Cel = control.cel;
 					dvc.Priority = -1;
 					kernel.FixLoopCel(dvc.View, ref dvc.Loop, ref dvc.Cel);
-					Rectangle rect1 = ojo.nsRect;
+					Rectangle rect1 = control.nsRect;
 					dvc.x = rect1.x;
 					dvc.y = rect1.y;
 					// The icon is drawn and its rectangle shown at once.
@@ -70,43 +70,43 @@ namespace Jalsanix
 				case ControlType.Selector:
                     DrawSelectorCommand dsc;
                     dsc = new DrawSelectorCommand();
-                    dsc.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font);
+                    dsc.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, control.font);
                     dsc.ArrowFont = (SCIFont)interpreter.LoadResource(ResourceType.Font, 0);
-                    dsc.State = ojo.state;
-                    dsc.nsRect = ojo.nsRect;
-                    dsc.x = ojo.PosX;
-                    dsc.y = ojo.PosY;
-                    dsc.TopTextAddress = ojo.lsTopSelector;
-                    dsc.Mark = ojo.mark;
+                    dsc.State = control.state;
+                    dsc.nsRect = control.nsRect;
+                    dsc.x = control.PosX;
+                    dsc.y = control.PosY;
+                    dsc.TopTextAddress = control.lsTopSelector;
+                    dsc.Mark = control.mark;
                     graphics.RecordDrawSelector(dsc);
 					break;
 				case ControlType.Button:
-					graphics.DrawButton(interpreter.ReadString(ojo.text), ojo.nsRect, (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font), state, kernel.picNotValid != 0);
+					graphics.DrawButton(interpreter.ReadString(control.text), control.nsRect, (SCIFont)interpreter.LoadResource(ResourceType.Font, control.font), state, kernel.picNotValid != 0);
 					break;
 				case ControlType.Text:
 					DrawFontCommand dfc2;
 					dfc2 = new DrawFontCommand();
 					dfc2.PriColor = -1;
 					dfc2.State = state;
-					dfc2.Type = ojo.ControlType;
-					dfc2.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font);
-					Rectangle r22 = ojo.nsRect;
+					dfc2.Type = control.ControlType;
+					dfc2.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, control.font);
+					Rectangle r22 = control.nsRect;
 					dfc2.x = r22.x;
 					dfc2.y = r22.y;
 					dfc2.Width = r22.Width;
 					dfc2.TextColor = graphics.Port.Foreground;
 					dfc2.BgColor = graphics.Port.Background;
-					dfc2.String = interpreter.ReadString(ojo.text);
-					dfc2.Align = (TextAlignment)ojo.mode;
+					dfc2.String = interpreter.ReadString(control.text);
+					dfc2.Align = (TextAlignment)control.mode;
 
                     // SCI2
-                    if (ojo.speed_optional > 0 && dfc2.String.Length > 0)
+                    if (control.speed_optional > 0 && dfc2.String.Length > 0)
                     {
                         doTypeWriter = true;
                         dfcTypeWriter = dfc2;
                         // Milliseconds for the whole string, e.g. 20 characters at 50 gives 1000,
                         // or 1 second.
-                        int msPerChar = dfc2.String.Length * ojo.speed_optional;
+                        int msPerChar = dfc2.String.Length * control.speed_optional;
                         totalTime = msPerChar / 1000f;
                         ellapsedTime = 0;
                     }
@@ -118,8 +118,8 @@ namespace Jalsanix
 				case ControlType.Bitmap:
 					// When saved pixels exist they are restored in place; otherwise the rectangle
 					// is filled with the port background.
-					SavePixels orig = ojo.underBits == Reg.Null ? null : interpreter.GetSavePixels(ojo.underBits);
-					Rectangle r2 = ojo.nsRect;
+					SavePixels orig = control.underBits == Reg.Null ? null : interpreter.GetSavePixels(control.underBits);
+					Rectangle r2 = control.nsRect;
 					if (orig != null)
 					{
 						// Restore to backup
@@ -132,16 +132,16 @@ namespace Jalsanix
 						// Record restore
 						graphics.PaintRect(r2, (byte)graphics.Port.Background, DrawEnable.Visual);
 					}
-                    Reg textadd = ojo.text;
+                    Reg textadd = control.text;
                     if (textadd != Reg.Null)
                     {
                         string text = interpreter.ReadString(textadd);
                         DrawFontCommand dfc3;
                         dfc3 = new DrawFontCommand();
                         dfc3.PriColor = -1;
-                        dfc3.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, ojo.font);
+                        dfc3.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, control.font);
                         dfc3.Type = ControlType.Text;
-                        dfc3.TextColor = ojo.back;
+                        dfc3.TextColor = control.back;
                         dfc3.BgColor = -1;
                         dfc3.String = text;
                         dfc3.Width = r2.Width - 4;
@@ -155,10 +155,10 @@ namespace Jalsanix
                         // so the back color shows as a shadow.
                         dfc3.x -= 1;
                         dfc3.y -= 1;
-                        dfc3.TextColor = ojo.color;
+                        dfc3.TextColor = control.color;
                         graphics.RecordDrawFont(dfc3, kernel.picNotValid != 0, false, false);
                     }
-                    if ((ojo.state & ControlState.Selected) == ControlState.Selected)
+                    if ((control.state & ControlState.Selected) == ControlState.Selected)
                     {
                         graphics.FrameRect(r2, (byte)graphics.Port.Foreground, DrawEnable.Visual);
                         Rectangle r3 = r2;
