@@ -13,7 +13,7 @@ namespace Jalsanix
 
 		private DrawFontCommand dfcTypeWriter;  // synthesized SCI2.
 		private bool doTypeWriter;
-		private float ellapsedTime;
+		private float elapsedTime;
 		private float totalTime;
 		private const ushort HackBitmapTextOffset = 5;
 
@@ -108,7 +108,7 @@ namespace Jalsanix
                         // or 1 second.
                         int msPerChar = dfc2.String.Length * control.speed_optional;
                         totalTime = msPerChar / 1000f;
-                        ellapsedTime = 0;
+                        elapsedTime = 0;
                     }
                     else
                     {
@@ -178,17 +178,17 @@ namespace Jalsanix
 
             if (doTypeWriter)  // SCI2
             {
-                ellapsedTime += Time.deltaTime;
+                elapsedTime += Time.deltaTime;
                 // After totalTime the whole string is printed and the call ends; before that a
                 // proportional part is printed and the call yields.
-                if (ellapsedTime > totalTime)
+                if (elapsedTime > totalTime)
                 {
                     dfcTypeWriter.CharactersToPrint = dfcTypeWriter.String.Length;
                 }
                 else
                 {
                     // E.g. 20 characters with 0.5 of 1 second passed prints 10.
-                    dfcTypeWriter.CharactersToPrint = (int)((dfcTypeWriter.String.Length * ellapsedTime) / totalTime);
+                    dfcTypeWriter.CharactersToPrint = (int)((dfcTypeWriter.String.Length * elapsedTime) / totalTime);
                     doRes = StepResult.Yield;
                 }
                 graphics.RecordDrawFont(dfcTypeWriter, kernel.picNotValid != 0, true, false);
