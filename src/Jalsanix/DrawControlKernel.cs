@@ -106,8 +106,8 @@ namespace Jalsanix
                         dfcTypeWriter = dfc2;
                         // Milliseconds for the whole string, e.g. 20 characters at 50 gives 1000,
                         // or 1 second.
-                        int msPerChar = dfc2.String.Length * control.speed_optional;
-                        totalTime = msPerChar / 1000f;
+                        int totalMs = dfc2.String.Length * control.speed_optional;
+                        totalTime = totalMs / 1000f;
                         elapsedTime = 0;
                     }
                     else
