@@ -90,10 +90,10 @@ namespace Jalsanix
 					dfc2.State = state;
 					dfc2.Type = control.ControlType;
 					dfc2.Font = (SCIFont)interpreter.LoadResource(ResourceType.Font, control.font);
-					Rectangle r22 = control.nsRect;
-					dfc2.x = r22.x;
-					dfc2.y = r22.y;
-					dfc2.Width = r22.Width;
+					Rectangle textRect = control.nsRect;
+					dfc2.x = textRect.x;
+					dfc2.y = textRect.y;
+					dfc2.Width = textRect.Width;
 					dfc2.TextColor = graphics.Port.Foreground;
 					dfc2.BgColor = graphics.Port.Background;
 					dfc2.String = interpreter.ReadString(control.text);
