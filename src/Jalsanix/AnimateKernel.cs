@@ -9,7 +9,7 @@ namespace Jalsanix
 		private ushort oldPicInvalid;
 		private ushort doitSelector;
 		private ushort deleteSelector;
-		private SCILinkedList o;
+		private SCILinkedList castList;
 		private enum AnimateStage
 		{
 			Doits,
@@ -66,13 +66,13 @@ namespace Jalsanix
 				if (!interpreter.Selectors.GetNumber("delete", out deleteSelector))
 					throw new System.InvalidOperationException("Can't find delete selector");
 				// to permit segment moving, it is necessary to grab the object bases now, because DoIt() can cause heap re-arranging
-				o = interpreter.GetListHeap(GetArg(0)).GetKernelObject(GetArg(0), true);
+				castList = interpreter.GetListHeap(GetArg(0)).GetKernelObject(GetArg(0), true);
 				// Without a second argument the doit methods are not called and drawing starts at
 				// once.
 				bool cycle = GetParamCount() > 1 ? GetArg(1).GetImmediate(null) != 0 : false;
 				if (cycle)
 				{
-					doitNode = o.First;
+					doitNode = castList.First;
 					stage = AnimateStage.Doits;
 				}
 				else
@@ -183,21 +183,21 @@ namespace Jalsanix
 			}
 
 			if (theDoitsRes == StepResult.Done)
-				o = interpreter.GetListHeap(GetArg(0)).GetKernelObject(GetArg(0), false);
+				castList = interpreter.GetListHeap(GetArg(0)).GetKernelObject(GetArg(0), false);
 
 			return theDoitsRes;
 		}
 
-		private void FillCastList(System.Collections.Generic.List<AnimateEntry> list, SCILinkedList o)
+		private void FillCastList(System.Collections.Generic.List<AnimateEntry> list, SCILinkedList castList)
 		{
 			foreach (AnimateEntry ae in list)
 				kernel.ReturnAnimateEntry(ae);
 
 			list.Clear();
 
-			if (o != null)
+			if (castList != null)
 			{
-				for (System.Collections.Generic.LinkedListNode<NodeData> node = o.First; node != null; node = node.Next)
+				for (System.Collections.Generic.LinkedListNode<NodeData> node = castList.First; node != null; node = node.Next)
 				{
 					Accessor theO = new Accessor(node.Value.Value, interpreter.ClassHelper);
 					list.Add(kernel.BorrowAnimateEntry(theO, list.Count));
@@ -232,7 +232,7 @@ namespace Jalsanix
 			}
 
 			// Fill cast list
-			FillCastList(kernel.castListWorker, o);
+			FillCastList(kernel.castListWorker, castList);
 
 			// Sort it
 			kernel.castListWorker.Sort(CastListSort);
