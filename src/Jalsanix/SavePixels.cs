@@ -39,17 +39,17 @@ namespace Jalsanix
         }
 
         /// <summary>
-        /// Saves rect like Save, keeping only every arg4-th pixel of every arg4-th row, so the
-        /// result is arg4 times smaller each way (a save-game thumbnail); arg4 1 is a plain save.
+        /// Saves rect like Save, keeping only every step-th pixel of every step-th row, so the
+        /// result is step times smaller each way (a save-game thumbnail); step 1 is a plain save.
         /// coordFlags is the kernel's: it has already added Remap to screenFlags when it is 1.
         /// </summary>
-        public void SaveMinify(GraphicsSystem graphics, Rectangle rect, DrawEnable screenFlags, int coordFlags, int arg4)
+        public void SaveMinify(GraphicsSystem graphics, Rectangle rect, DrawEnable screenFlags, int coordFlags, int step)
         {
             graphics.Port.OffsetRect(ref rect);
             rect.Clip(SCIHelper.SCIRect);
 
-            int width = rect.Width / arg4;
-            int height = rect.Height / arg4;
+            int width = rect.Width / step;
+            int height = rect.Height / step;
             PortAdjustedRect = new Rectangle(rect.x, rect.y, width, height);
             ScreenFlags = screenFlags;
 
@@ -72,7 +72,7 @@ namespace Jalsanix
                 for (int y = 0; y < height; y++)
                 {
                     for (int x = 0; x < width; x++)
-                        Data[i++] = screen.Get(rect.x + x * arg4, rect.y + y * arg4);
+                        Data[i++] = screen.Get(rect.x + x * step, rect.y + y * step);
                 }
             }
         }
