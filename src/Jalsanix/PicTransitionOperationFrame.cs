@@ -37,11 +37,11 @@ namespace Jalsanix {
 			byte[] transitioning = graphics.RemapScreen.GetBytes();
 
 			bool done = false;
-			// Styles up to Dissolve map directly; the two shrinking-maze styles use the SCI01
+			// Styles up to Dissolve map directly; the four slide styles use the SCI01
 			// stepper.
 			if(animation <= (int)ShowStyle.Dissolve) {
 				done = graphics.StepTransition((ShowStyle)animation, active, transitioning, currentTime);
-			} else if(animation >= (int)ShowStyle.ShrinkingMazeV && animation <= (int)ShowStyle.ShrinkingMazeH) {
+			} else if(animation >= (int)ShowStyle.FirstSlide && animation <= (int)ShowStyle.LastSlide) {
 				done = graphics.StepTransitionSCI01((ShowStyle)animation, active, transitioning, currentTime);
 			} else if(animation >= (int)ShowStyle.HorizontalShutterClose && animation <= (int)ShowStyle.Noise) {
 				// SAL only: Here, we apply those transitions to a black screen to create complex open/close effects

@@ -22,7 +22,7 @@ namespace Jalsanix
         SlideDown = 43,
         Noise = 11,
         // The range PicTransitionOperationFrame sends to StepTransitionSCI01, which steps the slides.
-        ShrinkingMazeV = SlideRight,
-        ShrinkingMazeH = SlideDown,
+        FirstSlide = SlideRight,
+        LastSlide = SlideDown,
     }
 }
