@@ -19,7 +19,7 @@ namespace Jalsanix {
 			animation = graphics.nextAnimation;
 			// The pending style is used up so the next picture does not repeat it.
 			graphics.nextAnimation = -1;
-			if(animation >= 40 && animation <= 43) {
+			if(animation >= (int)ShowStyle.FirstSlide && animation <= (int)ShowStyle.LastSlide) {
 				// The game has cached the current screen for us.
 				graphics.CacheCurrentScreen();
 			}
