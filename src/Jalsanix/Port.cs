@@ -30,7 +30,7 @@ namespace Jalsanix
 
         // Black text on white, which is what the menu bar (MenuPort) is drawn with.
         public ushort Foreground { get; set; }
-        public ushort Background { get; set; } = 15;
+        public ushort Background { get; set; } = GraphicsSystem.ColorWhite;
         public PenMode PenMode { get; set; }
         public byte ColorMap { get; set; }
         public ushort FontId { get; }
