@@ -11,15 +11,15 @@ namespace Jalsanix
         public Port MenuPort;
         public Rectangle menuBarRect;
         public Rectangle menuBarLine;
-        PicState2 picState;
-        PicState2 picState2;
+        PicState picState;
+        PicState picState2;
         public const ushort ColorWhite = 15;
         class PicCache
         {
             public ushort picNumber = 65535;
             public int paletteNumber;
             public byte[] colorMap;
-            public PicState2 picState2;
+            public PicState picState2;
             public DisplayBuffer buffer = new DisplayBuffer(0, 0, 0);
         }
         GameSettings settings;
@@ -42,7 +42,7 @@ namespace Jalsanix
         const ushort ppDISABLE = 0;
         const ushort ppENABLE = 1;
 
-        byte[] yetAnAdditionalBuffer;
+        byte[] colorMappedBytes;
         public byte[] LastDataWePresented;
         int lastPicCacheIndex = 0;
 
@@ -601,8 +601,8 @@ namespace Jalsanix
                 return visualBytes;
             }
 
-            if(yetAnAdditionalBuffer == null)
-                yetAnAdditionalBuffer = new byte[visualBytes.Length];
+            if(colorMappedBytes == null)
+                colorMappedBytes = new byte[visualBytes.Length];
 
             // Add the window's color map in case it was remapped but never drawn
             foreach(Port port in windows)
@@ -618,7 +618,7 @@ namespace Jalsanix
                 for(int i = 0; i < visualBytes.Length; i++)
                 {
                     if(remapBytes[i] == colorMapIndex) // remap and apply in one step
-                        yetAnAdditionalBuffer[i] = colorMap[visualBytes[i]];
+                        colorMappedBytes[i] = colorMap[visualBytes[i]];
                 }
             }
             // The maps used this frame are kept for GetPreviousColorMaps, then the list is emptied
@@ -627,7 +627,7 @@ namespace Jalsanix
             previousColorMapsToRender.AddRange(colorMapsToRender);
             colorMapsToRender.Clear();
 
-            visualBytes = yetAnAdditionalBuffer;
+            visualBytes = colorMappedBytes;
             // Enabled post-processes run in list order, each taking the previous one's output.
             foreach(PostProcess pp in postProcesses)
             {
@@ -773,7 +773,7 @@ namespace Jalsanix
             // base buffers.
             if(!foundInCache)
             {
-                dpc.Pic.ResetThing();
+                dpc.Pic.Rewind();
                 dpc.Pic.Draw(ref picState2);
 
                 // A newly drawn clearing picture replaces cache entries round robin.
@@ -2005,8 +2005,8 @@ namespace Jalsanix
                                         byte vector = cel.vectorMap[iCelX + iCel * cel.Width];
                                         // Two 2-bit fields of the vector byte each give an offset
                                         // of -1, 0, 1 or 2 on their axis.
-                                        int xOffset = (int)(vector / 4) % 4 - 1;
-                                        int yOffset = (int)(vector / 1) % 4 - 1;
+                                        int xOffset = (vector / 4) % 4 - 1;
+                                        int yOffset = (vector / 1) % 4 - 1;
 
                                         int newX = x + xOffset;
                                         int newY = y + yOffset;
