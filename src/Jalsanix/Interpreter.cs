@@ -607,13 +607,13 @@ namespace Jalsanix {
 
 			ResetMemory();
 
-			heaps[2002] = new TypedHeap<Object>(2002, debugSettings);
-			heaps[2004] = new TypedHeap<LinkedListNode<NodeData>>(2004, debugSettings);
-			heaps[2005] = new TypedHeap<SCILinkedList>(2005, debugSettings);
-			heaps[2001] = new FixedHeap(2001, 31768, pointerBase);
-			heaps[2003] = new FixedHeap(2003, 150, pointerBase);
+			heaps[SegmentIds.Clones] = new TypedHeap<Object>(SegmentIds.Clones, debugSettings);
+			heaps[SegmentIds.Nodes] = new TypedHeap<LinkedListNode<NodeData>>(SegmentIds.Nodes, debugSettings);
+			heaps[SegmentIds.Lists] = new TypedHeap<SCILinkedList>(SegmentIds.Lists, debugSettings);
+			heaps[SegmentIds.Stack] = new FixedHeap(SegmentIds.Stack, 31768, pointerBase);
+			heaps[SegmentIds.SaveDir] = new FixedHeap(SegmentIds.SaveDir, 150, pointerBase);
 
-			heaps[2006] = new DynamicHeap(this, 2006);
+			heaps[SegmentIds.Memory] = new DynamicHeap(this, SegmentIds.Memory);
 
 			context = new ExecutionContext(this);
 			classHelper = new ClassHelper(this, context);
@@ -630,18 +630,18 @@ namespace Jalsanix {
 		}
 
 		public Reg GetSaveDirectoryHeapOffset() {
-			return ((FixedHeap)heaps[2003]).BasePointer;
+			return ((FixedHeap)heaps[SegmentIds.SaveDir]).BasePointer;
 		}
 
 		public Reg StackBase {
 			get {
-				return ((FixedHeap)heaps[2001]).BasePointer;
+				return ((FixedHeap)heaps[SegmentIds.Stack]).BasePointer;
 			}
 		}
 
 		public Reg StackTop {
 			get {
-				return ((FixedHeap)heaps[2001]).MaxPointer;
+				return ((FixedHeap)heaps[SegmentIds.Stack]).MaxPointer;
 			}
 		}
 
@@ -652,37 +652,37 @@ namespace Jalsanix {
 		}
 
 		public TypedHeap<Object> GetCloneHeap() {
-			return heaps[2002] as TypedHeap<Object>;
+			return heaps[SegmentIds.Clones] as TypedHeap<Object>;
 		}
 
 		public DynamicHeap GetMemoryHeap() {
-			return heaps[2006] as DynamicHeap;
+			return heaps[SegmentIds.Memory] as DynamicHeap;
 		}
 
 		public TypedHeap<LinkedListNode<NodeData>> GetNodeHeap() {
-			return heaps[2004] as TypedHeap<LinkedListNode<NodeData>>;
+			return heaps[SegmentIds.Nodes] as TypedHeap<LinkedListNode<NodeData>>;
 		}
 
 		public TypedHeap<LinkedListNode<NodeData>> GetNodeHeap(Reg node) {
 			// A handle from the wrong segment sets FatalError and returns null instead of
 			// throwing.
-			if (node.GetSegment() != 2004) {
+			if (node.GetSegment() != SegmentIds.Nodes) {
 				FatalError = "Invalid node handle: " + node;
 				return null;
 			}
-			return heaps[2004] as TypedHeap<LinkedListNode<NodeData>>;
+			return heaps[SegmentIds.Nodes] as TypedHeap<LinkedListNode<NodeData>>;
 		}
 
 		public TypedHeap<SCILinkedList> GetListHeap() {
-			return heaps[2005] as TypedHeap<SCILinkedList>;
+			return heaps[SegmentIds.Lists] as TypedHeap<SCILinkedList>;
 		}
 
 		public TypedHeap<SCILinkedList> GetListHeap(Reg list) {
-			if (list.GetSegment() != 2005) {
+			if (list.GetSegment() != SegmentIds.Lists) {
 				FatalError = "Invalid list handle: " + list;
 				return null;
 			}
-			return heaps[2005] as TypedHeap<SCILinkedList>;
+			return heaps[SegmentIds.Lists] as TypedHeap<SCILinkedList>;
 		}
 
 		internal ClassHelper ClassHelper {
@@ -1658,7 +1658,7 @@ namespace Jalsanix {
 		/// their locals at script number + pointerBase (1000..1999), and the kernel heaps at fixed
 		/// ids 2001..2006, so the array needs 2007 slots.
 		/// </summary>
-		HeapBase[] heaps = new HeapBase[2007];
+		HeapBase[] heaps = new HeapBase[SegmentIds.SegmentMax];
 		List<Script> unloadScriptWorker = new List<Script>();
 
 		internal List<ObjectHolder> GetAllObjects() {
@@ -1671,7 +1671,7 @@ namespace Jalsanix {
 					}
 				}
 			}
-			TypedHeap<Object> cloneHeap = (TypedHeap<Object>)heaps[2002];
+			TypedHeap<Object> cloneHeap = (TypedHeap<Object>)heaps[SegmentIds.Clones];
 			foreach (var i in cloneHeap.EnumerateObjects()) {
 				ret.Add(new ObjectHolder(i.Key, i.Value));
 			}
@@ -1747,23 +1747,23 @@ namespace Jalsanix {
 				if (targetObject.IsClone()) {
 					ret += "*";
 				}
-			} else if (address.Segment == 2005) {
+			} else if (address.Segment == SegmentIds.Lists) {
 				SCILinkedList list = GetListHeap().GetKernelObject(address, false);
 				if (list != null) {
 					ret += string.Format("List ({0} items)", list.Count);
 				} else {
 					ret += "List (invalid)";
 				}
-			} else if (address.Segment == 2004) {
+			} else if (address.Segment == SegmentIds.Nodes) {
 				LinkedListNode<NodeData> node = GetNodeHeap().GetKernelObject(address, false);
 				if (node != null) {
 					ret += string.Format("Node ({0}:{1} -> {2})", node.Value.Key, node.Value.Value, node.Next != null ? node.Next.Value.Handle.ToString() : "null");
 				} else {
 					ret += "Node (invalid)";
 				}
-			} else if (address.Segment == 2001) {
+			} else if (address.Segment == SegmentIds.Stack) {
 				ret += "@stack";
-			} else if (address.Segment == 2003) {
+			} else if (address.Segment == SegmentIds.SaveDir) {
 				ret += "@savedir";
 			} else if (address.Segment >= 1000 && address.Segment < 2000) {
 				ret += string.Format("@local {0}", address.Value - 1000);

@@ -2834,7 +2834,7 @@ namespace Jalsanix
 			{
 				graphics.Port = graphics.MainPort;
 			}
-			else if (args[0].Segment == 2000 && args[0].GetSImmediate() == -1)
+			else if (args[0].Segment == SegmentIds.Immediate && args[0].GetSImmediate() == -1)
 			{
 				graphics.Port = graphics.MenuPort;
 			}
