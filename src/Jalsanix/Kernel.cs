@@ -3964,17 +3964,17 @@ namespace Jalsanix
 			switch (args[0].GetImmediate())
 			{
 				// AlocateCritialHunk
-				case 1:
+				case memALLOC_CRIT:
 					result = new Reg(memoryHeap.SegmentId, memoryHeap.AllocateMemory(args[1].GetImmediate()));
 					break;
 
 				// DeallocateHunk
-				case 3:
+				case memFREE:
 					memoryHeap.FreeMemory(args[1].Value, true);
 					break;
 
 				// PeekClam
-				case 5:
+				case memPEEK:
 
 					HeapBase heap = interpreter.GetHeapBySegmentId(args[1].Segment);
 					if (heap != null)
@@ -3988,7 +3988,7 @@ namespace Jalsanix
 					break;
 
 				// PokeClam
-				case 6:
+				case memPOKE:
 					HeapBase heapToWriteOn = interpreter.GetHeapBySegmentId(args[1].Segment);
 					if (heapToWriteOn != null)
 					{
