@@ -150,28 +150,28 @@ namespace Jalsanix {
 		}
 		private List<KeyMapping> keyMapping = new List<KeyMapping>();
 		private KeyMapping[] keyMappingBase = new KeyMapping[] {
-			new KeyMapping(KeyCode.RightArrow, 0x4d00),
-			new KeyMapping(KeyCode.LeftArrow, 0x4b00),
-			new KeyMapping(KeyCode.PageDown, 0x5100),
-			new KeyMapping(KeyCode.PageUp, 0x4900),
-			new KeyMapping(KeyCode.UpArrow, 0x4800),
-			new KeyMapping(KeyCode.DownArrow, 0x5000),
-			new KeyMapping(KeyCode.Delete, 0x5300),
-			new KeyMapping(KeyCode.Insert, 0x5200),
-			new KeyMapping(KeyCode.Return, 0x0d),
-			new KeyMapping(KeyCode.Tab, 0x09),
-			new KeyMapping(KeyCode.Escape, 0x1b),
+			new KeyMapping(KeyCode.RightArrow, SCIHelper.KeyRight),
+			new KeyMapping(KeyCode.LeftArrow, SCIHelper.KeyLeft),
+			new KeyMapping(KeyCode.PageDown, SCIHelper.KeyPageDown),
+			new KeyMapping(KeyCode.PageUp, SCIHelper.KeyPageUp),
+			new KeyMapping(KeyCode.UpArrow, SCIHelper.KeyUp),
+			new KeyMapping(KeyCode.DownArrow, SCIHelper.KeyDown),
+			new KeyMapping(KeyCode.Delete, SCIHelper.KeyDelete),
+			new KeyMapping(KeyCode.Insert, SCIHelper.KeyInsert),
+			new KeyMapping(KeyCode.Return, SCIHelper.KeyReturn),
+			new KeyMapping(KeyCode.Tab, SCIHelper.KeyTab),
+			new KeyMapping(KeyCode.Escape, SCIHelper.KeyEscape),
 
-			new KeyMapping(KeyCode.Keypad0, 0x5200),
-			new KeyMapping(KeyCode.Keypad1, 0x4f00),
-			new KeyMapping(KeyCode.Keypad2, 0x5000),
-			new KeyMapping(KeyCode.Keypad3, 0x5100),
-			new KeyMapping(KeyCode.Keypad4, 0x4b00),
-			new KeyMapping(KeyCode.Keypad5, 0x4c00),
-			new KeyMapping(KeyCode.Keypad6, 0x4d00),
-			new KeyMapping(KeyCode.Keypad7, 0x4700),
-			new KeyMapping(KeyCode.Keypad8, 0x4800),
-			new KeyMapping(KeyCode.Keypad9, 0x4900),
+			new KeyMapping(KeyCode.Keypad0, SCIHelper.KeyNumPad0),
+			new KeyMapping(KeyCode.Keypad1, SCIHelper.KeyNumPad1),
+			new KeyMapping(KeyCode.Keypad2, SCIHelper.KeyNumPad2),
+			new KeyMapping(KeyCode.Keypad3, SCIHelper.KeyNumPad3),
+			new KeyMapping(KeyCode.Keypad4, SCIHelper.KeyNumPad4),
+			new KeyMapping(KeyCode.Keypad5, SCIHelper.KeyNumPad5),
+			new KeyMapping(KeyCode.Keypad6, SCIHelper.KeyNumPad6),
+			new KeyMapping(KeyCode.Keypad7, SCIHelper.KeyNumPad7),
+			new KeyMapping(KeyCode.Keypad8, SCIHelper.KeyNumPad8),
+			new KeyMapping(KeyCode.Keypad9, SCIHelper.KeyNumPad9),
 		};
 
 		void Awake() {
@@ -305,13 +305,13 @@ namespace Jalsanix {
 			if (Input.GetButtonDown("Cancel")) {
 				Event escape = new Event();
 				escape.Type = EventType.Keyboard;
-				escape.Message = 0x1b;
+				escape.Message = SCIHelper.KeyEscape;
 				kernel.AddEvent(escape);
 			}
 			if (Input.GetButtonDown("Submit")) {
 				Event submit = new Event();
 				submit.Type = EventType.Keyboard;
-				submit.Message = 0x0d;
+				submit.Message = SCIHelper.KeyReturn;
 				kernel.AddEvent(submit);
 			}
 
@@ -319,14 +319,14 @@ namespace Jalsanix {
 				Debug.Log("next");
 				Event tab = new Event();
 				tab.Type = EventType.Keyboard;
-				tab.Message = 0x09;
+				tab.Message = SCIHelper.KeyTab;
 				kernel.AddEvent(tab);
 			}
 			if (Input.GetButtonDown("Previous")) {
 				Debug.Log("prev");
 				Event tab = new Event();
 				tab.Type = EventType.Keyboard;
-				tab.Message = 0x09;
+				tab.Message = SCIHelper.KeyTab;
 				tab.Modifiers = EventModifiers.Shift;
 				kernel.AddEvent(tab);
 			}
@@ -414,9 +414,9 @@ namespace Jalsanix {
 						keyEvent.Type = EventType.Keyboard;
 						keyEvent.Message = k.jalsanixCode;
 						// Shift+Tab is sent as 0x0f00 instead of Tab.
-						if (keyEvent.Message == 0x09) {
+						if (keyEvent.Message == SCIHelper.KeyTab) {
 							if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) {
-								keyEvent.Message = 0x0f00;
+								keyEvent.Message = SCIHelper.KeyShiftTab;
 							}
 						}
 						Kernel.AddEvent(keyEvent);
@@ -433,8 +433,8 @@ namespace Jalsanix {
 						// Escape already come from keyMapping.
 						if (!char.IsControl(inputChar)) {
 							code = (ushort)inputChar;
-						} else if (inputChar == 8) {
-							code = 8;
+						} else if (inputChar == SCIHelper.KeyBackspace) {
+							code = SCIHelper.KeyBackspace;
 						}
 						if (code != 0) {
 							Event keyEvent = new Event();

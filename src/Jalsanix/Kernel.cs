@@ -101,15 +101,15 @@ namespace Jalsanix
 		/// </summary>
 		Dictionary<UInt16, UInt16> keyToDirection = new Dictionary<UInt16, UInt16>()
 		{
-			{ 0x4700, 8 },
-			{ 0x4800, 1 },
-			{ 0x4900, 2 },
-			{ 0x4b00, 7 },
-			{ 0x4c00, 0 },
-			{ 0x4d00, 3 },
-			{ 0x4f00, 6 },
-			{ 0x5000, 5 },
-			{ 0x5100, 4 },
+			{ SCIHelper.KeyHome, 8 },
+			{ SCIHelper.KeyUp, 1 },
+			{ SCIHelper.KeyPageUp, 2 },
+			{ SCIHelper.KeyLeft, 7 },
+			{ SCIHelper.KeyCenter, 0 },
+			{ SCIHelper.KeyRight, 3 },
+			{ SCIHelper.KeyEnd, 6 },
+			{ SCIHelper.KeyDown, 5 },
+			{ SCIHelper.KeyPageDown, 4 },
 		};
 
 		static int[] AltKeys = new int[] { 30, 48, 46, 32, 18, 33, 34, 35, 23, 36, 37, 38, 50, 49, 24, 25, 16, 19, 31, 20, 22, 47, 17, 45, 21, 44 };
