@@ -3512,7 +3512,7 @@ namespace Jalsanix
 					if (fileSystem.DoesFileExist(fileNameSave))
 					{
 						string fileNameDescription = _GetSaveDescriptionName(i);
-						ushort handle = fileSystem.FOpen(fileNameDescription, 1);
+						ushort handle = fileSystem.FOpen(fileNameDescription, SCIHelper.FileOpenFail);
 						if (handle != 0)
 						{
 							string line;
@@ -3540,7 +3540,7 @@ namespace Jalsanix
 						// allocated from the .img file.
 						interpreter.FreeSavePixels(saveGameImages[i]);
 						string fileNameImage = _GetSaveImageName(i);
-						ushort handleImage = fileSystem.FOpen(fileNameImage, 1);
+						ushort handleImage = fileSystem.FOpen(fileNameImage, SCIHelper.FileOpenFail);
 						if (handleImage != 0)
 						{
 							try
@@ -3670,13 +3670,13 @@ namespace Jalsanix
 			string descriptionStack = interpreter.ReadString(args[2]);
 
 			string saveGameName = _GetSaveGameName(saveSlot);
-			UInt16 fileHandle = fileSystem.FOpen(saveGameName, 2, true);
+			UInt16 fileHandle = fileSystem.FOpen(saveGameName, SCIHelper.FileCreate, true);
 			if (fileHandle != 0)
 			{
 				if (interpreter.SaveGame(fileSystem.GetStream(fileHandle)))
 				{
 					string fileNameDescription = _GetSaveDescriptionName(saveSlot);
-					ushort handle = fileSystem.FOpen(fileNameDescription, 2);
+					ushort handle = fileSystem.FOpen(fileNameDescription, SCIHelper.FileCreate);
 					if (handle != 0)
 					{
 						fileSystem.FPuts(handle, descriptionStack);
@@ -3687,7 +3687,7 @@ namespace Jalsanix
 					if (saveGameImage != null)
 					{
 						string fileNameImage = _GetSaveImageName(saveSlot);
-						ushort handleImage = fileSystem.FOpen(fileNameImage, 2);
+						ushort handleImage = fileSystem.FOpen(fileNameImage, SCIHelper.FileCreate);
 						if (handleImage != 0)
 						{
 							SaveImageToFile(saveGameImage, handleImage);
@@ -3698,7 +3698,7 @@ namespace Jalsanix
 					if (saveStream != null)
 					{
 						string quickSaveName = _GetQuickSaveNameFromSlot(saveSlot);
-						UInt16 quickSaveHandle = fileSystem.FOpen(quickSaveName, 2, true);
+						UInt16 quickSaveHandle = fileSystem.FOpen(quickSaveName, SCIHelper.FileCreate, true);
 						if (quickSaveHandle != 0)
 						{
 							CopyStream(saveStream, fileSystem.GetStream(quickSaveHandle));
@@ -3728,7 +3728,7 @@ namespace Jalsanix
 			string saveGameName = string.Format("{0:d3}.save", saveSlot);
 			UInt16 fileHandle = 0;
 
-			fileHandle = fileSystem.FOpen(saveGameName, 1, true);
+			fileHandle = fileSystem.FOpen(saveGameName, SCIHelper.FileOpenFail, true);
 			if (fileHandle != 0)
 			{
 				result = interpreter.CheckSaveGame(fileSystem.GetStream(fileHandle));
@@ -3902,7 +3902,7 @@ namespace Jalsanix
 		{
 			string tableName = interpreter.ReadString(args[0]);
 
-			UInt16 handle = fileSystem.FOpen(tableName, 2, true);
+			UInt16 handle = fileSystem.FOpen(tableName, SCIHelper.FileCreate, true);
 			
 			if (handle != 0)
 			{
@@ -3916,7 +3916,7 @@ namespace Jalsanix
 		{
 			Reg result = Reg.Null;
 			string tableName = interpreter.ReadString(args[0]);
-			UInt16 handle = fileSystem.FOpen(tableName, 1, true);
+			UInt16 handle = fileSystem.FOpen(tableName, SCIHelper.FileOpenFail, true);
 			if (handle != 0)
 			{
 				loadStream.SetLength(0);
