@@ -226,17 +226,17 @@ namespace Jalsanix {
 				foreach (var e in cast) {
 					castDrawOrder.Add(e.accessor.HeapPtr);
 				}
-				Dictionary<Reg, AnimateEntry> hmm = new Dictionary<Reg, AnimateEntry>();
+				Dictionary<Reg, AnimateEntry> castByHeapPtr = new Dictionary<Reg, AnimateEntry>();
 				foreach (var e in cast) {
-					hmm[e.accessor.HeapPtr] = e;
+					castByHeapPtr[e.accessor.HeapPtr] = e;
 				}
 				List<Reg> toRemove = new List<Reg>();
 				foreach (var e in _debugCast) {
-					if (!hmm.ContainsKey(e.Key)) {
+					if (!castByHeapPtr.ContainsKey(e.Key)) {
 						toRemove.Add(e.Key);
 					}
 				}
-				foreach (var e in hmm) {
+				foreach (var e in castByHeapPtr) {
 					GameObject entry;
 					if (!_debugCast.TryGetValue(e.Key, out entry)) {
 						entry = GameObject.Instantiate(DebugCastPrefab);
@@ -1679,14 +1679,14 @@ namespace Jalsanix {
 		}
 
 		public bool SaveGame(Stream stream) {
-			int kolove = 0;
+			int savePixelsLeft = 0;
 			for (int i = 0; i < kernelObject.Length; i++) {
 				if (kernelObject[i] != null) {
-					kolove++;
+					savePixelsLeft++;
 				}
 			}
-			if (kolove > 0) {
-				Debug.Log("Warning, savePixels left: " + kolove);
+			if (savePixelsLeft > 0) {
+				Debug.Log("Warning, savePixels left: " + savePixelsLeft);
 			}
 
 			BinaryWriter writer = new BinaryWriter(stream);
