@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace Jalsanix {
 	public class Interpreter : MonoBehaviour {
-		public const uint InterpreterVerision = 0;
+		public const uint InterpreterVersion = 0;
 
 		public Transform PlaneShakeTransform;
 		public AnimationCurve ShakeDieOff;
@@ -1693,7 +1693,7 @@ namespace Jalsanix {
 
 			// The header is two uints: the version, then the resource hash. CheckSaveGame reads
 			// them in the same order.
-			writer.Write((uint)InterpreterVerision);
+			writer.Write((uint)InterpreterVersion);
 			writer.Write(loader.ResourceFileHash);
 
 			try {
@@ -1801,7 +1801,7 @@ namespace Jalsanix {
 
 			// A save loads only into the same interpreter format and the same resource files.
 			// Either mismatch rejects it before anything is deserialized.
-			if (version != InterpreterVerision || loader.ResourceFileHash != resourceFileHash) {
+			if (version != InterpreterVersion || loader.ResourceFileHash != resourceFileHash) {
 				return false;
 			}
 			
