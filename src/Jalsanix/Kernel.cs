@@ -1531,16 +1531,16 @@ namespace Jalsanix
 			// Synonyms are rebuilt from scratch. Only scripts in the list that are currently
 			// loaded add any.
 			interpreter.Vocabulary.ClearSynonyms();
-			Reg visoList = args[0];
-			Accessor listAccessor = new Accessor(visoList, classHelper);
+			Reg scriptList = args[0];
+			Accessor listAccessor = new Accessor(scriptList, classHelper);
 			Reg elements = listAccessor.elements;
 			if (elements != Reg.Null)
 			{
 				SCILinkedList list = interpreter.GetListHeap(elements).GetKernelObject(elements, true);
 				for (LinkedListNode<NodeData> node = list.First ; node != null;  node = node.Next)
 				{
-					Accessor viso = new Accessor(node.Value.Value, classHelper);
-					UInt16 scriptNumber = viso.number;
+					Accessor scriptObject = new Accessor(node.Value.Value, classHelper);
+					UInt16 scriptNumber = scriptObject.number;
 					Script script = interpreter.GetLoadedScript(scriptNumber);
 
 					if (script == null)
@@ -1784,15 +1784,15 @@ namespace Jalsanix
 
 		Rectangle ClipToPriorityBand(Rectangle rect, Accessor viewObj)
 		{
-			int traveller = viewObj.priority;
+			int priority = viewObj.priority;
 
 			// A priority of -1 means the priority comes from the y position.
-			if (traveller == -1)
+			if (priority == -1)
 			{
-				traveller = graphics.PriorityFromYCoord(viewObj.PosY);	
+				priority = graphics.PriorityFromYCoord(viewObj.PosY);	
 			}
 			
-			int startPos = graphics.KernelPriorityToCoordinate(traveller) - 1;
+			int startPos = graphics.KernelPriorityToCoordinate(priority) - 1;
 
 			startPos = Mathf.Clamp(startPos, rect.Top, rect.Bottom - 1);
 			return new Rectangle(rect.x, startPos, rect.Width, rect.Bottom - startPos);
@@ -2016,7 +2016,7 @@ namespace Jalsanix
 			int error_2 = 0;
 			int error_di = 0;
 			int error_Incr = 0;
-			int screenWidth = 0;
+			int xAxis = 0;
 			// Only the x-major case can loop. It shrinks the x step by one until the matching y
 			// step fits within yStep times the step size. The y-major case always breaks after one
 			// pass.
@@ -2028,7 +2028,7 @@ namespace Jalsanix
 
 				if (Math.Abs(vdx) >= Math.Abs(vdy))
 				{
-					screenWidth = 1;
+					xAxis = 1;
 					if (vdx < 0)
 					{
 						baseSize_X = -baseSize_X;
@@ -2059,7 +2059,7 @@ namespace Jalsanix
 				}
 				else
 				{
-					screenWidth = 0;
+					xAxis = 0;
 					if (vdy < 0)
 					{
 						numStepsAltAxis = -numStepsAltAxis;
@@ -2118,7 +2118,7 @@ namespace Jalsanix
 			mover.BlitDi = error_di;
 			mover.b_incr = error_Incr;
 			// 1 when x is the major axis, 0 when y is.
-			mover.b_xAxis = (UInt16)screenWidth;
+			mover.b_xAxis = (UInt16)xAxis;
 		}
 
 		#endregion
@@ -2808,14 +2808,14 @@ namespace Jalsanix
 		{
 			int numShakes = args.Count > 0 ? args[0].GetImmediate() : 1;
 			UInt32 direction = args.Count > 1 ? args[1].GetImmediate() : 1u;
-			UInt32 ticks = args.Count > 2 ? args[2].GetImmediate() : DefaultShakeFrequency;
+			UInt32 frequency = args.Count > 2 ? args[2].GetImmediate() : DefaultShakeFrequency;
 			// Magnitude is relative to the default, so 20 asks for twice the default shake.
 			float magnitude = args.Count > 3 ? (UInt32) args[3].GetImmediate() : MaxDefaultMagnitude;
 
-			float nextMillis = interpreter.ShakeScreen(numShakes, direction, ticks, magnitude / MaxDefaultMagnitude);
+			float totalSeconds = interpreter.ShakeScreen(numShakes, direction, frequency, magnitude / MaxDefaultMagnitude);
 
 			// Return the number of ticks remaining in the shake.
-			return Reg.MakeImmediate((UInt16) (60 * nextMillis));
+			return Reg.MakeImmediate((UInt16) (60 * totalSeconds));
 		}
 
 		Reg GetPort(List<Reg> args)
@@ -4589,13 +4589,13 @@ namespace Jalsanix
 					break;
 
 				case dacmExplicit:
-					Reg mapCheck = args[1];
+					Reg mapAddress = args[1];
 					for (int i = 0; i < 256; i++)
 					{
 						// Takes 256 words from the script array, one per colour, keeping only the
 						// low byte of each.
-						UInt16 retailValue = context.Get(mapCheck + i * 2).GetImmediate();
-						map[i] = (byte)retailValue;
+						UInt16 mapValue = context.Get(mapAddress + i * 2).GetImmediate();
+						map[i] = (byte)mapValue;
 					}
 					break;
 
