@@ -50,14 +50,14 @@ class Compression {
 
 		i = 24 - ((int) tmp & 7) - numbits;
 		retVal >>= i;
-		retVal &= (uint)(uint.MaxValue >> (32 - numbits));
+		retVal &= uint.MaxValue >> (32 - numbits);
 
 		tmp += (uint)numbits;
 		return retVal;
 	}
 
 	private static void decryptinit3()	{
-		lastbits = (ushort)(bitstring = 0);		// initialise to 0
+		lastbits = bitstring = 0;		// initialise to 0
 		stakptr = 0; lastchar = 0;
 		numbits = 9;
 		tmp = 0;
@@ -292,7 +292,7 @@ class Compression {
 						return -1;
 
 					if (bytectr < complength)
-						bit |= (ushort)((src[(int)bytectr]) >> (int)(8 - bitctr));
+						bit |= (ushort)((src[(int)bytectr]) >> (8 - bitctr));
 
 					bit &= 0xff;
 
