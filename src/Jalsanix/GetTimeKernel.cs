@@ -36,7 +36,7 @@ namespace Jalsanix {
 				return StepResult.Yield;
 			}
 			// Ticks are truncated to 16 bits, so the value wraps every 65536 ticks.
-			returnValue = Reg.MakeImmediate((ushort)interpreter.Ticks);
+			returnValue = Reg.MakeImmediate(interpreter.Ticks);
 			return StepResult.Done;
 		}
 	}
