@@ -298,7 +298,7 @@ namespace Jalsanix {
 			// the centre (0).
 			if (lastDirection != e.Message) {
 				e.Type = EventType.Movement;
-				lastDirection = (ushort)e.Message;
+				lastDirection = e.Message;
 				Kernel.AddEvent(e);
 			}
 
@@ -1127,7 +1127,7 @@ namespace Jalsanix {
 		internal Script GetScriptThatHasObjectAddress(Reg address) {
 			ushort scriptSegment = address.GetSegment();
 			Script script;
-			if (loadedScripts.TryGetValue((ushort)scriptSegment, out script)) {
+			if (loadedScripts.TryGetValue(scriptSegment, out script)) {
 				return script;
 			}
 			return null;
@@ -1693,7 +1693,7 @@ namespace Jalsanix {
 
 			// The header is two uints: the version, then the resource hash. CheckSaveGame reads
 			// them in the same order.
-			writer.Write((uint)InterpreterVersion);
+			writer.Write(InterpreterVersion);
 			writer.Write(loader.ResourceFileHash);
 
 			try {
