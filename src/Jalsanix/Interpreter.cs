@@ -1373,8 +1373,7 @@ namespace Jalsanix {
 					resources[number] = view;
 					ret = view;
 				} else if (type == ResourceType.Font) {
-					byte[] buffer = data.DecompressedData;
-					SCIFont font = new SCIFont(buffer);
+					SCIFont font = new SCIFont(data.DecompressedData);
 					resources[number] = font;
 					ret = font;
 				} else if (type == ResourceType.Text) {

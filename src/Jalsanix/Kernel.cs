@@ -885,8 +885,7 @@ namespace Jalsanix
 
 			Reg result = Reg.Null;
 
-			int actualExport = exportNumber;
-			Reg export = script.GetExport(actualExport, false);
+			Reg export = script.GetExport(exportNumber, false);
 			if (export != Reg.Null)
 			{
 				Reg potentialResult = export - 8;

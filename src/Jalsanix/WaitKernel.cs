@@ -9,8 +9,7 @@ namespace Jalsanix {
 		protected override void _Initialize() {
 			Reg framesReg = GetArg(0);
 			returnValue = framesReg;
-			int frames = framesReg.GetImmediate();
-			framesToWait = frames;
+			framesToWait = framesReg.GetImmediate();
 			shouldYield = true;
 		}
 
