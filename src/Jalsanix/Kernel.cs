@@ -2642,31 +2642,31 @@ namespace Jalsanix
 			}
 
 			int upTravelX = hUp * vDOwn_Var + vDOwn_Const;
-			int downTravelX = 0;
+			int xStep = 0;
 			if (upTravelX != 0 && vDOwn_Var != 0)
 			{
-				downTravelX = (int)(float)(vDOwn_Var * Math.Sqrt(hDOwn / (2.0 * upTravelX)));
+				xStep = (int)(float)(vDOwn_Var * Math.Sqrt(hDOwn / (2.0 * upTravelX)));
 			}
 
 			if (isNegative)
 			{
-				downTravelX = -downTravelX;
+				xStep = -xStep;
 			}
 
-			int distance;
-			if (vDOwn_Const < 0 && downTravelX == 0)
+			int yStep;
+			if (vDOwn_Const < 0 && xStep == 0)
 			{
-				distance = (int)Math.Sqrt(hDOwn * Math.Abs(2.0 * vDOwn_Const)) + 1;
+				yStep = (int)Math.Sqrt(hDOwn * Math.Abs(2.0 * vDOwn_Const)) + 1;
 			}
 			else
 			{
-				distance = hUp * downTravelX;
+				yStep = hUp * xStep;
 			}
 
-			distance = -Math.Abs(distance);
+			yStep = -Math.Abs(yStep);
 
-			obj.xStep = downTravelX;
-			obj.yStep = distance;
+			obj.xStep = xStep;
+			obj.yStep = yStep;
 		}
 
 		void SetDebug(List<Reg> args)
