@@ -75,9 +75,9 @@ namespace Jalsanix {
 		public override StepResult Continue() {
 			if(isContinuing) {
 				// grab the rank one, AccValue is the rank of the previous element
-				ObjectAndRank ear = objectsAndRank[objectsAndRank.Count - 1];
-				ear.Rank = context.Acc.GetSImmediate(interpreter);
-				objectsAndRank[objectsAndRank.Count - 1] = ear;
+				ObjectAndRank lastEntry = objectsAndRank[objectsAndRank.Count - 1];
+				lastEntry.Rank = context.Acc.GetSImmediate(interpreter);
+				objectsAndRank[objectsAndRank.Count - 1] = lastEntry;
 			}
 			isContinuing = false;
 			StepResult stepResult = StepResult.Done;
