@@ -243,7 +243,6 @@ namespace Jalsanix {
 						_debugCast[e.Key] = entry;
 
 					}
-					Vector3 shake = PlaneShakeTransform.localScale;
 					Rectangle rect = e.Value.celRect;
 					DebugCast dc = entry.GetComponent<DebugCast>();
 					dc.SetBounds(rect);
