@@ -1996,7 +1996,7 @@ namespace Jalsanix
 		{
 			// set member variables
 			Accessor mover = new Accessor(args[0], this.classHelper);
-			int mStepSize = args.Count > 1 ? args[1].GetImmediate() : 1;
+			int stepSize = args.Count > 1 ? args[1].GetImmediate() : 1;
 			Accessor client = new Accessor(mover.client, classHelper);
 
 			// set values
@@ -2004,8 +2004,8 @@ namespace Jalsanix
 			int vdy = mover.PosY - client.PosY;
 			int incAmountX = client.xStep;
 			int incAmountY = client.yStep;
-			int computedSize_X = incAmountX * mStepSize;
-			int computedSize_Y = incAmountY * mStepSize;
+			int computedSize_X = incAmountX * stepSize;
+			int computedSize_Y = incAmountY * stepSize;
 
 			int stepFactor = computedSize_X < computedSize_Y ? computedSize_Y * 2 : computedSize_X * 2;
 
