@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace Jalsanix {
 	public class Interpreter : MonoBehaviour {
-		public const uint InterpreterVerision = 0;
+		public const uint InterpreterVersion = 0;
 
 		public Transform PlaneShakeTransform;
 		public AnimationCurve ShakeDieOff;
@@ -150,28 +150,28 @@ namespace Jalsanix {
 		}
 		private List<KeyMapping> keyMapping = new List<KeyMapping>();
 		private KeyMapping[] keyMappingBase = new KeyMapping[] {
-			new KeyMapping(KeyCode.RightArrow, 0x4d00),
-			new KeyMapping(KeyCode.LeftArrow, 0x4b00),
-			new KeyMapping(KeyCode.PageDown, 0x5100),
-			new KeyMapping(KeyCode.PageUp, 0x4900),
-			new KeyMapping(KeyCode.UpArrow, 0x4800),
-			new KeyMapping(KeyCode.DownArrow, 0x5000),
-			new KeyMapping(KeyCode.Delete, 0x5300),
-			new KeyMapping(KeyCode.Insert, 0x5200),
-			new KeyMapping(KeyCode.Return, 0x0d),
-			new KeyMapping(KeyCode.Tab, 0x09),
-			new KeyMapping(KeyCode.Escape, 0x1b),
+			new KeyMapping(KeyCode.RightArrow, SCIHelper.KeyRight),
+			new KeyMapping(KeyCode.LeftArrow, SCIHelper.KeyLeft),
+			new KeyMapping(KeyCode.PageDown, SCIHelper.KeyPageDown),
+			new KeyMapping(KeyCode.PageUp, SCIHelper.KeyPageUp),
+			new KeyMapping(KeyCode.UpArrow, SCIHelper.KeyUp),
+			new KeyMapping(KeyCode.DownArrow, SCIHelper.KeyDown),
+			new KeyMapping(KeyCode.Delete, SCIHelper.KeyDelete),
+			new KeyMapping(KeyCode.Insert, SCIHelper.KeyInsert),
+			new KeyMapping(KeyCode.Return, SCIHelper.KeyReturn),
+			new KeyMapping(KeyCode.Tab, SCIHelper.KeyTab),
+			new KeyMapping(KeyCode.Escape, SCIHelper.KeyEscape),
 
-			new KeyMapping(KeyCode.Keypad0, 0x5200),
-			new KeyMapping(KeyCode.Keypad1, 0x4f00),
-			new KeyMapping(KeyCode.Keypad2, 0x5000),
-			new KeyMapping(KeyCode.Keypad3, 0x5100),
-			new KeyMapping(KeyCode.Keypad4, 0x4b00),
-			new KeyMapping(KeyCode.Keypad5, 0x4c00),
-			new KeyMapping(KeyCode.Keypad6, 0x4d00),
-			new KeyMapping(KeyCode.Keypad7, 0x4700),
-			new KeyMapping(KeyCode.Keypad8, 0x4800),
-			new KeyMapping(KeyCode.Keypad9, 0x4900),
+			new KeyMapping(KeyCode.Keypad0, SCIHelper.KeyNumPad0),
+			new KeyMapping(KeyCode.Keypad1, SCIHelper.KeyNumPad1),
+			new KeyMapping(KeyCode.Keypad2, SCIHelper.KeyNumPad2),
+			new KeyMapping(KeyCode.Keypad3, SCIHelper.KeyNumPad3),
+			new KeyMapping(KeyCode.Keypad4, SCIHelper.KeyNumPad4),
+			new KeyMapping(KeyCode.Keypad5, SCIHelper.KeyNumPad5),
+			new KeyMapping(KeyCode.Keypad6, SCIHelper.KeyNumPad6),
+			new KeyMapping(KeyCode.Keypad7, SCIHelper.KeyNumPad7),
+			new KeyMapping(KeyCode.Keypad8, SCIHelper.KeyNumPad8),
+			new KeyMapping(KeyCode.Keypad9, SCIHelper.KeyNumPad9),
 		};
 
 		void Awake() {
@@ -226,24 +226,23 @@ namespace Jalsanix {
 				foreach (var e in cast) {
 					castDrawOrder.Add(e.accessor.HeapPtr);
 				}
-				Dictionary<Reg, AnimateEntry> hmm = new Dictionary<Reg, AnimateEntry>();
+				Dictionary<Reg, AnimateEntry> castByHeapPtr = new Dictionary<Reg, AnimateEntry>();
 				foreach (var e in cast) {
-					hmm[e.accessor.HeapPtr] = e;
+					castByHeapPtr[e.accessor.HeapPtr] = e;
 				}
 				List<Reg> toRemove = new List<Reg>();
 				foreach (var e in _debugCast) {
-					if (!hmm.ContainsKey(e.Key)) {
+					if (!castByHeapPtr.ContainsKey(e.Key)) {
 						toRemove.Add(e.Key);
 					}
 				}
-				foreach (var e in hmm) {
+				foreach (var e in castByHeapPtr) {
 					GameObject entry;
 					if (!_debugCast.TryGetValue(e.Key, out entry)) {
 						entry = GameObject.Instantiate(DebugCastPrefab);
 						_debugCast[e.Key] = entry;
 
 					}
-					Vector3 shake = PlaneShakeTransform.localScale;
 					Rectangle rect = e.Value.celRect;
 					DebugCast dc = entry.GetComponent<DebugCast>();
 					dc.SetBounds(rect);
@@ -298,20 +297,20 @@ namespace Jalsanix {
 			// the centre (0).
 			if (lastDirection != e.Message) {
 				e.Type = EventType.Movement;
-				lastDirection = (ushort)e.Message;
+				lastDirection = e.Message;
 				Kernel.AddEvent(e);
 			}
 
 			if (Input.GetButtonDown("Cancel")) {
 				Event escape = new Event();
 				escape.Type = EventType.Keyboard;
-				escape.Message = 0x1b;
+				escape.Message = SCIHelper.KeyEscape;
 				kernel.AddEvent(escape);
 			}
 			if (Input.GetButtonDown("Submit")) {
 				Event submit = new Event();
 				submit.Type = EventType.Keyboard;
-				submit.Message = 0x0d;
+				submit.Message = SCIHelper.KeyReturn;
 				kernel.AddEvent(submit);
 			}
 
@@ -319,14 +318,14 @@ namespace Jalsanix {
 				Debug.Log("next");
 				Event tab = new Event();
 				tab.Type = EventType.Keyboard;
-				tab.Message = 0x09;
+				tab.Message = SCIHelper.KeyTab;
 				kernel.AddEvent(tab);
 			}
 			if (Input.GetButtonDown("Previous")) {
 				Debug.Log("prev");
 				Event tab = new Event();
 				tab.Type = EventType.Keyboard;
-				tab.Message = 0x09;
+				tab.Message = SCIHelper.KeyTab;
 				tab.Modifiers = EventModifiers.Shift;
 				kernel.AddEvent(tab);
 			}
@@ -414,9 +413,9 @@ namespace Jalsanix {
 						keyEvent.Type = EventType.Keyboard;
 						keyEvent.Message = k.jalsanixCode;
 						// Shift+Tab is sent as 0x0f00 instead of Tab.
-						if (keyEvent.Message == 0x09) {
+						if (keyEvent.Message == SCIHelper.KeyTab) {
 							if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) {
-								keyEvent.Message = 0x0f00;
+								keyEvent.Message = SCIHelper.KeyShiftTab;
 							}
 						}
 						Kernel.AddEvent(keyEvent);
@@ -433,8 +432,8 @@ namespace Jalsanix {
 						// Escape already come from keyMapping.
 						if (!char.IsControl(inputChar)) {
 							code = (ushort)inputChar;
-						} else if (inputChar == 8) {
-							code = 8;
+						} else if (inputChar == SCIHelper.KeyBackspace) {
+							code = SCIHelper.KeyBackspace;
 						}
 						if (code != 0) {
 							Event keyEvent = new Event();
@@ -607,13 +606,13 @@ namespace Jalsanix {
 
 			ResetMemory();
 
-			heaps[2002] = new TypedHeap<Object>(2002, debugSettings);
-			heaps[2004] = new TypedHeap<LinkedListNode<NodeData>>(2004, debugSettings);
-			heaps[2005] = new TypedHeap<SCILinkedList>(2005, debugSettings);
-			heaps[2001] = new FixedHeap(2001, 31768, pointerBase);
-			heaps[2003] = new FixedHeap(2003, 150, pointerBase);
+			heaps[SegmentIds.Clones] = new TypedHeap<Object>(SegmentIds.Clones, debugSettings);
+			heaps[SegmentIds.Nodes] = new TypedHeap<LinkedListNode<NodeData>>(SegmentIds.Nodes, debugSettings);
+			heaps[SegmentIds.Lists] = new TypedHeap<SCILinkedList>(SegmentIds.Lists, debugSettings);
+			heaps[SegmentIds.Stack] = new FixedHeap(SegmentIds.Stack, 31768, pointerBase);
+			heaps[SegmentIds.SaveDir] = new FixedHeap(SegmentIds.SaveDir, 150, pointerBase);
 
-			heaps[2006] = new DynamicHeap(this, 2006);
+			heaps[SegmentIds.Memory] = new DynamicHeap(this, SegmentIds.Memory);
 
 			context = new ExecutionContext(this);
 			classHelper = new ClassHelper(this, context);
@@ -630,18 +629,18 @@ namespace Jalsanix {
 		}
 
 		public Reg GetSaveDirectoryHeapOffset() {
-			return ((FixedHeap)heaps[2003]).BasePointer;
+			return ((FixedHeap)heaps[SegmentIds.SaveDir]).BasePointer;
 		}
 
 		public Reg StackBase {
 			get {
-				return ((FixedHeap)heaps[2001]).BasePointer;
+				return ((FixedHeap)heaps[SegmentIds.Stack]).BasePointer;
 			}
 		}
 
 		public Reg StackTop {
 			get {
-				return ((FixedHeap)heaps[2001]).MaxPointer;
+				return ((FixedHeap)heaps[SegmentIds.Stack]).MaxPointer;
 			}
 		}
 
@@ -652,37 +651,37 @@ namespace Jalsanix {
 		}
 
 		public TypedHeap<Object> GetCloneHeap() {
-			return heaps[2002] as TypedHeap<Object>;
+			return heaps[SegmentIds.Clones] as TypedHeap<Object>;
 		}
 
 		public DynamicHeap GetMemoryHeap() {
-			return heaps[2006] as DynamicHeap;
+			return heaps[SegmentIds.Memory] as DynamicHeap;
 		}
 
 		public TypedHeap<LinkedListNode<NodeData>> GetNodeHeap() {
-			return heaps[2004] as TypedHeap<LinkedListNode<NodeData>>;
+			return heaps[SegmentIds.Nodes] as TypedHeap<LinkedListNode<NodeData>>;
 		}
 
 		public TypedHeap<LinkedListNode<NodeData>> GetNodeHeap(Reg node) {
 			// A handle from the wrong segment sets FatalError and returns null instead of
 			// throwing.
-			if (node.GetSegment() != 2004) {
+			if (node.GetSegment() != SegmentIds.Nodes) {
 				FatalError = "Invalid node handle: " + node;
 				return null;
 			}
-			return heaps[2004] as TypedHeap<LinkedListNode<NodeData>>;
+			return heaps[SegmentIds.Nodes] as TypedHeap<LinkedListNode<NodeData>>;
 		}
 
 		public TypedHeap<SCILinkedList> GetListHeap() {
-			return heaps[2005] as TypedHeap<SCILinkedList>;
+			return heaps[SegmentIds.Lists] as TypedHeap<SCILinkedList>;
 		}
 
 		public TypedHeap<SCILinkedList> GetListHeap(Reg list) {
-			if (list.GetSegment() != 2005) {
+			if (list.GetSegment() != SegmentIds.Lists) {
 				FatalError = "Invalid list handle: " + list;
 				return null;
 			}
-			return heaps[2005] as TypedHeap<SCILinkedList>;
+			return heaps[SegmentIds.Lists] as TypedHeap<SCILinkedList>;
 		}
 
 		internal ClassHelper ClassHelper {
@@ -1127,7 +1126,7 @@ namespace Jalsanix {
 		internal Script GetScriptThatHasObjectAddress(Reg address) {
 			ushort scriptSegment = address.GetSegment();
 			Script script;
-			if (loadedScripts.TryGetValue((ushort)scriptSegment, out script)) {
+			if (loadedScripts.TryGetValue(scriptSegment, out script)) {
 				return script;
 			}
 			return null;
@@ -1373,8 +1372,7 @@ namespace Jalsanix {
 					resources[number] = view;
 					ret = view;
 				} else if (type == ResourceType.Font) {
-					byte[] buffer = data.DecompressedData;
-					SCIFont font = new SCIFont(buffer);
+					SCIFont font = new SCIFont(data.DecompressedData);
 					resources[number] = font;
 					ret = font;
 				} else if (type == ResourceType.Text) {
@@ -1658,7 +1656,7 @@ namespace Jalsanix {
 		/// their locals at script number + pointerBase (1000..1999), and the kernel heaps at fixed
 		/// ids 2001..2006, so the array needs 2007 slots.
 		/// </summary>
-		HeapBase[] heaps = new HeapBase[2007];
+		HeapBase[] heaps = new HeapBase[SegmentIds.SegmentMax];
 		List<Script> unloadScriptWorker = new List<Script>();
 
 		internal List<ObjectHolder> GetAllObjects() {
@@ -1671,7 +1669,7 @@ namespace Jalsanix {
 					}
 				}
 			}
-			TypedHeap<Object> cloneHeap = (TypedHeap<Object>)heaps[2002];
+			TypedHeap<Object> cloneHeap = (TypedHeap<Object>)heaps[SegmentIds.Clones];
 			foreach (var i in cloneHeap.EnumerateObjects()) {
 				ret.Add(new ObjectHolder(i.Key, i.Value));
 			}
@@ -1679,21 +1677,21 @@ namespace Jalsanix {
 		}
 
 		public bool SaveGame(Stream stream) {
-			int kolove = 0;
+			int savePixelsLeft = 0;
 			for (int i = 0; i < kernelObject.Length; i++) {
 				if (kernelObject[i] != null) {
-					kolove++;
+					savePixelsLeft++;
 				}
 			}
-			if (kolove > 0) {
-				Debug.Log("Warning, savePixels left: " + kolove);
+			if (savePixelsLeft > 0) {
+				Debug.Log("Warning, savePixels left: " + savePixelsLeft);
 			}
 
 			BinaryWriter writer = new BinaryWriter(stream);
 
 			// The header is two uints: the version, then the resource hash. CheckSaveGame reads
 			// them in the same order.
-			writer.Write((uint)InterpreterVerision);
+			writer.Write(InterpreterVersion);
 			writer.Write(loader.ResourceFileHash);
 
 			try {
@@ -1747,23 +1745,23 @@ namespace Jalsanix {
 				if (targetObject.IsClone()) {
 					ret += "*";
 				}
-			} else if (address.Segment == 2005) {
+			} else if (address.Segment == SegmentIds.Lists) {
 				SCILinkedList list = GetListHeap().GetKernelObject(address, false);
 				if (list != null) {
 					ret += string.Format("List ({0} items)", list.Count);
 				} else {
 					ret += "List (invalid)";
 				}
-			} else if (address.Segment == 2004) {
+			} else if (address.Segment == SegmentIds.Nodes) {
 				LinkedListNode<NodeData> node = GetNodeHeap().GetKernelObject(address, false);
 				if (node != null) {
 					ret += string.Format("Node ({0}:{1} -> {2})", node.Value.Key, node.Value.Value, node.Next != null ? node.Next.Value.Handle.ToString() : "null");
 				} else {
 					ret += "Node (invalid)";
 				}
-			} else if (address.Segment == 2001) {
+			} else if (address.Segment == SegmentIds.Stack) {
 				ret += "@stack";
-			} else if (address.Segment == 2003) {
+			} else if (address.Segment == SegmentIds.SaveDir) {
 				ret += "@savedir";
 			} else if (address.Segment >= 1000 && address.Segment < 2000) {
 				ret += string.Format("@local {0}", address.Value - 1000);
@@ -1801,7 +1799,7 @@ namespace Jalsanix {
 
 			// A save loads only into the same interpreter format and the same resource files.
 			// Either mismatch rejects it before anything is deserialized.
-			if (version != InterpreterVerision || loader.ResourceFileHash != resourceFileHash) {
+			if (version != InterpreterVersion || loader.ResourceFileHash != resourceFileHash) {
 				return false;
 			}
 			

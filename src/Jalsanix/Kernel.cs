@@ -101,15 +101,15 @@ namespace Jalsanix
 		/// </summary>
 		Dictionary<UInt16, UInt16> keyToDirection = new Dictionary<UInt16, UInt16>()
 		{
-			{ 0x4700, 8 },
-			{ 0x4800, 1 },
-			{ 0x4900, 2 },
-			{ 0x4b00, 7 },
-			{ 0x4c00, 0 },
-			{ 0x4d00, 3 },
-			{ 0x4f00, 6 },
-			{ 0x5000, 5 },
-			{ 0x5100, 4 },
+			{ SCIHelper.KeyHome, 8 },
+			{ SCIHelper.KeyUp, 1 },
+			{ SCIHelper.KeyPageUp, 2 },
+			{ SCIHelper.KeyLeft, 7 },
+			{ SCIHelper.KeyCenter, 0 },
+			{ SCIHelper.KeyRight, 3 },
+			{ SCIHelper.KeyEnd, 6 },
+			{ SCIHelper.KeyDown, 5 },
+			{ SCIHelper.KeyPageDown, 4 },
 		};
 
 		static int[] AltKeys = new int[] { 30, 48, 46, 32, 18, 33, 34, 35, 23, 36, 37, 38, 50, 49, 24, 25, 16, 19, 31, 20, 22, 47, 17, 45, 21, 44 };
@@ -885,8 +885,7 @@ namespace Jalsanix
 
 			Reg result = Reg.Null;
 
-			int actualExport = exportNumber;
-			Reg export = script.GetExport(actualExport, false);
+			Reg export = script.GetExport(exportNumber, false);
 			if (export != Reg.Null)
 			{
 				Reg potentialResult = export - 8;
@@ -1531,16 +1530,16 @@ namespace Jalsanix
 			// Synonyms are rebuilt from scratch. Only scripts in the list that are currently
 			// loaded add any.
 			interpreter.Vocabulary.ClearSynonyms();
-			Reg visoList = args[0];
-			Accessor listAccessor = new Accessor(visoList, classHelper);
+			Reg scriptList = args[0];
+			Accessor listAccessor = new Accessor(scriptList, classHelper);
 			Reg elements = listAccessor.elements;
 			if (elements != Reg.Null)
 			{
 				SCILinkedList list = interpreter.GetListHeap(elements).GetKernelObject(elements, true);
 				for (LinkedListNode<NodeData> node = list.First ; node != null;  node = node.Next)
 				{
-					Accessor viso = new Accessor(node.Value.Value, classHelper);
-					UInt16 scriptNumber = viso.number;
+					Accessor scriptObject = new Accessor(node.Value.Value, classHelper);
+					UInt16 scriptNumber = scriptObject.number;
 					Script script = interpreter.GetLoadedScript(scriptNumber);
 
 					if (script == null)
@@ -1784,15 +1783,15 @@ namespace Jalsanix
 
 		Rectangle ClipToPriorityBand(Rectangle rect, Accessor viewObj)
 		{
-			int traveller = viewObj.priority;
+			int priority = viewObj.priority;
 
 			// A priority of -1 means the priority comes from the y position.
-			if (traveller == -1)
+			if (priority == -1)
 			{
-				traveller = graphics.PriorityFromYCoord(viewObj.PosY);	
+				priority = graphics.PriorityFromYCoord(viewObj.PosY);	
 			}
 			
-			int startPos = graphics.KernelPriorityToCoordinate(traveller) - 1;
+			int startPos = graphics.KernelPriorityToCoordinate(priority) - 1;
 
 			startPos = Mathf.Clamp(startPos, rect.Top, rect.Bottom - 1);
 			return new Rectangle(rect.x, startPos, rect.Width, rect.Bottom - startPos);
@@ -1997,7 +1996,7 @@ namespace Jalsanix
 		{
 			// set member variables
 			Accessor mover = new Accessor(args[0], this.classHelper);
-			int mStepSize = args.Count > 1 ? args[1].GetImmediate() : 1;
+			int stepSize = args.Count > 1 ? args[1].GetImmediate() : 1;
 			Accessor client = new Accessor(mover.client, classHelper);
 
 			// set values
@@ -2005,8 +2004,8 @@ namespace Jalsanix
 			int vdy = mover.PosY - client.PosY;
 			int incAmountX = client.xStep;
 			int incAmountY = client.yStep;
-			int computedSize_X = incAmountX * mStepSize;
-			int computedSize_Y = incAmountY * mStepSize;
+			int computedSize_X = incAmountX * stepSize;
+			int computedSize_Y = incAmountY * stepSize;
 
 			int stepFactor = computedSize_X < computedSize_Y ? computedSize_Y * 2 : computedSize_X * 2;
 
@@ -2016,7 +2015,7 @@ namespace Jalsanix
 			int error_2 = 0;
 			int error_di = 0;
 			int error_Incr = 0;
-			int screenWidth = 0;
+			int xAxis = 0;
 			// Only the x-major case can loop. It shrinks the x step by one until the matching y
 			// step fits within yStep times the step size. The y-major case always breaks after one
 			// pass.
@@ -2028,7 +2027,7 @@ namespace Jalsanix
 
 				if (Math.Abs(vdx) >= Math.Abs(vdy))
 				{
-					screenWidth = 1;
+					xAxis = 1;
 					if (vdx < 0)
 					{
 						baseSize_X = -baseSize_X;
@@ -2059,7 +2058,7 @@ namespace Jalsanix
 				}
 				else
 				{
-					screenWidth = 0;
+					xAxis = 0;
 					if (vdy < 0)
 					{
 						numStepsAltAxis = -numStepsAltAxis;
@@ -2118,7 +2117,7 @@ namespace Jalsanix
 			mover.b_di = error_di;
 			mover.b_incr = error_Incr;
 			// 1 when x is the major axis, 0 when y is.
-			mover.b_xAxis = (UInt16)screenWidth;
+			mover.b_xAxis = (UInt16)xAxis;
 		}
 
 		#endregion
@@ -2643,31 +2642,31 @@ namespace Jalsanix
 			}
 
 			int upTravelX = hUp * vDOwn_Var + vDOwn_Const;
-			int downTravelX = 0;
+			int xStep = 0;
 			if (upTravelX != 0 && vDOwn_Var != 0)
 			{
-				downTravelX = (int)(float)(vDOwn_Var * Math.Sqrt(hDOwn / (2.0 * upTravelX)));
+				xStep = (int)(float)(vDOwn_Var * Math.Sqrt(hDOwn / (2.0 * upTravelX)));
 			}
 
 			if (isNegative)
 			{
-				downTravelX = -downTravelX;
+				xStep = -xStep;
 			}
 
-			int distance;
-			if (vDOwn_Const < 0 && downTravelX == 0)
+			int yStep;
+			if (vDOwn_Const < 0 && xStep == 0)
 			{
-				distance = (int)Math.Sqrt(hDOwn * Math.Abs(2.0 * vDOwn_Const)) + 1;
+				yStep = (int)Math.Sqrt(hDOwn * Math.Abs(2.0 * vDOwn_Const)) + 1;
 			}
 			else
 			{
-				distance = hUp * downTravelX;
+				yStep = hUp * xStep;
 			}
 
-			distance = -Math.Abs(distance);
+			yStep = -Math.Abs(yStep);
 
-			obj.xStep = downTravelX;
-			obj.yStep = distance;
+			obj.xStep = xStep;
+			obj.yStep = yStep;
 		}
 
 		void SetDebug(List<Reg> args)
@@ -2808,14 +2807,14 @@ namespace Jalsanix
 		{
 			int numShakes = args.Count > 0 ? args[0].GetImmediate() : 1;
 			UInt32 direction = args.Count > 1 ? args[1].GetImmediate() : 1u;
-			UInt32 ticks = args.Count > 2 ? args[2].GetImmediate() : DefaultShakeFrequency;
+			UInt32 frequency = args.Count > 2 ? args[2].GetImmediate() : DefaultShakeFrequency;
 			// Magnitude is relative to the default, so 20 asks for twice the default shake.
 			float magnitude = args.Count > 3 ? (UInt32) args[3].GetImmediate() : MaxDefaultMagnitude;
 
-			float nextMillis = interpreter.ShakeScreen(numShakes, direction, ticks, magnitude / MaxDefaultMagnitude);
+			float totalSeconds = interpreter.ShakeScreen(numShakes, direction, frequency, magnitude / MaxDefaultMagnitude);
 
 			// Return the number of ticks remaining in the shake.
-			return Reg.MakeImmediate((UInt16) (60 * nextMillis));
+			return Reg.MakeImmediate((UInt16) (60 * totalSeconds));
 		}
 
 		Reg GetPort(List<Reg> args)
@@ -2834,7 +2833,7 @@ namespace Jalsanix
 			{
 				graphics.Port = graphics.MainPort;
 			}
-			else if (args[0].Segment == 2000 && args[0].GetSImmediate() == -1)
+			else if (args[0].Segment == SegmentIds.Immediate && args[0].GetSImmediate() == -1)
 			{
 				graphics.Port = graphics.MenuPort;
 			}
@@ -3512,7 +3511,7 @@ namespace Jalsanix
 					if (fileSystem.DoesFileExist(fileNameSave))
 					{
 						string fileNameDescription = _GetSaveDescriptionName(i);
-						ushort handle = fileSystem.FOpen(fileNameDescription, 1);
+						ushort handle = fileSystem.FOpen(fileNameDescription, SCIHelper.FileOpenFail);
 						if (handle != 0)
 						{
 							string line;
@@ -3540,7 +3539,7 @@ namespace Jalsanix
 						// allocated from the .img file.
 						interpreter.FreeSavePixels(saveGameImages[i]);
 						string fileNameImage = _GetSaveImageName(i);
-						ushort handleImage = fileSystem.FOpen(fileNameImage, 1);
+						ushort handleImage = fileSystem.FOpen(fileNameImage, SCIHelper.FileOpenFail);
 						if (handleImage != 0)
 						{
 							try
@@ -3670,13 +3669,13 @@ namespace Jalsanix
 			string descriptionStack = interpreter.ReadString(args[2]);
 
 			string saveGameName = _GetSaveGameName(saveSlot);
-			UInt16 fileHandle = fileSystem.FOpen(saveGameName, 2, true);
+			UInt16 fileHandle = fileSystem.FOpen(saveGameName, SCIHelper.FileCreate, true);
 			if (fileHandle != 0)
 			{
 				if (interpreter.SaveGame(fileSystem.GetStream(fileHandle)))
 				{
 					string fileNameDescription = _GetSaveDescriptionName(saveSlot);
-					ushort handle = fileSystem.FOpen(fileNameDescription, 2);
+					ushort handle = fileSystem.FOpen(fileNameDescription, SCIHelper.FileCreate);
 					if (handle != 0)
 					{
 						fileSystem.FPuts(handle, descriptionStack);
@@ -3687,7 +3686,7 @@ namespace Jalsanix
 					if (saveGameImage != null)
 					{
 						string fileNameImage = _GetSaveImageName(saveSlot);
-						ushort handleImage = fileSystem.FOpen(fileNameImage, 2);
+						ushort handleImage = fileSystem.FOpen(fileNameImage, SCIHelper.FileCreate);
 						if (handleImage != 0)
 						{
 							SaveImageToFile(saveGameImage, handleImage);
@@ -3698,7 +3697,7 @@ namespace Jalsanix
 					if (saveStream != null)
 					{
 						string quickSaveName = _GetQuickSaveNameFromSlot(saveSlot);
-						UInt16 quickSaveHandle = fileSystem.FOpen(quickSaveName, 2, true);
+						UInt16 quickSaveHandle = fileSystem.FOpen(quickSaveName, SCIHelper.FileCreate, true);
 						if (quickSaveHandle != 0)
 						{
 							CopyStream(saveStream, fileSystem.GetStream(quickSaveHandle));
@@ -3728,7 +3727,7 @@ namespace Jalsanix
 			string saveGameName = string.Format("{0:d3}.save", saveSlot);
 			UInt16 fileHandle = 0;
 
-			fileHandle = fileSystem.FOpen(saveGameName, 1, true);
+			fileHandle = fileSystem.FOpen(saveGameName, SCIHelper.FileOpenFail, true);
 			if (fileHandle != 0)
 			{
 				result = interpreter.CheckSaveGame(fileSystem.GetStream(fileHandle));
@@ -3902,7 +3901,7 @@ namespace Jalsanix
 		{
 			string tableName = interpreter.ReadString(args[0]);
 
-			UInt16 handle = fileSystem.FOpen(tableName, 2, true);
+			UInt16 handle = fileSystem.FOpen(tableName, SCIHelper.FileCreate, true);
 			
 			if (handle != 0)
 			{
@@ -3916,7 +3915,7 @@ namespace Jalsanix
 		{
 			Reg result = Reg.Null;
 			string tableName = interpreter.ReadString(args[0]);
-			UInt16 handle = fileSystem.FOpen(tableName, 1, true);
+			UInt16 handle = fileSystem.FOpen(tableName, SCIHelper.FileOpenFail, true);
 			if (handle != 0)
 			{
 				loadStream.SetLength(0);
@@ -3964,17 +3963,17 @@ namespace Jalsanix
 			switch (args[0].GetImmediate())
 			{
 				// AlocateCritialHunk
-				case 1:
+				case memALLOC_CRIT:
 					result = new Reg(memoryHeap.SegmentId, memoryHeap.AllocateMemory(args[1].GetImmediate()));
 					break;
 
 				// DeallocateHunk
-				case 3:
+				case memFREE:
 					memoryHeap.FreeMemory(args[1].Value, true);
 					break;
 
 				// PeekClam
-				case 5:
+				case memPEEK:
 
 					HeapBase heap = interpreter.GetHeapBySegmentId(args[1].Segment);
 					if (heap != null)
@@ -3988,7 +3987,7 @@ namespace Jalsanix
 					break;
 
 				// PokeClam
-				case 6:
+				case memPOKE:
 					HeapBase heapToWriteOn = interpreter.GetHeapBySegmentId(args[1].Segment);
 					if (heapToWriteOn != null)
 					{
@@ -4589,13 +4588,13 @@ namespace Jalsanix
 					break;
 
 				case dacmExplicit:
-					Reg mapCheck = args[1];
+					Reg mapAddress = args[1];
 					for (int i = 0; i < 256; i++)
 					{
 						// Takes 256 words from the script array, one per colour, keeping only the
 						// low byte of each.
-						UInt16 retailValue = context.Get(mapCheck + i * 2).GetImmediate();
-						map[i] = (byte)retailValue;
+						UInt16 mapValue = context.Get(mapAddress + i * 2).GetImmediate();
+						map[i] = (byte)mapValue;
 					}
 					break;
 
