@@ -5,6 +5,6 @@ namespace Jalsanix
     /// </summary>
     static class FileModes
     {
-        public const ushort Open = 1;
+        public const ushort Open = SCIHelper.FileOpenFail;
     }
 }
